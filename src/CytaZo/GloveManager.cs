@@ -13,7 +13,7 @@ namespace CytaZo
     {
         public const int MAX_GLOVES_SUPPORTED = 2;
 
-        [SerializeField] BleManager _bleManager;
+        [SerializeField] public BleManager _bleManager;
 
         CompositeDisposable _subscriptions = new CompositeDisposable();
 
