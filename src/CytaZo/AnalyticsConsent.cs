@@ -45,7 +45,7 @@ namespace CytaZo
             _optionsContainer.Add(_optOutButton);
             _bodyContent.Add(_optionsContainer);
 
-            _acknowledgementButton = new UiButton(text: LocalizeText.Get("Continue"), actionToExecute: OnAcknowledgeClicked, iconClass: "icon-tick");
+            _acknowledgementButton = new UiButton(text: LocalizeText.Get("Continue"), onClick: OnAcknowledgeClicked, iconClass: "icon-tick");
             // Disabled until a choice is made, so _acknowledgementState is never NONE when
             // Continue is clicked.
             _acknowledgementButton.SetEnabled(false);

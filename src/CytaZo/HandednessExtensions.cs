@@ -19,6 +19,19 @@ namespace CytaZo
         }
 
         /// <summary>
+        /// LEFT and RIGHT swap; UNKNOWN has no opposite and throws.
+        /// </summary>
+        public static Handedness GetOppositeHand(this Handedness handedness)
+        {
+            return handedness switch
+            {
+                Handedness.LEFT => Handedness.RIGHT,
+                Handedness.RIGHT => Handedness.LEFT,
+                _ => throw new ArgumentOutOfRangeException(nameof(handedness), handedness, null)
+            };
+        }
+
+        /// <summary>
         /// Only LEFT and RIGHT can be written out. UNKNOWN or any other value throws.
         /// </summary>
         public static string ToOpenGloveString(this Handedness handedness)

@@ -9,6 +9,8 @@ namespace CytaZo
     /// </summary>
     public class HapticRealTimePlayback : MonoBehaviour
     {
+        public static readonly R3.Subject<HapticFeedback> HapticsUpdated = new();
+
         [SerializeField] private bool   _play;
         [SerializeField] private byte   _amplitude;
         [SerializeField] private float  _durationMs;

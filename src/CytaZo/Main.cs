@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using UnityEngine;
-using UnityEngine.UIElements;
 
 namespace CytaZo
 {
@@ -44,7 +43,7 @@ namespace CytaZo
             var gloves = Inactive("Gloves");
             gloves.AddComponent<GloveManager>()._bleManager = bleManager;
             gloves.SetActive(true);
-            Create<CalibrationManager>("Calibration");
+            var calibrationManager = Create<CalibrationManager>("Calibration");
             Create<MLModelManager>("Model");
 
             var connection = Inactive("Connection");
@@ -64,9 +63,7 @@ namespace CytaZo
 
             Create<Camera>("CalibrationVideo").gameObject.AddComponent<CalibrationVideoManager>();
 
-            var ui = new GameObject("UI");
-            ui.AddComponent<UIDocument>();
-            ui.AddComponent<MainScreen>();
+            Create<MainScreen>("UI").CalibrationState = calibrationManager.CalibrateState;
         }
 
         private static T Create<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();

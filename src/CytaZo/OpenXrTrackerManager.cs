@@ -16,6 +16,20 @@ namespace CytaZo
         public OffsetData Offsets { get; }
         public bool IsCalibrating { get; }
         public float CalibrationProgress { get; }
+
+        /// <summary>
+        /// No offsets (null) means none calibrated yet: zero position and identity rotation.
+        /// </summary>
+        public OpenXrTrackerState(Handedness handedness, OpenXrTrackerLocation trackerLocation, OpenXrTrackerSource trackerSource,
+            OffsetData? offsets, bool isCalibrating, float calibrationProgress)
+        {
+            Handedness = handedness;
+            TrackerLocation = trackerLocation;
+            TrackerSource = trackerSource;
+            Offsets = offsets ?? new OffsetData(Vector3.zero, Quaternion.identity);
+            IsCalibrating = isCalibrating;
+            CalibrationProgress = calibrationProgress;
+        }
     }
 
     public struct OffsetData

@@ -17,7 +17,7 @@ namespace CytaZo
         /// </summary>
         /// <param name="path">The path for the message e.g. '/outputs/preview'</param>
         /// <param name="values">An object containing the values to be sent in the message</param>
-        public static byte[] Construct(string path, object[] values)
+        public static byte[] Construct(string path, params object[] values)
         {
             // The 256 bytes are only a starting capacity; the stream grows if the message is
             // longer.

@@ -1,0 +1,9 @@
+namespace CytaZo
+{
+    public enum CalibrationStatus
+    {
+        Uncalibrated,
+        Calibrating,
+        Calibrated
+    }
+}

@@ -1,0 +1,9 @@
+namespace CytaZo
+{
+    public enum ConnectionStatus
+    {
+        CONNECTED,
+        CONNECTING,
+        DISCONNECTED
+    }
+}

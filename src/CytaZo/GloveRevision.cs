@@ -1,0 +1,8 @@
+namespace CytaZo
+{
+    public enum GloveRevision
+    {
+        REV_G,
+        REALITY
+    }
+}

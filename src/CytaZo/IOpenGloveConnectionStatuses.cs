@@ -1,0 +1,7 @@
+namespace CytaZo
+{
+    public interface IOpenGloveConnectionStatuses
+    {
+        ConnectionState GetConnectionStatus(Handedness handedness);
+    }
+}

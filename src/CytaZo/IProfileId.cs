@@ -1,0 +1,8 @@
+namespace CytaZo
+{
+    public interface IProfileId
+    {
+        int PerformerId { get; }
+        Handedness Handedness { get; }
+    }
+}

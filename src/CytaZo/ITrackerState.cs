@@ -1,0 +1,9 @@
+namespace CytaZo
+{
+    public interface ITrackerState
+    {
+        TrackerMake GetTracker(Handedness h);
+
+        SteamVrStatus GetSteamVrStatus();
+    }
+}

@@ -1,0 +1,11 @@
+namespace CytaZo
+{
+    public enum SteamVrStatus
+    {
+        Unset,
+        Synced,
+        PleaseRestartSteamVr,
+        FailedToParseTraker,
+        CannotFindSteamVrInstallationFolder
+    }
+}

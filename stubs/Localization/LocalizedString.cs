@@ -1,0 +1,90 @@
+// Stands for Unity's Localization package: LocalizedString looks its entry up in a string table.
+// The (English) tables are data files of the main code: Resources/Localization/<Table>.tsv beside
+// the assemblies, one entry per line `key<TAB>text`, where a literal \n in the text is a newline.
+// A missing entry gives Unity's "No translation found ..." text.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine.Localization.Tables;
+
+namespace UnityEngine.Localization
+{
+    public class LocalizedString
+    {
+        private static readonly Dictionary<string, Dictionary<string, string>> s_tables = new();
+
+        public LocalizedString() { }
+
+        public LocalizedString(TableReference tableReference, TableEntryReference entryReference)
+        {
+            TableReference = tableReference;
+            TableEntryReference = entryReference;
+        }
+
+        public TableReference TableReference { get; set; }
+
+        public TableEntryReference TableEntryReference { get; set; }
+
+        public bool IsEmpty => string.IsNullOrEmpty(TableReference.TableCollectionName) || string.IsNullOrEmpty(TableEntryReference.Key);
+
+        public string GetLocalizedString()
+        {
+            var table = TableReference.TableCollectionName;
+            var key = TableEntryReference.Key;
+            if (key != null && Load(table).TryGetValue(key, out var text))
+            {
+                return text;
+            }
+            return $"No translation found for '{key}' in {table}";
+        }
+
+        public override string ToString() => $"{TableReference}/{TableEntryReference}";
+
+        private static Dictionary<string, string> Load(string table)
+        {
+            table ??= string.Empty;
+            if (s_tables.TryGetValue(table, out var entries))
+            {
+                return entries;
+            }
+
+            entries = new Dictionary<string, string>();
+            var path = FindTable(table);
+            if (path == null)
+            {
+                Debug.LogError($"String table '{table}' not found (Resources/Localization/{table}.tsv)");
+            }
+            else
+            {
+                foreach (var line in File.ReadAllLines(path))
+                {
+                    var tab = line.IndexOf('\t');
+                    if (tab <= 0)
+                    {
+                        continue;
+                    }
+                    entries[line.Substring(0, tab)] = line.Substring(tab + 1).TrimEnd('\r').Replace("\\n", "\n");
+                }
+            }
+            s_tables[table] = entries;
+            return entries;
+        }
+
+        private static string FindTable(string table)
+        {
+            foreach (var folder in new[] { Path.GetDirectoryName(typeof(LocalizedString).Assembly.Location), AppContext.BaseDirectory })
+            {
+                if (string.IsNullOrEmpty(folder))
+                {
+                    continue;
+                }
+                var path = Path.Combine(folder, "Resources", "Localization", table + ".tsv");
+                if (File.Exists(path))
+                {
+                    return path;
+                }
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,98 @@
+using System.Linq;
+using Google.Protobuf;
+using UnityEngine.UIElements;
+
+namespace CytaZo.Tests
+{
+    /// <summary>
+    /// A Reality glove on the BleApi stand-in, driven as a user drives it: paired in its hand's
+    /// dropdown in the settings, calibrated with its panel's Calibrate button, then holding given
+    /// capacitances (the glove repeats its last report, GloveManager emits it at 60 Hz).
+    /// </summary>
+    public sealed class FakeGlove
+    {
+        public static int SensorCount => GloveInformation.RevisionSensorCount[GloveRevision.REALITY];
+
+        private readonly App _app;
+
+        public BleApi.SimulatedGlove Device { get; }
+
+        public ProfileGlove Glove { get; }
+
+        private FakeGlove(App app, BleApi.SimulatedGlove device, ProfileGlove glove)
+        {
+            _app = app;
+            Device = device;
+            Glove = glove;
+        }
+
+        private static string Name(Handedness hand) => hand == Handedness.LEFT ? "Reality Glove (L)" : "Reality Glove (R)";
+
+        /// <summary>
+        /// Adds the glove and picks it in its hand's dropdown; waits until it is connected.
+        /// </summary>
+        public static FakeGlove Connect(App app, Handedness hand = Handedness.LEFT, ulong id = 26)
+        {
+            var device = BleApi.Simulator.AddGlove(Name(hand), -60, id);
+            var choice = $"{Name(hand)}-0x{id:X}";
+            DropdownField Dropdown() => App.One<DropdownField>(App.All<BluetoothDeviceDropdown>(where: d => App.All<Label>(d).Any(l => l.text == $"{hand} BLE Glove")).Single());
+            app.Until(() => Dropdown().choices.Contains(choice), what: "glove listed");
+            Dropdown().value = choice;
+            return Reconnect(app, hand, id, device);
+        }
+
+        /// <summary>
+        /// After a restart a paired glove reconnects once it advertises.
+        /// </summary>
+        public static FakeGlove Reconnect(App app, Handedness hand = Handedness.LEFT, ulong id = 26, BleApi.SimulatedGlove device = null)
+        {
+            device ??= BleApi.Simulator.AddGlove(Name(hand), -60, id);
+            var glove = new FakeGlove(app, device, ProfileGlove.Build(0, hand, Name(hand), GloveRevision.REALITY));
+            app.Until(() => device.IsConnected && glove.Send(Caps(0)) && GloveManager.ActiveGloves.Value.Contains(glove.Glove), what: "glove streaming");
+            return glove;
+        }
+
+        public static float[] Caps(float value) => Enumerable.Repeat(value, SensorCount).ToArray();
+
+        /// <summary>
+        /// Capacitances with the given sensors at one value and the rest at another.
+        /// </summary>
+        public static float[] Caps(float rest, float value, params int[] sensors) =>
+            Enumerable.Range(0, SensorCount).Select(i => sensors.Contains(i) ? value : rest).ToArray();
+
+        public bool Send(float[] caps)
+        {
+            var packet = new AnimationPacket
+            {
+                OrientationReport = new OrientationReport { W = 1 },
+                AccelerometerReport = new AccelerometerReport(),
+                GyroscopeReport = new GyroscopeReport()
+            };
+            packet.CapacitanceReport.Add(caps);
+            return Device.Notify(RealityDevice.CYTAZO_SERVICE_UUID, RealityDevice.ANIMATION_CHARACTERISTIC_UUID, packet.ToByteArray());
+        }
+
+        /// <summary>
+        /// Holds the capacitances for some frames.
+        /// </summary>
+        public void Hold(float[] caps, int frames = 3)
+        {
+            Send(caps);
+            _app.Frames(frames);
+        }
+
+        /// <summary>
+        /// Clicks Calibrate in the glove's panel and sweeps every sensor between 0 and 1000 until it
+        /// is calibrated, so its normalised values equal the raw ones.
+        /// </summary>
+        public void Calibrate()
+        {
+            var frame = 0;
+            void Sweep() => Send(Caps(frame++ % 2 * 1000));
+            _app.Until(() => { Sweep(); return App.All<CalibrationContent>(where: c => c.Glove == Glove).Count == 1; }, what: "glove in its panel");
+            App.Click(App.One<Button>(App.One<CalibrationContent>(where: c => c.Glove == Glove)));
+            var calibrations = App.Find<CalibrationManager>().CalibrateState;
+            _app.Until(() => { Sweep(); return calibrations.GetCalibrationState(Glove).Status == CalibrationStatus.Calibrated; }, what: "calibrated");
+        }
+    }
+}

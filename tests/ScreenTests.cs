@@ -1,0 +1,231 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace CytaZo.Tests
+{
+    public class ScreenTests
+    {
+        private static readonly string Internal = ProductNames.STEAM_VR + " internal";
+
+        private static ScreenHeader Header => App.One<ScreenHeader>();
+
+        private static bool FirstRunWindowUp =>
+            App.All<EulaWindow>().Count + App.All<EarlyAccess>().Count + App.All<AnalyticsConsent>().Count > 0;
+
+        // Job 1: first start runs EULA, Early Access, analytics consent, then the main screen;
+        // a restart goes straight to the main screen and keeps the choice.
+        [Fact]
+        public void FirstStartRunsTheFlowOnce()
+        {
+            var data = App.NewDataFolder();
+            Isolated.Run(typeof(ScreenTests), nameof(FirstStartBody), data);
+            Isolated.Run(typeof(ScreenTests), nameof(SecondStartBody), data);
+        }
+
+        public static void FirstStartBody(string data)
+        {
+            using var app = App.Start(data);
+            Assert.False(App.IsShown(Screens.Button("Reconnect", Header)));
+            App.Click(Screens.Button("Accept", App.One<EulaWindow>()));
+            Assert.Equal(1, PlayerPrefs.GetInt(PlayerPrefKeys.AcknowledgedEULA));
+            Assert.Empty(App.All<EulaWindow>());
+
+            // The SteamVR build flags early access.
+            App.Click(Screens.Button("Accept", App.One<EarlyAccess>()));
+            var consent = App.One<AnalyticsConsent>();
+            var next = Screens.Button("Continue", consent);
+            Assert.False(next.enabledSelf);
+            App.Click(Screens.Button("Yes, I agree", consent));
+            Assert.True(next.enabledSelf);
+            App.Click(next);
+
+            Assert.True(AnalyticsManager.AnalyticsOptIn.Value);
+            Assert.Equal(1, PlayerPrefs.GetInt(PlayerPrefKeys.AcknowledgedAnalytics));
+            Assert.False(FirstRunWindowUp);
+            App.One<ProfileContainer>();
+            Assert.False(App.IsShown(Screens.Settings));
+            Assert.True(App.IsShown(Screens.Button("Reconnect", Header)));
+        }
+
+        public static void SecondStartBody(string data)
+        {
+            using var app = App.Start(data);
+            Assert.False(FirstRunWindowUp);
+            App.One<ProfileContainer>();
+            Assert.True(AnalyticsManager.AnalyticsOptIn.Value);
+        }
+
+        // Without the early-access flag the EULA leads to the consent; quitting before answering
+        // resumes there. The answers act as a pair and Continue publishes the last one.
+        [Fact]
+        public void ConsentFollowsEulaAndIsAskedUntilAnswered()
+        {
+            var data = App.NewDataFolder();
+            Isolated.Run(typeof(ScreenTests), nameof(AcceptEulaOnlyBody), data);
+            Isolated.Run(typeof(ScreenTests), nameof(AnswerConsentBody), data);
+        }
+
+        public static void AcceptEulaOnlyBody(string data)
+        {
+            using var app = App.Start(data, ProductNames.XR_TRAIN);
+            App.Click(Screens.Button("Accept", App.One<EulaWindow>()));
+            Assert.Empty(App.All<EarlyAccess>());
+            App.One<AnalyticsConsent>();
+        }
+
+        public static void AnswerConsentBody(string data)
+        {
+            using var app = App.Start(data, ProductNames.XR_TRAIN);
+            Assert.Empty(App.All<EulaWindow>());
+            var consent = App.One<AnalyticsConsent>();
+            var yes = Screens.Button("Yes, I agree", consent);
+            App.Click(yes);
+            Assert.True(yes.ClassListContains("toggled"));
+            App.Click(Screens.Button("No, thanks", consent));
+            Assert.False(yes.ClassListContains("toggled"));
+            App.Click(Screens.Button("Continue", consent));
+            Assert.False(AnalyticsManager.AnalyticsOptIn.Value);
+            App.One<ProfileContainer>();
+        }
+
+        // Job 2: the header's buttons.
+        [Fact]
+        public void HeaderButtonsAct() => Isolated.Run(typeof(ScreenTests), nameof(HeaderButtonsActBody), App.NewDataFolder());
+
+        public static void HeaderButtonsActBody(string data)
+        {
+            using var app = App.Start(data);
+            Screens.AcceptFirstRun(app);
+            var resets = 0;
+            ScreenHeader.ResetConnections += () => resets++;
+            App.Click(Screens.Button("Reconnect", Header));
+            Assert.Equal(1, resets);
+
+            App.Click(Screens.Button("Settings", Header));
+            Assert.True(App.IsShown(Screens.Settings));
+            App.Click(Screens.Button("Close", Screens.Settings));
+            Assert.False(App.IsShown(Screens.Settings));
+
+            Assert.False(Screens.Button("Save", Header).enabledSelf);
+            var model = Path.Combine(data, "bindings.dat");
+            File.WriteAllText(model, "");
+            string loaded = null;
+            ScreenHeader.LoadModel += path => loaded = path;
+            App.Click(Screens.Button("Load", Header));
+            Assert.Equal(model, loaded);
+        }
+
+        // Job 3: each settings control changes what it names.
+        [Fact]
+        public void SettingsControlsChangeWhatTheyName()
+        {
+            var data = App.NewDataFolder();
+            Isolated.Run(typeof(ScreenTests), nameof(SettingsControlsBody), data);
+            Assert.True(Directory.Exists(Path.Combine(data, "Calibrations")));
+        }
+
+        public static void SettingsControlsBody(string data)
+        {
+            using var app = App.Start(data, Internal);
+            Screens.AcceptFirstRun(app);
+            var settings = Screens.Settings;
+            App.Click(Screens.Button("Settings", Header));
+
+            var mode = App.All<DropdownField>(settings, d => d.choices.Contains(nameof(ConnectionMode.OPENXR))).Single();
+            Assert.Equal(nameof(ConnectionMode.STEAMVR), mode.value);
+            var tracker = App.All<DropdownField>(App.All<TrackerDropdown>(settings)[0])[0];
+            Assert.True(App.IsShown(tracker));
+            tracker.value = tracker.choices[(int)TrackerMake.Custom];
+            Assert.Equal(TrackerMake.Custom, TrackerManager.GetState().GetTracker(Handedness.LEFT));
+
+            mode.value = nameof(ConnectionMode.OPENXR);
+            Assert.Equal(ConnectionMode.OPENXR, ConnectionManager.CurrentConnectionMode.Value);
+            Assert.False(App.IsShown(tracker));
+            var right = App.All<DropdownField>(App.All<OpenXrTrackerOptions>(settings)[1]);
+            Assert.True(App.IsShown(right[0]));
+            right[0].value = right[0].choices.Last();
+            right[1].value = right[1].choices.Last();
+            var state = OpenXrTrackerManager.GetState(Handedness.RIGHT).Value;
+            Assert.Equal(right[0].choices.Last(), state.TrackerLocation.ToString());
+            Assert.Equal(right[1].choices.Last(), state.TrackerSource.ToString());
+
+            var path = App.One<DropdownField>(App.One<JoystickPathDrowpdown>(settings));
+            path.value = path.choices.Last();
+            Assert.Equal(path.choices.Last(), PoseState.BaseJoystickPath.Value.ToString());
+
+            Screens.Toggle("Share Anonymous Usage Data", settings).value = true;
+            Assert.True(AnalyticsManager.AnalyticsOptIn.Value);
+            Assert.Equal(1, PlayerPrefs.GetInt(PlayerPrefKeys.AnalyticsOptIn));
+            // Checked after the quit: calibrations are then written under the data folder.
+            Screens.Toggle("Save Training Data", settings).value = true;
+
+            var pinch = Screens.Toggle("Pinch", settings);
+            Assert.True(pinch.value);
+            pinch.value = false;
+            Assert.False(FeatureFlagsManager.Flags.Value.Pinch);
+            Assert.True(FeatureFlagsManager.Flags.Value.PinkyTouch);
+
+            var resets = new List<ModelId.Type[]>();
+            SettingsPanel.ResetModel += types => resets.Add(types);
+            App.Click(Screens.Button("Reset Bindings", settings));
+            App.Click(Screens.Button("Reset Animation", settings));
+            App.Click(Screens.Button("Reset All", settings));
+            Assert.Equal(new[] { ModelId.Type.GESTURE, ModelId.Type.JOYSTICK }, resets[0]);
+            Assert.Equal(new[] { ModelId.Type.ARTICULATION_BENDS }, resets[1]);
+            Assert.Empty(resets[2]);
+        }
+
+        // Flags only in internal builds; the glove dropdowns only outside studio glove mode.
+        [Fact]
+        public void SettingsFollowBuildAndGloveMode()
+        {
+            Isolated.Run(typeof(ScreenTests), nameof(PublicBuildBody), App.NewDataFolder());
+            Isolated.Run(typeof(ScreenTests), nameof(StudioModeBody), App.NewDataFolder());
+        }
+
+        public static void PublicBuildBody(string data)
+        {
+            using var app = App.Start(data, ProductNames.XR_GAME);
+            Screens.AcceptFirstRun(app);
+            Assert.Empty(App.All<SettingsToggle>(Screens.Settings, t => App.All<Label>(t).Any(l => l.text == "Pinch")));
+            Assert.True(App.IsShown(App.All<BluetoothDeviceDropdown>(Screens.Settings)[0].parent));
+        }
+
+        public static void StudioModeBody(string data)
+        {
+            using var app = App.Start(data, Internal);
+            Screens.AcceptFirstRun(app);
+            var gloves = App.All<BluetoothDeviceDropdown>(Screens.Settings)[0].parent;
+            Assert.Equal(DisplayStyle.None, gloves.style.display.value);
+            Screens.Toggle("Studio Glove Mode", Screens.Settings).value = false;
+            Assert.Equal(DisplayStyle.Flex, gloves.style.display.value);
+        }
+
+        // The OpenXR calibrate button starts offset calibration, shows its progress, and cancels it.
+        [Fact]
+        public void OpenXrCalibrateButtonStartsAndCancels() =>
+            Isolated.Run(typeof(ScreenTests), nameof(OpenXrCalibrateBody), App.NewDataFolder());
+
+        public static void OpenXrCalibrateBody(string data)
+        {
+            using var app = App.Start(data, ProductNames.XR_TRAIN);
+            Screens.AcceptFirstRun(app);
+            App.Click(Screens.Button("Settings", Header));
+            var options = App.All<OpenXrTrackerOptions>(Screens.Settings)[0];
+            App.Click(Screens.Button("Calibrate Offsets", options));
+            app.Frames(30);
+            var progress = App.One<ProgressBar>(options);
+            Assert.True(OpenXrTrackerManager.GetState(Handedness.LEFT).Value.IsCalibrating);
+            Assert.True(App.IsShown(progress));
+            Assert.InRange(progress.value, 1f, 99f);
+            App.Click(Screens.Button("Cancel", options));
+            app.Frames(2);
+            Assert.False(OpenXrTrackerManager.GetState(Handedness.LEFT).Value.IsCalibrating);
+            Assert.Equal(DisplayStyle.None, progress.style.display.value);
+        }
+    }
+}
