@@ -61,25 +61,26 @@ namespace OscCore
             return true;
         }
 
+        /// <summary>
+        /// Returns once the port is free again.
+        /// </summary>
         public void Dispose()
         {
-            if (_disposed) return;
             _disposed = true;
-            _socket.Close();
+            if (Thread.CurrentThread != _thread) _thread.Join();
         }
 
         private void Receive()
         {
+            // Polled, so Dispose can stop the loop; the socket is closed here once it has.
+            using var socket = _socket;
             while (!_disposed)
             {
                 int length;
                 try
                 {
-                    length = _socket.Receive(_buffer);
-                }
-                catch (Exception) when (_disposed)
-                {
-                    return;
+                    if (!socket.Poll(50_000, SelectMode.SelectRead)) continue;
+                    length = socket.Receive(_buffer);
                 }
                 catch (SocketException)
                 {
@@ -99,7 +100,14 @@ namespace OscCore
                     UnityEngine.Debug.LogWarning($"Dropped a malformed OSC packet on port {Port}: {e.Message}");
                     continue;
                 }
-                method?.Invoke(values);
+                try
+                {
+                    method?.Invoke(values);
+                }
+                catch (Exception e)
+                {
+                    UnityEngine.Debug.LogException(e);
+                }
             }
         }
     }

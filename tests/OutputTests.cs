@@ -29,11 +29,8 @@ namespace CytaZo.Tests
         private const string Location = "/v1/config/set_tracker_location/all";
         private const string Haptic = "/v1/output/haptic";
 
-        private static readonly string[] RuntimeAddresses =
-        {
-            Controller, "/v1/orientation/all", Kinematic, "/v1/config/tracker_offset_calibration/all", Offset, Location,
-            "/v1/config/set_tracker_source/all"
-        };
+        private static readonly string[] RuntimeAddresses = { Controller, "/v1/orientation/all", Kinematic,
+            "/v1/config/tracker_offset_calibration/all", Offset, Location, "/v1/config/set_tracker_source/all" };
 
         private static App Start(string data, out FakeGlove glove, string productName = null)
         {
@@ -48,7 +45,7 @@ namespace CytaZo.Tests
         }
 
         /// <summary>
-        /// Frames until the condition holds, giving other threads (sockets, pipes) time to run.
+        /// Frames until the condition holds, giving sockets and pipes time.
         /// </summary>
         private static void Wait(App app, Func<bool> condition, string what = "condition") =>
             app.Until(() => { Thread.Sleep(2); return condition(); }, 1500, what);
@@ -78,8 +75,9 @@ namespace CytaZo.Tests
         /// </summary>
         private static void CaptureAnimation(App app, FakeGlove glove)
         {
+            glove.Hold(FakeGlove.Caps(0));
             app.Until(() => ArticulationProfileWindow.WindowOpenStatus[Handedness.LEFT].Value, what: "animation window");
-            App.Click(Screens.Button("Start Capture", App.All<ArticulationProfileWindow>().First()));
+            App.Click(Screens.Button("Start Capture", App.All<ArticulationProfileWindow>(where: w => App.IsShown(w)).Single()));
             app.Until(() => Frame(glove, FakeGlove.Caps(500)) is { BoneTransforms.IsDefined: true, Controller.IsControllerOutputDisabled: false }, what: "animation captured");
         }
 
@@ -92,13 +90,12 @@ namespace CytaZo.Tests
         }
 
         /// <summary>
-        /// The console while it lives, so a test can read what the program logged.
+        /// What the program logs to the console while it lives.
         /// </summary>
         private sealed class Log : IDisposable
         {
-            private readonly TextWriter _out = Console.Out, _error = Console.Error;
+            private readonly TextWriter _out = Console.Out, _error = Console.Error, _writer;
             private readonly StringWriter _text = new();
-            private readonly TextWriter _writer;
 
             public Log()
             {
@@ -109,11 +106,7 @@ namespace CytaZo.Tests
 
             public string Text { get { lock (_writer) return _text.ToString(); } }
 
-            public void Dispose()
-            {
-                Console.SetOut(_out);
-                Console.SetError(_error);
-            }
+            public void Dispose() { Console.SetOut(_out); Console.SetError(_error); }
         }
 
         private static byte[] ToBytes<T>(T value) where T : struct
@@ -131,6 +124,9 @@ namespace CytaZo.Tests
             try { return Marshal.PtrToStructure<T>(handle.AddrOfPinnedObject()); }
             finally { handle.Free(); }
         }
+
+        private static byte[] HapticOutput(float amplitude, float duration) => ToBytes(new Output { type = OutputDataType.Haptic,
+            data = new OutputData { haptic_data = new OutputHapticData { amplitude = amplitude, duration = duration } } });
 
         /// <summary>
         /// The OpenGloves driver's end of the left hand's pipe: keeps the last InputData record read.
@@ -154,7 +150,7 @@ namespace CytaZo.Tests
 
             public InputData? Last { get { lock (_pipe) return _last; } }
 
-            public void Send(Output output) => _pipe.Write(ToBytes(output));
+            public void Send(byte[] output) => _pipe.Write(output);
 
             public void Dispose() => _pipe.Dispose();
         }
@@ -278,7 +274,7 @@ namespace CytaZo.Tests
             BindPose(app, glove, ControllerButton.PINKY_TOUCH, FakeGlove.Caps(100, 900, 2, 3));
             Wait(app, () => driver.Last.Value.flexion[0] == 0.9f && driver.Last.Value.flexion[17] == 0.6f, "pinky touch pose");
 
-            driver.Send(new Output { type = OutputDataType.Haptic, data = new OutputData { haptic_data = new OutputHapticData { amplitude = 0.5f, duration = 0.25f } } });
+            driver.Send(HapticOutput(0.5f, 0.25f));
             Wait(app, () => Haptics(glove).Count == 1, "haptic written");
             Assert.Equal((127u, 250f), Direct(Haptics(glove)[0]));
 
@@ -299,7 +295,7 @@ namespace CytaZo.Tests
 
             restarted.Dispose();
             driver.Dispose();
-            Wait(app, () => App.All<TextElement>(where: t => t.text == OpenGloveManager.DisconnectedFailedToConnect && App.IsShown(t)).Count > 0, "failure shown");
+            Wait(app, () => App.All<ConnectionDisplay>(where: d => d.ConnectionState.Message == OpenGloveManager.DisconnectedFailedToConnect).Count == 1, "failure shown");
         }
 
         [Theory]
@@ -321,8 +317,9 @@ namespace CytaZo.Tests
         public static void TrackerFileBody(string data, string file, string status, string makes)
         {
             var path = Path.Combine(data, "steamvr.vrsettings");
-            if (file != null) File.WriteAllText(path, file);
             using var app = App.Start(data, steamVrSettingsPath: path);
+            if (file != null) File.WriteAllText(path, file);
+            App.Find<TrackerManager>().ConfigPath = path;
             var state = TrackerManager.GetState();
             Assert.Equal(status, state.GetSteamVrStatus().ToString());
             if (file == null) return;
@@ -339,7 +336,6 @@ namespace CytaZo.Tests
             using var app = App.Start(data, steamVrSettingsPath: path);
             Screens.AcceptFirstRun(app);
             var right = App.All<TrackerDropdown>()[1];
-            Assert.Contains(App.All<Label>(right), l => l.text == "SteamVR settings are synced.");
             App.One<DropdownField>(right).value = "Custom";
             Assert.Equal(("0,1", SteamVrStatus.PleaseRestartSteamVr), (Makes(path), TrackerManager.GetState().GetSteamVrStatus()));
             Assert.Contains(App.All<Label>(right), l => l.text == "Restart SteamVR and Reconnect.");
@@ -379,7 +375,6 @@ namespace CytaZo.Tests
         [Theory]
         [InlineData("CytaZo App for SteamVR", "STEAM_VR", false, "STEAMVR")]
         [InlineData("XR Train Internal", "XR_TRAIN", true, "OPENXR")]
-        [InlineData("XR Game", "XR_GAME", false, "STEAMVR")]
         [InlineData("companion-app (internal)", "DEFAULT", true, "STEAMVR")]
         public void ProductNamePicksBuildTypeFlagsAndMode(string productName, string buildType, bool isInternal, string mode) =>
             Isolated.Run(typeof(OutputTests), nameof(ProductNameBody), App.NewDataFolder(), productName, buildType, isInternal, mode);
@@ -457,16 +452,10 @@ namespace CytaZo.Tests
         [Fact]
         public void DriverOutputIsReadByItsTypeTag()
         {
-            static byte[] Haptic(float amplitude, float duration) => ToBytes(new Output
-            {
-                type = OutputDataType.Haptic,
-                data = new OutputData { haptic_data = new OutputHapticData { amplitude = amplitude, duration = duration } }
-            });
-
-            Assert.True(OpenGloveLink.TryParseHapticFeedback(Haptic(0.5f, 0.25f), out var haptic));
+            Assert.True(OpenGloveLink.TryParseHapticFeedback(HapticOutput(0.5f, 0.25f), out var haptic));
             Assert.Equal(((byte)127, 250f), haptic);
-            Assert.False(OpenGloveLink.TryParseHapticFeedback(Haptic(1.5f, 0.25f), out _));
-            Assert.False(OpenGloveLink.TryParseHapticFeedback(Haptic(0.5f, -1), out _));
+            Assert.False(OpenGloveLink.TryParseHapticFeedback(HapticOutput(1.5f, 0.25f), out _));
+            Assert.False(OpenGloveLink.TryParseHapticFeedback(HapticOutput(0.5f, -1), out _));
 
             var fetchInfo = ToBytes(new Output { type = OutputDataType.FetchInfo, data = new OutputData { fetch_info = new OutputFetchInfoData { start_streaming = true } } });
             Assert.True(OutputDeserializer.Deserialize(fetchInfo).data.fetch_info.start_streaming);

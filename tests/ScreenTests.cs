@@ -92,9 +92,20 @@ namespace CytaZo.Tests
             App.One<ProfileContainer>();
         }
 
-        // Job 2: the header's buttons.
+        // Job 2: the header's buttons. The model file stands for one saved in an earlier session.
         [Fact]
-        public void HeaderButtonsAct() => Isolated.Run(typeof(ScreenTests), nameof(HeaderButtonsActBody), App.NewDataFolder());
+        public void HeaderButtonsAct()
+        {
+            var data = App.NewDataFolder();
+            Isolated.Run(typeof(ScreenTests), nameof(WriteModelBody), Path.Combine(data, "bindings.dat"));
+            Isolated.Run(typeof(ScreenTests), nameof(HeaderButtonsActBody), data);
+        }
+
+        public static void WriteModelBody(string path)
+        {
+            MLModelDLL.Learn(new ModelId(Handedness.LEFT, ModelId.Type.GESTURE, nameof(ControllerButton.GRIP)), new[] { new[] { 1f, 2f } });
+            MLModelDLL.Save(path);
+        }
 
         public static void HeaderButtonsActBody(string data)
         {
@@ -110,13 +121,13 @@ namespace CytaZo.Tests
             App.Click(Screens.Button("Close", Screens.Settings));
             Assert.False(App.IsShown(Screens.Settings));
 
-            Assert.False(Screens.Button("Save", Header).enabledSelf);
-            var model = Path.Combine(data, "bindings.dat");
-            File.WriteAllText(model, "");
-            string loaded = null;
-            ScreenHeader.LoadModel += path => loaded = path;
+            var save = Screens.Button("Save", Header);
+            Assert.False(save.enabledSelf);
             App.Click(Screens.Button("Load", Header));
-            Assert.Equal(model, loaded);
+            Assert.Single(MLModelDLL.GetModelList());
+            Assert.True(save.enabledSelf);
+            App.Click(save);
+            Assert.True(File.Exists(Path.Combine(data, "BINDING_DATA.dat")));
         }
 
         // Job 3: each settings control changes what it names.
@@ -192,7 +203,7 @@ namespace CytaZo.Tests
             using var app = App.Start(data, ProductNames.XR_GAME);
             Screens.AcceptFirstRun(app);
             Assert.Empty(App.All<SettingsToggle>(Screens.Settings, t => App.All<Label>(t).Any(l => l.text == "Pinch")));
-            Assert.True(App.IsShown(App.All<BluetoothDeviceDropdown>(Screens.Settings)[0].parent));
+            Assert.Equal(DisplayStyle.Flex, App.All<BluetoothDeviceDropdown>(Screens.Settings)[0].parent.style.display.value);
         }
 
         public static void StudioModeBody(string data)
@@ -226,6 +237,103 @@ namespace CytaZo.Tests
             app.Frames(2);
             Assert.False(OpenXrTrackerManager.GetState(Handedness.LEFT).Value.IsCalibrating);
             Assert.Equal(DisplayStyle.None, progress.style.display.value);
+        }
+
+        private static (ConnectionDisplay handTracking, ConnectionDisplay ble, ConnectionDisplay steamVr) Statuses(ProfilePanel panel)
+        {
+            var displays = App.All<ConnectionDisplay>(panel);
+            return (displays[0], displays[1], displays[2]);
+        }
+
+        private static VisualElement Icon(ConnectionDisplay display) => display.ElementAt(0);
+
+        private static void Press(VisualElement target)
+        {
+            using var press = MouseDownEvent.GetPooled();
+            press.target = target;
+            target.SendEvent(press);
+        }
+
+        // Job 4: a panel goes from the connect prompt to calibrate to bind with its glove; the
+        // controller selects poses; Swap Hand shows the other panel; the icons follow the links.
+        [Fact]
+        public void ProfilePanelFollowsItsGlove() => Isolated.Run(typeof(ScreenTests), nameof(ProfilePanelBody), App.NewDataFolder());
+
+        public static void ProfilePanelBody(string data)
+        {
+            CalibrationManager.CountFramesRequiredForNormalisation = 60;
+            using var app = App.Start(data, ProductNames.XR_GAME);
+            Screens.AcceptFirstRun(app);
+            var left = App.All<ProfilePanel>()[0];
+            var right = App.All<ProfilePanel>()[1];
+            App.Text("Please Connect a Left Glove", left);
+            var (handTracking, ble, steamVr) = Statuses(left);
+            Assert.False(App.IsShown(handTracking));
+            Assert.True(Icon(ble).ClassListContains("danger"));
+            var steamVrMessage = App.One<Label>(steamVr).text;
+
+            var glove = FakeGlove.Connect(app);
+            var calibration = App.One<CalibrationContent>(left, c => c.Glove == glove.Glove);
+            Assert.True(App.IsShown(calibration));
+            Assert.True(Icon(ble).ClassListContains("enabled"));
+
+            glove.Calibrate();
+            app.Frames(2);
+            Assert.False(App.IsShown(calibration));
+            Assert.True(App.IsShown(App.One<SelectedPoseList>(left)));
+            var controller = App.One<ControllerOutputPanel>(left);
+            Assert.True(App.IsShown(controller));
+            Assert.True(App.IsShown(Screens.Button("Recalibrate", left)));
+            // No animation is captured yet, so the articulation window opens.
+            var window = App.All<ArticulationProfileWindow>(left).Last();
+            Assert.True(App.IsShown(window));
+            App.Click(Screens.Button("Close", window));
+            Assert.False(App.IsShown(window));
+            app.Until(() => App.One<Label>(steamVr).text != steamVrMessage, what: "SteamVR link tried");
+
+            // Clicking a controller button selects its pose; clicking it again deselects it.
+            var grip = App.One<ButtonOutput>(controller, b => b.viewDataKey == $"ButtonOutput-GRIP-{glove.Glove}");
+            var gripPose = App.One<SelectedPose>(left, p => p.viewDataKey == SelectedPoseList.GetViewDataKey(ControllerButton.GRIP, glove.Glove));
+            Press(grip);
+            Assert.True(App.IsShown(gripPose));
+            Assert.True(grip.ClassListContains("selected-button"));
+            Press(grip);
+            Assert.False(App.IsShown(gripPose));
+            App.Text("Click a Button Below to Create a Binding", left);
+
+            App.Click(Screens.Button("Recalibrate", left));
+            Assert.True(App.IsShown(calibration));
+
+            App.Click(Screens.Button("Swap Hand"));
+            Assert.True(App.IsShown(right) && !App.IsShown(left));
+            App.Text("Please Connect a Right Glove", right);
+        }
+
+        // In studio glove mode the gloves come from the hand-tracking server: its connection is
+        // shown instead of the Bluetooth one, and a glove's data brings it to calibrate.
+        [Fact]
+        public void StudioModePanelFollowsHandTracking() => Isolated.Run(typeof(ScreenTests), nameof(StudioModePanelBody), App.NewDataFolder());
+
+        public static void StudioModePanelBody(string data)
+        {
+            using var app = App.Start(data);
+            Screens.AcceptFirstRun(app);
+            var left = App.All<ProfilePanel>()[0];
+            var (handTracking, ble, _) = Statuses(left);
+            App.Text("No Left Glove Detected", left);
+            Assert.True(App.IsShown(handTracking));
+            Assert.False(App.IsShown(ble));
+
+            var glove = ProfileGlove.Build(1, Handedness.LEFT, "Studio Glove", GloveRevision.REALITY);
+            var caps = new float[GloveInformation.RevisionSensorCount[GloveRevision.REALITY]];
+            var orientation = new GloveOrientation(Quaternion.identity, Vector3.zero, Vector3.zero);
+            app.Until(() =>
+            {
+                OpenSDKReceiver.Publish(new GloveSensorData(glove, 0, 0, caps, orientation));
+                return App.All<CalibrationContent>(left, c => c.Glove == glove && App.IsShown(c)).Count == 1;
+            }, what: "studio glove calibrating");
+            OpenSDKReceiver.Publish(new GloveSensorData(glove, 1, 0, caps, orientation));
+            Assert.True(Icon(handTracking).ClassListContains("enabled"));
         }
     }
 }

@@ -57,9 +57,8 @@ namespace CytaZo
 
             Create<OpenXrOscServer>("OpenXrServer");
             Create<OpenXrTrackerManager>("OpenXrTrackers");
-            var trackers = Inactive("SteamVrTrackers");
-            trackers.AddComponent<TrackerManager>().ConfigPath = SteamVrSettingsPath;
-            trackers.SetActive(true);
+            // The setter reads the file, so it is set once the manager is awake: one read.
+            Create<TrackerManager>("SteamVrTrackers").ConfigPath = SteamVrSettingsPath;
 
             Create<Camera>("CalibrationVideo").gameObject.AddComponent<CalibrationVideoManager>();
 

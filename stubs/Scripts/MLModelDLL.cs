@@ -117,8 +117,8 @@ namespace CytaZo
         /// </summary>
         public static void Load(string path)
         {
-            var models = JsonConvert.DeserializeObject<List<Model>>(File.ReadAllText(path))
-                         ?? throw new InvalidDataException($"No models in {path}");
+            // An empty file holds no models.
+            var models = JsonConvert.DeserializeObject<List<Model>>(File.ReadAllText(path)) ?? new List<Model>();
             Models.Clear();
             Models.AddRange(models);
             RaiseModelsChanged();
