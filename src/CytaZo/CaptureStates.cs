@@ -17,7 +17,7 @@ namespace CytaZo
 
         public IEnumerable<ProfileGlove> Gloves => _states.Keys;
 
-        public bool HasPoseState(ProfileGlove glove) => _states.ContainsKey(glove);
+        public bool HasPoseState(ProfileGlove glove) => glove != null && _states.ContainsKey(glove);
 
         public IEnumerable<T> GetPoseState(ProfileGlove glove) => _states[glove];
     }
