@@ -1,10 +1,6 @@
-// Stands for BleApi, the native Bluetooth LE library (a Windows DLL) that BleManager calls to scan,
-// connect, subscribe, read, write and poll gloves. Here the Bluetooth devices are simulated: a test
-// or a run adds gloves through BleApi.Simulator (none by default). A glove advertises its name and
-// RSSI while it is on, not connected and a scan runs; it accepts a connection, sends the
-// notifications it is given once they are enabled, and records what is written to it.
-// Advertisements are delivered from PollData (and connection changes from the call that causes
-// them), on the caller's thread, instead of from the library's own threads.
+// Stands for BleApi, the native Bluetooth LE library (a Windows DLL) BleManager calls. The gloves
+// are simulated (added through BleApi.Simulator); advertisements arrive from PollData, on the
+// caller's thread.
 
 using System;
 using System.Collections.Generic;
@@ -19,10 +15,7 @@ public static class BleApi
         CONNECTED = 1
     }
 
-    /// <summary>
-    /// A characteristic value going to or coming from a device; only the first size bytes of buf
-    /// are meaningful.
-    /// </summary>
+    /// <summary>A characteristic value; only the first size bytes of buf count.</summary>
     public struct BLEData
     {
         public byte[] buf;
@@ -37,9 +30,7 @@ public static class BleApi
         public string msg;
     }
 
-    /// <summary>
-    /// deviceName points to the advertised name as a UTF-16 string, valid during the call.
-    /// </summary>
+    /// <summary>deviceName points to the advertised name as a UTF-16 string, valid during the call.</summary>
     public delegate void AdvertisementCallback(IntPtr deviceName, short rssi, ulong deviceId);
 
     public delegate void ConnectionCallback(ulong deviceId, ConnectionState state);
@@ -71,10 +62,7 @@ public static class BleApi
         }
     }
 
-    /// <summary>
-    /// The callback hears CONNECTED when the glove accepts, and DISCONNECTED when the connection
-    /// fails or later drops.
-    /// </summary>
+    /// <summary>The callback hears CONNECTED, or DISCONNECTED when the connection fails or drops.</summary>
     public static void ConnectDevice(ulong deviceId, ConnectionCallback callback)
     {
         ConnectionState result;
@@ -120,10 +108,7 @@ public static class BleApi
         }
     }
 
-    /// <summary>
-    /// Fills data.buf and data.size with the characteristic's current value: the last one the glove
-    /// notified or was written.
-    /// </summary>
+    /// <summary>The characteristic's last value, notified or written.</summary>
     public static bool ReadCharacteristic(ref BLEData data, bool block)
     {
         lock (Gate)
@@ -151,15 +136,12 @@ public static class BleApi
             }
             var payload = data.buf.Take(data.size).ToArray();
             glove.Values[(data.serviceUuid, data.characteristicUuid)] = payload;
-            glove.WritesList.Add(new SimulatedWrite(data.serviceUuid, data.characteristicUuid, payload, withResponse));
+            glove.WritesList.Add(new SimulatedWrite(data.characteristicUuid, payload));
             return true;
         }
     }
 
-    /// <summary>
-    /// Takes the next notification received; false when there is none. While a scan runs, each
-    /// call that finds nothing waiting also lets due gloves advertise.
-    /// </summary>
+    /// <summary>The next notification; false when none, and then due gloves advertise if a scan runs.</summary>
     public static bool PollData(out BLEData data, bool block)
     {
         List<(string name, short rssi, ulong id)> advertisements;
@@ -202,9 +184,7 @@ public static class BleApi
         return false;
     }
 
-    /// <summary>
-    /// The last error since the previous call, or an empty message.
-    /// </summary>
+    /// <summary>The last error since the previous call, or an empty message.</summary>
     public static void GetError(out ErrorMessage buf)
     {
         lock (Gate)
@@ -214,9 +194,7 @@ public static class BleApi
         }
     }
 
-    /// <summary>
-    /// Stops scanning and closes every connection without further callbacks.
-    /// </summary>
+    /// <summary>Stops scanning and closes every connection without further callbacks.</summary>
     public static void Quit()
     {
         lock (Gate)
@@ -248,15 +226,10 @@ public static class BleApi
         s_lastError = message;
     }
 
-    /// <summary>
-    /// The simulated Bluetooth surroundings: the gloves in range.
-    /// </summary>
+    /// <summary>The simulated Bluetooth surroundings: the gloves in range.</summary>
     public static class Simulator
     {
-        /// <summary>
-        /// A glove advertises on the first poll of a scan, then once every this many polls that
-        /// find no data waiting (BleManager polls each frame).
-        /// </summary>
+        /// <summary>A glove advertises on a scan's first poll, then every this many empty polls.</summary>
         public static int AdvertisingIntervalPolls = 30;
 
         private static readonly List<SimulatedGlove> Gloves = new();
@@ -274,9 +247,7 @@ public static class BleApi
             }
         }
 
-        /// <summary>
-        /// A glove in range and switched on, advertising name with the given signal strength.
-        /// </summary>
+        /// <summary>A glove in range and switched on, advertising name with the given signal strength.</summary>
         public static SimulatedGlove AddGlove(string name, short rssi, ulong id)
         {
             lock (Gate)
@@ -298,17 +269,13 @@ public static class BleApi
 
     public readonly struct SimulatedWrite
     {
-        public readonly string ServiceUuid;
         public readonly string CharacteristicUuid;
         public readonly byte[] Payload;
-        public readonly bool WithResponse;
 
-        public SimulatedWrite(string serviceUuid, string characteristicUuid, byte[] payload, bool withResponse)
+        public SimulatedWrite(string characteristicUuid, byte[] payload)
         {
-            ServiceUuid = serviceUuid;
             CharacteristicUuid = characteristicUuid;
             Payload = payload;
-            WithResponse = withResponse;
         }
     }
 
@@ -316,7 +283,7 @@ public static class BleApi
     {
         public string Name { get; }
         public ulong Id { get; }
-        public short Rssi { get; set; }
+        public short Rssi { get; }
         public bool IsOn { get; private set; } = true;
         public bool IsConnected { get; internal set; }
 
@@ -333,9 +300,7 @@ public static class BleApi
             Id = id;
         }
 
-        /// <summary>
-        /// Everything written to the glove, oldest first.
-        /// </summary>
+        /// <summary>Everything written to the glove, oldest first.</summary>
         public IReadOnlyList<SimulatedWrite> Writes
         {
             get
@@ -347,18 +312,7 @@ public static class BleApi
             }
         }
 
-        public bool IsSubscribed(string serviceUuid, string characteristicUuid)
-        {
-            lock (Gate)
-            {
-                return Subscribed.Contains((serviceUuid, characteristicUuid));
-            }
-        }
-
-        /// <summary>
-        /// Sends a new characteristic value; it reaches PollData only while connected and
-        /// subscribed to that characteristic. Returns whether it was sent.
-        /// </summary>
+        /// <summary>A new value, sent (true) while connected and subscribed to it.</summary>
         public bool Notify(string serviceUuid, string characteristicUuid, byte[] value)
         {
             lock (Gate)
@@ -382,9 +336,7 @@ public static class BleApi
             }
         }
 
-        /// <summary>
-        /// Switched off: the connection drops and the glove stops advertising.
-        /// </summary>
+        /// <summary>Switched off: the connection drops and the glove stops advertising.</summary>
         public void SwitchOff()
         {
             lock (Gate)
@@ -394,9 +346,7 @@ public static class BleApi
             Drop();
         }
 
-        /// <summary>
-        /// Switched on again: it advertises on the next poll of a scan.
-        /// </summary>
+        /// <summary>Switched on again: it advertises on the next poll of a scan.</summary>
         public void SwitchOn()
         {
             lock (Gate)
@@ -406,9 +356,7 @@ public static class BleApi
             }
         }
 
-        /// <summary>
-        /// Ends the connection, if any, and tells the connection callback.
-        /// </summary>
+        /// <summary>Ends the connection, if any, and tells the connection callback.</summary>
         internal void Drop()
         {
             ConnectionCallback callback;

@@ -1,6 +1,5 @@
-// Stand-in for OscCore (the Unity OSC library; no package serves it): an OSC 1.0 server that
-// receives UDP datagrams on 127.0.0.1:port on a background thread and calls the method added for
-// each message's address with its values. Messages only: nothing sent to it uses bundles.
+// Stands for OscCore (a Unity OSC library): an OSC 1.0 server on 127.0.0.1:port that calls the
+// method added for each message's address on a background thread (int, float and string values).
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -33,9 +32,7 @@ namespace OscCore
             _thread.Start();
         }
 
-        /// <summary>
-        /// False when the address already has a method.
-        /// </summary>
+        /// <summary>False when the address already has a method.</summary>
         public bool TryAddMethod(string address, Action<OscMessageValues> method)
         {
             lock (_methods)
@@ -46,9 +43,7 @@ namespace OscCore
             }
         }
 
-        /// <summary>
-        /// Disposes the server on this port, if any, and forgets it.
-        /// </summary>
+        /// <summary>Disposes the server on this port, if any, and forgets it.</summary>
         public static bool Remove(int port)
         {
             OscServer server;
@@ -61,9 +56,7 @@ namespace OscCore
             return true;
         }
 
-        /// <summary>
-        /// Returns once the port is free again.
-        /// </summary>
+        /// <summary>Returns once the port is free again.</summary>
         public void Dispose()
         {
             _disposed = true;
@@ -112,10 +105,7 @@ namespace OscCore
         }
     }
 
-    /// <summary>
-    /// The arguments of one message. Reading an element of another type converts between int and
-    /// float; a missing element or a string read as a number throws.
-    /// </summary>
+    /// <summary>The arguments of one message; int and float convert into each other.</summary>
     public sealed class OscMessageValues
     {
         private readonly char[] _tags;
@@ -156,18 +146,12 @@ namespace OscCore
             return _values[index];
         }
 
-        /// <summary>
-        /// OSC 1.0: a padded address string, a padded type tag string starting with ',', then the
-        /// arguments, big-endian and each a multiple of 4 bytes long.
-        /// </summary>
+        /// <summary>OSC 1.0: padded address, padded type tags starting with ',', big-endian arguments.</summary>
         internal static OscMessageValues Parse(byte[] data, int length, out string address)
         {
             var offset = 0;
             address = ReadString(data, length, ref offset);
             if (!address.StartsWith("/")) throw new FormatException($"'{address}' is not an OSC address");
-            // Old senders may leave out the type tags of a message without arguments.
-            if (offset == length) return new OscMessageValues(new char[0], new object[0]);
-
             var tagString = ReadString(data, length, ref offset);
             if (!tagString.StartsWith(",")) throw new FormatException($"'{tagString}' is not an OSC type tag string");
             var tags = tagString.Substring(1).ToCharArray();
@@ -179,7 +163,6 @@ namespace OscCore
                     'i' => ReadInt(data, length, ref offset),
                     'f' => BitConverter.Int32BitsToSingle(ReadInt(data, length, ref offset)),
                     's' => ReadString(data, length, ref offset),
-                    'b' => ReadBlob(data, length, ref offset),
                     _ => throw new FormatException($"Unsupported OSC type tag '{tags[i]}'")
                 };
             }
@@ -202,16 +185,6 @@ namespace OscCore
             var value = Encoding.ASCII.GetString(data, offset, end - offset);
             offset = Padded(end + 1, length);
             return value;
-        }
-
-        private static byte[] ReadBlob(byte[] data, int length, ref int offset)
-        {
-            var size = ReadInt(data, length, ref offset);
-            if (size < 0 || offset + size > length) throw new FormatException("OSC blob longer than the packet");
-            var blob = new byte[size];
-            Array.Copy(data, offset, blob, 0, size);
-            offset = Padded(offset + size, length);
-            return blob;
         }
 
         private static int Padded(int offset, int length)

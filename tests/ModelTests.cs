@@ -18,18 +18,6 @@ namespace CytaZo.Tests
         private static readonly float[] Idle = FakeGlove.Caps(100);
         private static readonly float[] Grip = FakeGlove.Caps(100, 900, 0, 1, 2, 3, 4);
 
-        private static App Start(string data, out FakeGlove glove, string productName = null)
-        {
-            CalibrationManager.CountFramesRequiredForNormalisation = 60;
-            MLModelManager.PoseCaptureFrames = 30;
-            MLModelManager.AnimationCaptureFrames = 30;
-            var app = App.Start(data, productName);
-            Screens.AcceptFirstRun(app);
-            glove = FakeGlove.Connect(app);
-            glove.Calibrate();
-            return app;
-        }
-
         /// <summary>
         /// The glove's last frame after holding the capacitances.
         /// </summary>
@@ -96,7 +84,7 @@ namespace CytaZo.Tests
         [Fact] public void BindPosePressesItsButtonAndItsSingles() => Isolated.Run(typeof(ModelTests), nameof(BindPoseBody), App.NewDataFolder());
         public static void BindPoseBody(string data)
         {
-            using var app = Start(data, out var glove);
+            using var app = FakeGlove.StartCalibrated(data, out var glove);
             Bind(app, glove, IDLE, Idle);
 
             // Selecting GRIP on the controller shows its panel.
@@ -133,7 +121,7 @@ namespace CytaZo.Tests
         [Fact] public void JoystickFollowsItsPathWithDeadzoneAndDpad() => Isolated.Run(typeof(ModelTests), nameof(JoystickBody), App.NewDataFolder());
         public static void JoystickBody(string data)
         {
-            using var app = Start(data, out var glove);
+            using var app = FakeGlove.StartCalibrated(data, out var glove);
             App.One<DropdownField>(App.One<JoystickPathDrowpdown>()).value = "CROSS";
             // The thumb on the stick, two sensors following the stick.
             static float[] Stick(Vector2 axes) =>
@@ -163,7 +151,7 @@ namespace CytaZo.Tests
         [Fact] public void UnbindAndEachResetSectionForgetOnlyTheirModels() => Isolated.Run(typeof(ModelTests), nameof(UnbindAndResetBody), App.NewDataFolder());
         public static void UnbindAndResetBody(string data)
         {
-            using var app = Start(data, out var glove);
+            using var app = FakeGlove.StartCalibrated(data, out var glove);
             Bind(app, glove, IDLE, Idle);
             Bind(app, glove, GRIP, Grip);
             App.Click(App.All<UiButton>(Pose(glove, GRIP), b => b.ClassListContains("danger")).Single());
@@ -198,7 +186,7 @@ namespace CytaZo.Tests
 
         public static void SaveBody(string data)
         {
-            using var app = Start(data, out var glove);
+            using var app = FakeGlove.StartCalibrated(data, out var glove);
             var save = Screens.Button("Save", App.One<ScreenHeader>());
             Assert.False(save.enabledSelf);
             Bind(app, glove, IDLE, Idle);
@@ -224,7 +212,7 @@ namespace CytaZo.Tests
         [Fact] public void AnimationCaptureDrivesBonesAndCancelStopsIt() => Isolated.Run(typeof(ModelTests), nameof(AnimationBody), App.NewDataFolder());
         public static void AnimationBody(string data)
         {
-            using var app = Start(data, out var glove);
+            using var app = FakeGlove.StartCalibrated(data, out var glove);
             // Opened once calibrated, as no animation is captured yet.
             app.Until(() => ArticulationProfileWindow.WindowOpenStatus[Handedness.LEFT].Value, what: "window open");
             Assert.False(Frame(glove, Idle).BoneTransforms.IsDefined);
@@ -251,7 +239,7 @@ namespace CytaZo.Tests
         [Fact] public void BarChartMarksTheSelectedSensorsOfAPressedScalarButton() => Isolated.Run(typeof(ModelTests), nameof(BarChartBody), App.NewDataFolder());
         public static void BarChartBody(string data)
         {
-            using var app = Start(data, out var glove, ProductNames.STEAM_VR + " Internal");
+            using var app = FakeGlove.StartCalibrated(data, out var glove, ProductNames.STEAM_VR + " Internal");
             Bind(app, glove, IDLE, Idle);
             Bind(app, glove, GRIP, Grip);
             var chart = App.All<CapacitancesBarChart>().First();

@@ -32,18 +32,6 @@ namespace CytaZo.Tests
         private static readonly string[] RuntimeAddresses = { Controller, "/v1/orientation/all", Kinematic,
             "/v1/config/tracker_offset_calibration/all", Offset, Location, "/v1/config/set_tracker_source/all" };
 
-        private static App Start(string data, out FakeGlove glove, string productName = null)
-        {
-            CalibrationManager.CountFramesRequiredForNormalisation = 60;
-            MLModelManager.PoseCaptureFrames = 30;
-            MLModelManager.AnimationCaptureFrames = 30;
-            var app = App.Start(data, productName);
-            Screens.AcceptFirstRun(app);
-            glove = FakeGlove.Connect(app);
-            glove.Calibrate();
-            return app;
-        }
-
         /// <summary>
         /// Frames until the condition holds, giving sockets and pipes time.
         /// </summary>
@@ -162,7 +150,7 @@ namespace CytaZo.Tests
             var last = new ConcurrentDictionary<string, OscMessageValues>();
             using var runtime = new OscServer(OpenXrOscClient.Port, 8192);
             foreach (var address in RuntimeAddresses) runtime.TryAddMethod(address, v => last[address] = v);
-            using var app = Start(data, out var glove, ProductNames.XR_TRAIN);
+            using var app = FakeGlove.StartCalibrated(data, out var glove, ProductNames.XR_TRAIN);
 
             Wait(app, () => last.Count == RuntimeAddresses.Length - 1, "frames and tracker settings");
             Assert.False(last.ContainsKey(Kinematic));
@@ -255,7 +243,7 @@ namespace CytaZo.Tests
         public static void SteamVrOutBody(string data)
         {
             using var driver = new Driver();
-            using var app = Start(data, out var glove);
+            using var app = FakeGlove.StartCalibrated(data, out var glove);
             var status = OpenGloveManager.ConnectionStates.Select(x => x.GetConnectionStatus(Handedness.LEFT)).ToReadOnlyReactiveProperty();
             Wait(app, () => status.CurrentValue.IsConnected && driver.Last != null, "driver connected");
 

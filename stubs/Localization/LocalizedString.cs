@@ -1,7 +1,5 @@
-// Stands for Unity's Localization package: LocalizedString looks its entry up in a string table.
-// The (English) tables are data files of the main code: Resources/Localization/<Table>.tsv beside
-// the assemblies, one entry per line `key<TAB>text`, where a literal \n in the text is a newline.
-// A missing entry gives Unity's "No translation found ..." text.
+// Stands for Unity's Localization package: LocalizedString reads its entry from the table
+// Resources/Localization/<Table>.tsv beside the assemblies (`key<TAB>text` lines, \n a newline).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,19 +11,9 @@ namespace UnityEngine.Localization
     {
         private static readonly Dictionary<string, Dictionary<string, string>> s_tables = new();
 
-        public LocalizedString() { }
-
-        public LocalizedString(TableReference tableReference, TableEntryReference entryReference)
-        {
-            TableReference = tableReference;
-            TableEntryReference = entryReference;
-        }
-
         public TableReference TableReference { get; set; }
 
         public TableEntryReference TableEntryReference { get; set; }
-
-        public bool IsEmpty => string.IsNullOrEmpty(TableReference.TableCollectionName) || string.IsNullOrEmpty(TableEntryReference.Key);
 
         public string GetLocalizedString()
         {
@@ -37,8 +25,6 @@ namespace UnityEngine.Localization
             }
             return $"No translation found for '{key}' in {table}";
         }
-
-        public override string ToString() => $"{TableReference}/{TableEntryReference}";
 
         private static Dictionary<string, string> Load(string table)
         {

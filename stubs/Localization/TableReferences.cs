@@ -7,10 +7,6 @@ namespace UnityEngine.Localization.Tables
         public string TableCollectionName { get; private set; }
 
         public static implicit operator TableReference(string tableCollectionName) => new TableReference { TableCollectionName = tableCollectionName };
-
-        public static implicit operator string(TableReference tableReference) => tableReference.TableCollectionName;
-
-        public override string ToString() => $"TableReference({TableCollectionName})";
     }
 
     public struct TableEntryReference
@@ -18,9 +14,5 @@ namespace UnityEngine.Localization.Tables
         public string Key { get; private set; }
 
         public static implicit operator TableEntryReference(string key) => new TableEntryReference { Key = key };
-
-        public static implicit operator string(TableEntryReference entryReference) => entryReference.Key;
-
-        public override string ToString() => $"TableEntryReference({Key})";
     }
 }

@@ -1,10 +1,6 @@
-// Stands for MLModelDLL, the glove maker's native model library (it learns hand poses and finger
-// animations from a glove's sensor frames and predicts them), which can't be had. This stand-in
-// computes from its input: poses are told apart by the nearest centroid of their captured frames (a
-// frame nearest IDLE presses nothing), the joystick's axes and the finger animations' bone
-// rotations are regressed from the nearest captured frames, and a label's selected features are the
-// sensors that set its pose apart. Models live in memory per hand; Save and Load write and read
-// them as JSON.
+// Stands for MLModelDLL, the glove maker's native model library (learns and predicts hand poses and
+// finger animations from sensor frames): poses by nearest centroid, joystick axes and bone rotations
+// regressed from the nearest captured frames; models in memory, saved and loaded as JSON.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,22 +14,15 @@ namespace CytaZo
     {
         public const string IDLE_LABEL = "IDLE";
 
-        /// <summary>
-        /// The nearest captured frames a regression averages.
-        /// </summary>
+        /// <summary>The nearest captured frames a regression averages.</summary>
         private const int NEIGHBOURS = 3;
 
-        /// <summary>
-        /// A sensor is a selected feature of a label when it moves at least this share of the
-        /// label's most moving sensor.
-        /// </summary>
+        /// <summary>A selected feature moves at least this share of the label's most moving sensor.</summary>
         private const float FEATURE_SHARE = 0.5f;
 
         public struct SelectedFeatures
         {
-            /// <summary>
-            /// Label -> the sensors that set its pose apart.
-            /// </summary>
+            /// <summary>Label -> the sensors that set its pose apart.</summary>
             public Dictionary<string, Features> LabelFeatures;
         }
 
@@ -44,25 +33,17 @@ namespace CytaZo
 
         public struct Prediction
         {
-            /// <summary>
-            /// The label of the nearest pose; IDLE when nothing is nearer than idle.
-            /// </summary>
+            /// <summary>The label of the nearest pose; IDLE when nothing is nearer than idle.</summary>
             public string Label;
 
-            /// <summary>
-            /// Every pose label -> 0..1, how far the frame has gone from idle towards that pose.
-            /// </summary>
+            /// <summary>Every pose label -> 0..1, how far the frame has gone from idle towards that pose.</summary>
             public Dictionary<string, float> Scalars;
 
-            /// <summary>
-            /// The joystick axes of the nearest joystick frames; zero without a joystick model.
-            /// </summary>
+            /// <summary>The joystick axes of the nearest joystick frames; zero without a joystick model.</summary>
             public Vector2 Axes;
         }
 
-        /// <summary>
-        /// Raised whenever models are learnt, forgotten, reset or loaded: whether any model exists.
-        /// </summary>
+        /// <summary>Raised whenever models are learnt, forgotten, reset or loaded: whether any model exists.</summary>
         public static event Action<bool> ModelsChanged;
 
         private sealed class Model
@@ -81,10 +62,7 @@ namespace CytaZo
 
         public static ModelId[] GetModelList() => Models.Select(model => model.Id).ToArray();
 
-        /// <summary>
-        /// Learns a label from its captured frames, with each frame's target values for a regression
-        /// (joystick axes, bone rotations). A label learnt again is replaced.
-        /// </summary>
+        /// <summary>Learns a label from its frames and their regression targets; a label learnt again is replaced.</summary>
         public static void Learn(ModelId id, IReadOnlyList<float[]> frames, IReadOnlyList<float[]> targets = null)
         {
             Models.RemoveAll(model => model.Id == id);
@@ -98,9 +76,7 @@ namespace CytaZo
             RaiseModelsChanged();
         }
 
-        /// <summary>
-        /// Forgets every model of these types, of both hands; no types forgets every model.
-        /// </summary>
+        /// <summary>Forgets every model of these types, of both hands; no types forgets every model.</summary>
         public static void Reset(params ModelId.Type[] types)
         {
             Models.RemoveAll(model => types.Length == 0 || types.Contains(model.Id.ModelType));
@@ -112,9 +88,7 @@ namespace CytaZo
             File.WriteAllText(path, JsonConvert.SerializeObject(Models));
         }
 
-        /// <summary>
-        /// Replaces every model with those of the file.
-        /// </summary>
+        /// <summary>Replaces every model with those of the file.</summary>
         public static void Load(string path)
         {
             // An empty file holds no models.
@@ -124,10 +98,7 @@ namespace CytaZo
             RaiseModelsChanged();
         }
 
-        /// <summary>
-        /// The nearest of a hand's poses (gestures and the joystick), leaving out the excluded
-        /// labels. Until IDLE is learnt, idle is the zero frame.
-        /// </summary>
+        /// <summary>The nearest of a hand's poses, leaving out the excluded; idle is the zero frame until learnt.</summary>
         public static Prediction PredictPose(Handedness handedness, float[] frame, ICollection<string> excludedLabels)
         {
             var poses = Models.Where(model => model.Id.Handedness == handedness &&
@@ -161,21 +132,14 @@ namespace CytaZo
             return prediction;
         }
 
-        /// <summary>
-        /// A model's target values for a frame, from its nearest captured frames; null when the
-        /// model is not learnt.
-        /// </summary>
+        /// <summary>A model's targets for a frame, from its nearest captured frames; null when not learnt.</summary>
         public static float[] PredictTargets(ModelId id, float[] frame)
         {
             var model = Models.FirstOrDefault(x => x.Id == id && x.Targets != null && x.Centroid.Length == frame.Length);
             return model == null ? null : Regress(model, frame);
         }
 
-        /// <summary>
-        /// For each of a hand's labels, the sensors that set it apart: for a pose, those whose
-        /// centroid is furthest from idle's (for IDLE, from the other poses'); for an animation,
-        /// those that moved most over its capture.
-        /// </summary>
+        /// <summary>Per label, the sensors that set it apart from idle (IDLE: from the other poses; animations: the most moving).</summary>
         public static SelectedFeatures GetSelectedFeatures(Handedness handedness)
         {
             var models = Models.Where(model => model.Id.Handedness == handedness).ToList();
@@ -213,9 +177,7 @@ namespace CytaZo
             ModelsChanged?.Invoke(Models.Count > 0);
         }
 
-        /// <summary>
-        /// The inverse-distance weighted mean of the targets of the nearest captured frames.
-        /// </summary>
+        /// <summary>The inverse-distance weighted mean of the targets of the nearest captured frames.</summary>
         private static float[] Regress(Model model, float[] frame)
         {
             var nearest = model.Frames.Select((captured, i) => (distance: Distance(frame, captured), target: model.Targets[i]))
@@ -240,9 +202,7 @@ namespace CytaZo
             return result;
         }
 
-        /// <summary>
-        /// The frame's projection on the line from idle to the pose: 0 at idle, 1 at the pose.
-        /// </summary>
+        /// <summary>The frame's projection on the line from idle to the pose: 0 at idle, 1 at the pose.</summary>
         private static float Towards(float[] frame, float[] idle, float[] pose)
         {
             float along = 0, length = 0;

@@ -1,17 +1,11 @@
-// Stands for UnityEngine.UIElements' controls: TextElement, Label, Button, the value fields
-// (BaseField<T>, Toggle, Slider, IntegerField, DropdownField), ProgressBar and ScrollView. They
-// hold their values and raise ChangeEvent<T> as Unity does; a ClickEvent works as a user's click
-// (a Button invokes clicked, a Toggle flips). Nothing is drawn; dropdown menus never open.
+// Stands for UnityEngine.UIElements' controls (Label, Button, the value fields, ProgressBar,
+// ScrollView): they hold values and raise ChangeEvent<T>; a ClickEvent clicks a Button or Toggle.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public interface INotifyValueChanged<T>
-    {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
+    public interface INotifyValueChanged<T> { }
 
     public static class INotifyValueChangedExtensions
     {
@@ -40,9 +34,7 @@ namespace UnityEngine.UIElements
     {
         public virtual string text { get; set; } = string.Empty;
 
-        public bool enableRichText { get; set; } = true;
-
-        public bool displayTooltipWhenElided { get; set; } = true;
+        public bool enableRichText { get; set; }
     }
 
     public class Label : TextElement
@@ -78,47 +70,17 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>
-    /// A control holding a value. Setting value raises ChangeEvent&lt;T&gt; when it changes and the
-    /// field is on a panel, as in Unity; SetValueWithoutNotify never does.
-    /// </summary>
+    /// <summary>Setting value raises ChangeEvent&lt;T&gt; when it changes on a panel; SetValueWithoutNotify never does.</summary>
     public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
     {
         private TValueType _value;
-        private string _label;
 
-        protected BaseField(string label)
+        protected BaseField()
         {
             focusable = true;
-            labelElement = new Label();
-            this.label = label;
         }
 
-        public Label labelElement { get; }
-
-        public string label
-        {
-            get => _label;
-            set
-            {
-                _label = value;
-                labelElement.text = value ?? string.Empty;
-                if (!string.IsNullOrEmpty(value) && labelElement.hierarchy.parent == null)
-                {
-                    hierarchy.Insert(0, labelElement);
-                }
-                else if (string.IsNullOrEmpty(value) && labelElement.hierarchy.parent != null)
-                {
-                    labelElement.RemoveFromHierarchy();
-                }
-            }
-        }
-
-        protected TValueType rawValue
-        {
-            get => _value;
-            set => _value = value;
-        }
+        protected TValueType rawValue => _value;
 
         public virtual TValueType value
         {
@@ -132,7 +94,7 @@ namespace UnityEngine.UIElements
 
                 if (panel != null)
                 {
-                    using var evt = ChangeEvent<TValueType>.GetPooled(_value, value);
+                    using var evt = ChangeEvent<TValueType>.GetPooled(value);
                     evt.target = this;
                     SetValueWithoutNotify(value);
                     SendEvent(evt);
@@ -152,14 +114,10 @@ namespace UnityEngine.UIElements
 
     public class Toggle : BaseField<bool>
     {
-        public Toggle() : this(null) { }
-
-        public Toggle(string label) : base(label)
+        public Toggle()
         {
             RegisterCallback<ClickEvent>(OnClick);
         }
-
-        public string text { get; set; }
 
         private void OnClick(ClickEvent evt)
         {
@@ -167,20 +125,16 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum SliderDirection { Horizontal, Vertical }
-
     /// <summary>A value kept between lowValue and highValue.</summary>
     public abstract class BaseSlider<TValueType> : BaseField<TValueType> where TValueType : IComparable<TValueType>
     {
         private TValueType _lowValue;
         private TValueType _highValue;
 
-        protected BaseSlider(string label, TValueType start, TValueType end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0) : base(label)
+        protected BaseSlider(TValueType start, TValueType end)
         {
             _lowValue = start;
             _highValue = end;
-            this.direction = direction;
-            this.pageSize = pageSize;
             SetValueWithoutNotify(start);
         }
 
@@ -203,11 +157,6 @@ namespace UnityEngine.UIElements
                 this.value = rawValue;
             }
         }
-
-        public SliderDirection direction { get; set; }
-        public float pageSize { get; set; }
-        public bool showInputField { get; set; }
-        public bool inverted { get; set; }
 
         public override TValueType value
         {
@@ -234,69 +183,30 @@ namespace UnityEngine.UIElements
 
     public class Slider : BaseSlider<float>
     {
-        public Slider() : this(null) { }
-
-        public Slider(float start, float end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0)
-            : this(null, start, end, direction, pageSize) { }
-
-        public Slider(string label, float start = 0, float end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0)
-            : base(label, start, end, direction, pageSize) { }
+        public Slider() : base(0, 10) { }
     }
 
     public class IntegerField : BaseField<int>
     {
-        public IntegerField() : this(null) { }
-
-        public IntegerField(int maxLength) : this(null, maxLength) { }
-
-        public IntegerField(string label, int maxLength = -1) : base(label)
-        {
-            this.maxLength = maxLength;
-        }
-
         /// <summary>When set, the value changes on submit or blur rather than on each keystroke.</summary>
         public bool isDelayed { get; set; }
         public int maxLength { get; set; }
-        public bool isReadOnly { get; set; }
-        public string text => value.ToString();
     }
 
-    /// <summary>
-    /// A choice among strings. index follows value's position in choices. The shown text is
-    /// value passed through formatSelectedValueCallback, which runs whenever value is set and when
-    /// the callback is assigned, as in Unity.
-    /// </summary>
+    /// <summary>A choice among strings; the format callback runs whenever value is set, as in Unity.</summary>
     public class DropdownField : BaseField<string>
     {
         private List<string> _choices = new();
         private Func<string, string> _formatSelectedValueCallback;
 
-        public DropdownField() : this((string)null) { }
+        public DropdownField() { }
 
-        public DropdownField(string label) : base(label) { }
-
-        public DropdownField(List<string> choices, string defaultValue, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(null, choices, defaultValue, formatSelectedValueCallback, formatListItemCallback) { }
-
-        public DropdownField(string label, List<string> choices, string defaultValue, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(label)
-        {
-            this.choices = choices ?? throw new ArgumentNullException(nameof(choices));
-            SetValueWithoutNotify(defaultValue);
-            this.formatListItemCallback = formatListItemCallback;
-            this.formatSelectedValueCallback = formatSelectedValueCallback;
-        }
-
-        public DropdownField(List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(null, choices, defaultIndex, formatSelectedValueCallback, formatListItemCallback) { }
-
-        public DropdownField(string label, List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(label)
+        public DropdownField(List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null)
         {
             this.choices = choices ?? throw new ArgumentNullException(nameof(choices));
             index = defaultIndex;
-            this.formatListItemCallback = formatListItemCallback;
-            this.formatSelectedValueCallback = formatSelectedValueCallback;
+            _formatSelectedValueCallback = formatSelectedValueCallback;
+            UpdateText();
         }
 
         public List<string> choices
@@ -318,30 +228,16 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public Func<string, string> formatListItemCallback { get; set; }
-
-        public Func<string, string> formatSelectedValueCallback
-        {
-            get => _formatSelectedValueCallback;
-            set
-            {
-                _formatSelectedValueCallback = value;
-                UpdateText();
-            }
-        }
-
-        /// <summary>The text shown for the selected value.</summary>
-        public string text { get; private set; } = string.Empty;
-
         public override void SetValueWithoutNotify(string newValue)
         {
             base.SetValueWithoutNotify(newValue);
             UpdateText();
         }
 
+        // Nothing shows the text; the scripts' callback still runs, as in Unity.
         private void UpdateText()
         {
-            text = _formatSelectedValueCallback != null ? _formatSelectedValueCallback(value) : value ?? string.Empty;
+            _formatSelectedValueCallback?.Invoke(value);
         }
     }
 
@@ -353,10 +249,6 @@ namespace UnityEngine.UIElements
         {
             AddToClassList("unity-progress-bar");
         }
-
-        public string title { get; set; }
-        public float lowValue { get; set; }
-        public float highValue { get; set; } = 100f;
 
         public virtual float value
         {
@@ -370,7 +262,7 @@ namespace UnityEngine.UIElements
 
                 if (panel != null)
                 {
-                    using var evt = ChangeEvent<float>.GetPooled(_value, value);
+                    using var evt = ChangeEvent<float>.GetPooled(value);
                     evt.target = this;
                     SetValueWithoutNotify(value);
                     SendEvent(evt);
@@ -388,33 +280,18 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
-
-    public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
-
-    /// <summary>
-    /// Children go into contentContainer, inside contentViewport. Nothing scrolls: there is no
-    /// layout.
-    /// </summary>
+    /// <summary>Children go into contentContainer, inside contentViewport; nothing scrolls.</summary>
     public class ScrollView : VisualElement
     {
         private readonly VisualElement _contentContainer;
 
-        public ScrollView() : this(ScrollViewMode.Vertical) { }
-
-        public ScrollView(ScrollViewMode scrollViewMode)
+        public ScrollView()
         {
-            mode = scrollViewMode;
-            contentViewport = new VisualElement { name = "unity-content-viewport" };
+            contentViewport = new VisualElement();
             hierarchy.Add(contentViewport);
-            _contentContainer = new VisualElement { name = "unity-content-container" };
+            _contentContainer = new VisualElement();
             contentViewport.hierarchy.Add(_contentContainer);
         }
-
-        public ScrollViewMode mode { get; set; }
-        public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public Vector2 scrollOffset { get; set; }
         public VisualElement contentViewport { get; }
 
         public override VisualElement contentContainer => _contentContainer;

@@ -1,69 +1,35 @@
-// Stands for UnityEngine.UIElements' events: EventBase and the event types the scripts handle.
-// Events are plain objects (GetPooled makes a new one); VisualElement.SendEvent dispatches them
-// through the tree with trickle-down, at-target and bubble-up phases as Unity does.
+// Stands for UnityEngine.UIElements' events: EventBase and the event types the scripts handle
+// (GetPooled makes a new one; VisualElement.SendEvent dispatches it).
 using System;
 
 namespace UnityEngine.UIElements
 {
-    public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp, DefaultAction }
+    public enum PropagationPhase { None, TrickleDown, AtTarget, BubbleUp }
 
     public enum TrickleDown { NoTrickleDown, TrickleDown }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
-
-    public interface IEventHandler
-    {
-        void SendEvent(EventBase e);
-        void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
-    }
+    public interface IEventHandler { }
 
     public abstract class EventBase : IDisposable
     {
-        private static long s_nextTypeId;
-
-        public long timestamp { get; private set; } = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
         public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; internal set; }
         public PropagationPhase propagationPhase { get; internal set; }
         public bool bubbles { get; protected set; }
         public bool tricklesDown { get; protected set; }
-        public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
-        public abstract long eventTypeId { get; }
 
-        /// <summary>
-        /// Pointer, mouse and click events skip the callbacks of disabled elements.
-        /// </summary>
+        /// <summary>Pointer, mouse and click events skip the callbacks of disabled elements.</summary>
         internal bool skipDisabledElements { get; set; }
 
-        protected static long RegisterEventType() => ++s_nextTypeId;
-
-        public void StopPropagation() => isPropagationStopped = true;
-
-        public void StopImmediatePropagation()
-        {
-            isPropagationStopped = true;
-            isImmediatePropagationStopped = true;
-        }
-
-        public void PreventDefault() => isDefaultPrevented = true;
+        // There are no default actions to prevent.
+        public void PreventDefault() { }
 
         public virtual void Dispose() { }
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        private static readonly long s_typeId = RegisterEventType();
-
-        public static long TypeId() => s_typeId;
-
-        public override long eventTypeId => s_typeId;
-
         public static T GetPooled() => new T();
     }
 
@@ -71,12 +37,6 @@ namespace UnityEngine.UIElements
 
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
-        public int pointerId { get; set; }
-        public int button { get; set; }
-        public int clickCount { get; set; }
-        public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
-
         protected PointerEventBase()
         {
             bubbles = true;
@@ -87,29 +47,8 @@ namespace UnityEngine.UIElements
 
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
 
-    public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
-
-    public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
-
-    public sealed class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
-
-    public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent>
-    {
-        public PointerEnterEvent() => bubbles = false;
-    }
-
-    public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent>
-    {
-        public PointerLeaveEvent() => bubbles = false;
-    }
-
     public abstract class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
     {
-        public int button { get; set; }
-        public int clickCount { get; set; }
-        public Vector2 mousePosition { get; set; }
-        public Vector2 localMousePosition { get; set; }
-
         protected MouseEventBase()
         {
             bubbles = true;
@@ -122,23 +61,12 @@ namespace UnityEngine.UIElements
 
     public sealed class MouseUpEvent : MouseEventBase<MouseUpEvent> { }
 
-    public sealed class MouseMoveEvent : MouseEventBase<MouseMoveEvent> { }
-
-    public sealed class MouseEnterEvent : MouseEventBase<MouseEnterEvent>
-    {
-        public MouseEnterEvent() => bubbles = false;
-    }
-
-    public sealed class MouseLeaveEvent : MouseEventBase<MouseLeaveEvent>
-    {
-        public MouseLeaveEvent() => bubbles = false;
-    }
+    public sealed class MouseLeaveEvent : MouseEventBase<MouseLeaveEvent> { }
 
     // -------- Values --------
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; private set; }
         public T newValue { get; private set; }
 
         public ChangeEvent()
@@ -147,10 +75,9 @@ namespace UnityEngine.UIElements
             tricklesDown = true;
         }
 
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
+        public static ChangeEvent<T> GetPooled(T newValue)
         {
             var e = GetPooled();
-            e.previousValue = previousValue;
             e.newValue = newValue;
             return e;
         }
@@ -158,57 +85,19 @@ namespace UnityEngine.UIElements
 
     // -------- Panel and layout --------
 
-    public abstract class PanelChangedEventBase<T> : EventBase<T> where T : PanelChangedEventBase<T>, new()
-    {
-        public IPanel originPanel { get; private set; }
-        public IPanel destinationPanel { get; private set; }
-
-        public static T GetPooled(IPanel originPanel, IPanel destinationPanel)
-        {
-            var e = GetPooled();
-            e.originPanel = originPanel;
-            e.destinationPanel = destinationPanel;
-            return e;
-        }
-    }
-
-    /// <summary>Sent to each element of a subtree that joins a panel.</summary>
-    public sealed class AttachToPanelEvent : PanelChangedEventBase<AttachToPanelEvent> { }
-
     /// <summary>Sent to each element of a subtree that leaves its panel.</summary>
-    public sealed class DetachFromPanelEvent : PanelChangedEventBase<DetachFromPanelEvent> { }
+    public sealed class DetachFromPanelEvent : EventBase<DetachFromPanelEvent> { }
 
+    // Never sent: nothing is laid out.
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
-        public Rect oldRect { get; private set; }
-        public Rect newRect { get; private set; }
-
-        public static GeometryChangedEvent GetPooled(Rect oldRect, Rect newRect)
-        {
-            var e = GetPooled();
-            e.oldRect = oldRect;
-            e.newRect = newRect;
-            return e;
-        }
+        public Rect newRect { get; }
     }
 
     // -------- Focus --------
 
-    public abstract class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
-    {
-        public Focusable relatedTarget { get; private set; }
-
-        public static T GetPooled(IEventHandler target, Focusable relatedTarget)
-        {
-            var e = GetPooled();
-            e.target = target;
-            e.relatedTarget = relatedTarget;
-            return e;
-        }
-    }
-
     /// <summary>Sent to the element about to get focus; bubbles.</summary>
-    public sealed class FocusInEvent : FocusEventBase<FocusInEvent>
+    public sealed class FocusInEvent : EventBase<FocusInEvent>
     {
         public FocusInEvent()
         {
@@ -217,71 +106,25 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>Sent to the element about to lose focus; bubbles.</summary>
-    public sealed class FocusOutEvent : FocusEventBase<FocusOutEvent>
-    {
-        public FocusOutEvent()
-        {
-            bubbles = true;
-            tricklesDown = true;
-        }
-    }
-
     /// <summary>Sent to the element that got focus; does not bubble.</summary>
-    public sealed class FocusEvent : FocusEventBase<FocusEvent>
+    public sealed class FocusEvent : EventBase<FocusEvent>
     {
         public FocusEvent() => tricklesDown = true;
     }
 
     /// <summary>Sent to the element that lost focus; does not bubble.</summary>
-    public sealed class BlurEvent : FocusEventBase<BlurEvent>
+    public sealed class BlurEvent : EventBase<BlurEvent>
     {
         public BlurEvent() => tricklesDown = true;
     }
 
     // -------- Navigation --------
 
+    // Never sent: there is no keyboard or gamepad.
     public sealed class NavigationMoveEvent : EventBase<NavigationMoveEvent>
     {
-        public enum Direction { None, Left, Up, Right, Down, Next, Previous }
+        public enum Direction { None, Up, Down }
 
-        public Direction direction { get; private set; }
-        public Vector2 move { get; private set; }
-
-        public NavigationMoveEvent()
-        {
-            bubbles = true;
-            tricklesDown = true;
-        }
-
-        public static NavigationMoveEvent GetPooled(Direction direction)
-        {
-            var e = GetPooled();
-            e.direction = direction;
-            e.move = direction switch
-            {
-                Direction.Left => new Vector2(-1, 0),
-                Direction.Right => new Vector2(1, 0),
-                Direction.Up => new Vector2(0, 1),
-                Direction.Down => new Vector2(0, -1),
-                _ => new Vector2(0, 0)
-            };
-            return e;
-        }
-
-        public static NavigationMoveEvent GetPooled(Vector2 moveVector)
-        {
-            var e = GetPooled();
-            e.move = moveVector;
-            if (Math.Abs(moveVector.x) > Math.Abs(moveVector.y))
-            {
-                e.direction = moveVector.x > 0 ? Direction.Right : Direction.Left;
-            }
-            else if (Math.Abs(moveVector.y) > 0)
-            {
-                e.direction = moveVector.y > 0 ? Direction.Up : Direction.Down;
-            }
-            return e;
-        }
+        public Direction direction { get; }
     }
 }

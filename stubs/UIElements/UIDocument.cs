@@ -1,7 +1,5 @@
-// Stands for UnityEngine.UIElements.UIDocument: the component whose rootVisualElement sits on a
-// panel while it is enabled. Enabling puts the root on the panel (AttachToPanelEvent through the
-// tree), disabling or destroying takes it off (DetachFromPanelEvent). There is no UXML asset: the
-// root starts empty and the scripts build the tree in code.
+// Stands for UnityEngine.UIElements.UIDocument: its rootVisualElement (built by the scripts in
+// code, no UXML) sits on a panel while the component is enabled.
 namespace UnityEngine.UIElements
 {
     public class UIDocument : MonoBehaviour
@@ -9,11 +7,7 @@ namespace UnityEngine.UIElements
         private Panel _panel;
         private VisualElement _rootVisualElement;
 
-        public float sortingOrder { get; set; }
-
-        public IPanel panel => _panel;
-
-        public VisualElement rootVisualElement => _rootVisualElement ??= new VisualElement { name = gameObject.name + "-container" };
+        public VisualElement rootVisualElement => _rootVisualElement ??= new VisualElement();
 
         private void OnEnable()
         {

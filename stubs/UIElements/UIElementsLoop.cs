@@ -1,7 +1,5 @@
-// Stands for the UI part of Unity's player loop: once a frame it runs the scheduled items
-// (VisualElement.schedule) that are due and repaints the elements marked dirty, calling their
-// generateVisualContent with a painter that draws nothing. Time is a frame clock: the sum of
-// Time.deltaTime in milliseconds.
+// Stands for the UI part of Unity's player loop: once a frame, the due scheduled items and the
+// repaints (generateVisualContent) of dirty elements; its clock sums Time.deltaTime.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +30,7 @@ namespace UnityEngine.UIElements
             {
                 try
                 {
-                    element.generateVisualContent(new MeshGenerationContext(element));
+                    element.generateVisualContent(new MeshGenerationContext());
                 }
                 catch (Exception e)
                 {
@@ -49,26 +47,21 @@ namespace UnityEngine.UIElements
             }
         }
 
-        internal static IVisualElementScheduledItem Schedule(VisualElement element, Action<TimerState> action)
+        internal static IVisualElementScheduledItem Schedule(VisualElement element, Action action)
         {
             var item = new ScheduledItem(element, action);
             item.Resume();
             return item;
         }
 
-        /// <summary>
-        /// One scheduled action. By default it runs once; Every repeats it, Until and ForDuration
-        /// end the repeats. It only runs while its element is on a panel.
-        /// </summary>
+        /// <summary>One scheduled action: it runs once, while its element is on a panel.</summary>
         private sealed class ScheduledItem : IVisualElementScheduledItem
         {
-            private readonly Action<TimerState> _action;
+            private readonly Action _action;
             private long _startMs;
             private long _delayMs;
-            private long _intervalMs;
-            private Func<bool> _stopCondition = () => true;
 
-            public ScheduledItem(VisualElement element, Action<TimerState> action)
+            public ScheduledItem(VisualElement element, Action action)
             {
                 this.element = element;
                 _action = action;
@@ -101,32 +94,6 @@ namespace UnityEngine.UIElements
                 _delayMs = delayMs;
             }
 
-            public IVisualElementScheduledItem StartingIn(long delayMs)
-            {
-                _delayMs = delayMs;
-                return this;
-            }
-
-            public IVisualElementScheduledItem Every(long intervalMs)
-            {
-                _intervalMs = intervalMs;
-                _stopCondition = () => false;
-                return this;
-            }
-
-            public IVisualElementScheduledItem Until(Func<bool> stopCondition)
-            {
-                _stopCondition = stopCondition ?? (() => false);
-                return this;
-            }
-
-            public IVisualElementScheduledItem ForDuration(long durationMs)
-            {
-                var end = Now + durationMs;
-                _stopCondition = () => Now >= end;
-                return this;
-            }
-
             public void Update(long now)
             {
                 if (!isActive || element.panel == null || now - _delayMs < _startMs)
@@ -134,22 +101,15 @@ namespace UnityEngine.UIElements
                     return;
                 }
 
-                var state = new TimerState { start = _startMs, now = now };
-                _startMs = now;
-                _delayMs = _intervalMs;
                 try
                 {
-                    _action(state);
+                    _action();
                 }
                 catch (Exception e)
                 {
                     Debug.LogException(e);
                 }
-
-                if (_stopCondition())
-                {
-                    Pause();
-                }
+                Pause();
             }
         }
     }

@@ -1,7 +1,5 @@
-// Stands for UnityEngine.UIElements' element tree: CallbackEventHandler (callbacks and event
-// dispatch), Focusable, VisualElement (children, class list, inline style, enabled state,
-// scheduler), the panel an element tree sits on and its FocusController. Nothing is laid out or
-// drawn: layout rects stay zero.
+// Stands for UnityEngine.UIElements' element tree: callbacks and event dispatch, Focusable,
+// VisualElement, the panel a tree sits on and its FocusController. Nothing is laid out or drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,12 +12,7 @@ namespace UnityEngine.UIElements
     public enum UsageHints
     {
         None = 0,
-        DynamicTransform = 1 << 0,
-        GroupTransform = 1 << 1,
-        MaskContainer = 1 << 2,
-        DynamicColor = 1 << 3,
-        DynamicPostProcessing = 1 << 4,
-        LargePixelCoverage = 1 << 5
+        DynamicColor = 1 << 3
     }
 
     public abstract class CallbackEventHandler : IEventHandler
@@ -40,19 +33,7 @@ namespace UnityEngine.UIElements
             Register(typeof(TEventType), callback, useTrickleDown, e => callback((TEventType)e));
         }
 
-        public void RegisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TUserArgsType userArgs, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            Register(typeof(TEventType), callback, useTrickleDown, e => callback((TEventType)e, userArgs));
-        }
-
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            Unregister(typeof(TEventType), callback, useTrickleDown);
-        }
-
-        public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
             where TEventType : EventBase<TEventType>, new()
         {
             Unregister(typeof(TEventType), callback, useTrickleDown);
@@ -73,16 +54,9 @@ namespace UnityEngine.UIElements
             _callbacks.RemoveAll(r => r.EventType == eventType && r.Phase == phase && r.Callback.Equals(callback));
         }
 
-        public bool HasTrickleDownHandlers() => _callbacks.Any(r => r.Phase == TrickleDown.TrickleDown);
-
-        public bool HasBubbleUpHandlers() => _callbacks.Any(r => r.Phase == TrickleDown.NoTrickleDown);
-
         public abstract void SendEvent(EventBase e);
 
-        /// <summary>
-        /// Runs this handler's callbacks for the event's current phase: trickle-down callbacks while
-        /// trickling, bubble-up ones while bubbling, both (trickle-down first) at the target.
-        /// </summary>
+        /// <summary>Runs the callbacks of the event's phase; at the target, trickle-down ones then bubble-up ones.</summary>
         public virtual void HandleEvent(EventBase evt)
         {
             if (evt.propagationPhase == PropagationPhase.AtTarget)
@@ -102,10 +76,6 @@ namespace UnityEngine.UIElements
             // A snapshot, since callbacks often unregister themselves (Dispose on detach).
             foreach (var registration in _callbacks.Where(r => r.EventType == type && r.Phase == phase).ToList())
             {
-                if (evt.isImmediatePropagationStopped)
-                {
-                    return;
-                }
                 if (_callbacks.Contains(registration))
                 {
                     registration.Invoke(evt);
@@ -127,8 +97,6 @@ namespace UnityEngine.UIElements
 
         public int tabIndex { get; set; }
 
-        public bool delegatesFocus { get; set; }
-
         public virtual bool canGrabFocus => focusable;
 
         public virtual void Focus()
@@ -144,19 +112,16 @@ namespace UnityEngine.UIElements
 
     public interface IPanel
     {
-        VisualElement visualTree { get; }
         FocusController focusController { get; }
     }
 
-    /// <summary>
-    /// The panel a UIDocument's tree sits on: its root element and its focus.
-    /// </summary>
+    /// <summary>The panel a UIDocument's tree sits on.</summary>
     internal sealed class Panel : IPanel
     {
         public Panel()
         {
             focusController = new FocusController();
-            visualTree = new VisualElement { name = "PanelRoot" };
+            visualTree = new VisualElement();
             visualTree.SetPanel(this);
         }
 
@@ -168,9 +133,7 @@ namespace UnityEngine.UIElements
     {
         public Focusable focusedElement { get; private set; }
 
-        /// <summary>
-        /// Moves the focus, sending FocusOut and FocusIn, then Blur and Focus, as Unity does.
-        /// </summary>
+        /// <summary>Moves the focus: FocusIn, then Blur and Focus, as Unity does.</summary>
         internal void SwitchFocus(Focusable newFocusedElement)
         {
             var old = focusedElement;
@@ -179,14 +142,9 @@ namespace UnityEngine.UIElements
                 return;
             }
 
-            if (old != null)
-            {
-                using var e = FocusOutEvent.GetPooled(old, newFocusedElement);
-                old.SendEvent(e);
-            }
             if (newFocusedElement != null)
             {
-                using var e = FocusInEvent.GetPooled(newFocusedElement, old);
+                using var e = FocusInEvent.GetPooled();
                 newFocusedElement.SendEvent(e);
             }
 
@@ -194,12 +152,12 @@ namespace UnityEngine.UIElements
 
             if (old != null)
             {
-                using var e = BlurEvent.GetPooled(old, newFocusedElement);
+                using var e = BlurEvent.GetPooled();
                 old.SendEvent(e);
             }
             if (newFocusedElement != null)
             {
-                using var e = FocusEvent.GetPooled(newFocusedElement, old);
+                using var e = FocusEvent.GetPooled();
                 newFocusedElement.SendEvent(e);
             }
         }
@@ -212,10 +170,7 @@ namespace UnityEngine.UIElements
             }
         }
 
-        /// <summary>
-        /// A press or click focuses the nearest element, from the target up, that can take focus;
-        /// pressing where nothing can takes the focus away.
-        /// </summary>
+        /// <summary>A press or click focuses the nearest focusable element from the target up, or none.</summary>
         internal void FocusOnPointer(VisualElement target)
         {
             var element = target;
@@ -226,9 +181,7 @@ namespace UnityEngine.UIElements
             SwitchFocus(element);
         }
 
-        /// <summary>
-        /// An element leaving the panel takes the focus with it.
-        /// </summary>
+        /// <summary>An element leaving the panel takes the focus with it.</summary>
         internal void OnLeavingPanel(VisualElement element)
         {
             if (focusedElement == element)
@@ -253,11 +206,6 @@ namespace UnityEngine.UIElements
             schedule = new Scheduler(this);
         }
 
-        // -------- Identity and data --------
-
-        public string name { get; set; }
-        public object userData { get; set; }
-        public string tooltip { get; set; }
         public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
         public UsageHints usageHints { get; set; }
@@ -277,8 +225,6 @@ namespace UnityEngine.UIElements
         /// <summary>Nothing is laid out: the rects stay zero.</summary>
         public Rect layout => new Rect(0, 0, 0, 0);
         public Rect contentRect => new Rect(0, 0, 0, 0);
-        public Rect worldBound => new Rect(0, 0, 0, 0);
-        public Rect localBound => new Rect(0, 0, 0, 0);
 
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
 
@@ -287,10 +233,6 @@ namespace UnityEngine.UIElements
         {
             UIElementsLoop.MarkDirty(this);
         }
-
-        // -------- Class list --------
-
-        public IEnumerable<string> GetClasses() => _classes.ToList();
 
         public void AddToClassList(string className)
         {
@@ -301,8 +243,6 @@ namespace UnityEngine.UIElements
         }
 
         public void RemoveFromClassList(string className) => _classes.Remove(className);
-
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
 
         public void EnableInClassList(string className, bool enable)
         {
@@ -317,8 +257,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool ClassListContains(string cls) => _classes.Contains(cls);
-
-        public void ClearClassList() => _classes.Clear();
 
         // -------- Enabled state --------
 
@@ -353,10 +291,7 @@ namespace UnityEngine.UIElements
 
         public override FocusController focusController => panel?.focusController;
 
-        /// <summary>
-        /// Moves this subtree onto another panel (or off any): DetachFromPanelEvent to each of its
-        /// elements while still on the old panel, AttachToPanelEvent to each once on the new one.
-        /// </summary>
+        /// <summary>Moves this subtree onto another panel (or off any), DetachFromPanelEvent first.</summary>
         internal void SetPanel(IPanel newPanel)
         {
             var oldPanel = panel;
@@ -380,7 +315,7 @@ namespace UnityEngine.UIElements
             {
                 foreach (var e in elements)
                 {
-                    using var detach = DetachFromPanelEvent.GetPooled(oldPanel, newPanel);
+                    using var detach = DetachFromPanelEvent.GetPooled();
                     detach.target = e;
                     e.SendEvent(detach);
                 }
@@ -403,9 +338,6 @@ namespace UnityEngine.UIElements
                     {
                         UIElementsLoop.MarkDirty(e);
                     }
-                    using var attach = AttachToPanelEvent.GetPooled(oldPanel, newPanel);
-                    attach.target = e;
-                    e.SendEvent(attach);
                 }
             }
         }
@@ -417,16 +349,10 @@ namespace UnityEngine.UIElements
 
         public Hierarchy hierarchy => new Hierarchy(this);
 
-        /// <summary>
-        /// The element this one was added to: for a child of a control with an inner
-        /// contentContainer (ScrollView), the control itself, as in Unity. hierarchy.parent is the
-        /// actual parent.
-        /// </summary>
+        /// <summary>The element this one was added to (a ScrollView, not its inner container); hierarchy.parent is the actual one.</summary>
         public VisualElement parent => _logicalParent;
 
         public int childCount => contentContainer == this ? _children.Count : contentContainer.childCount;
-
-        public VisualElement this[int key] => ElementAt(key);
 
         public IEnumerable<VisualElement> Children() => contentContainer == this ? _children.ToList() : contentContainer.Children();
 
@@ -440,43 +366,6 @@ namespace UnityEngine.UIElements
             {
                 contentContainer.Add(child);
                 child._logicalParent = this;
-            }
-        }
-
-        public void Insert(int index, VisualElement element)
-        {
-            if (contentContainer == this)
-            {
-                hierarchy.Insert(index, element);
-            }
-            else
-            {
-                contentContainer.Insert(index, element);
-                element._logicalParent = this;
-            }
-        }
-
-        public void Remove(VisualElement element)
-        {
-            if (contentContainer == this)
-            {
-                hierarchy.Remove(element);
-            }
-            else
-            {
-                contentContainer.Remove(element);
-            }
-        }
-
-        public void RemoveAt(int index)
-        {
-            if (contentContainer == this)
-            {
-                hierarchy.RemoveAt(index);
-            }
-            else
-            {
-                contentContainer.RemoveAt(index);
             }
         }
 
@@ -545,10 +434,6 @@ namespace UnityEngine.UIElements
 
             public VisualElement parent => _owner._parent;
 
-            public int childCount => _owner._children.Count;
-
-            public VisualElement this[int key] => _owner._children[key];
-
             public void Add(VisualElement child) => Insert(_owner._children.Count, child);
 
             public void Insert(int index, VisualElement child)
@@ -611,21 +496,11 @@ namespace UnityEngine.UIElements
                     Remove(child);
                 }
             }
-
-            public VisualElement ElementAt(int index) => _owner._children[index];
-
-            public int IndexOf(VisualElement element) => _owner._children.IndexOf(element);
-
-            public IEnumerable<VisualElement> Children() => _owner._children.ToList();
         }
 
         // -------- Events --------
 
-        /// <summary>
-        /// Dispatches the event at once: trickle-down from the root to the target's parent, then
-        /// the target, then bubble-up to the root (for events that trickle and bubble). A press or
-        /// click first moves the focus, as Unity does on pointer down.
-        /// </summary>
+        /// <summary>Dispatches at once: trickle-down, target, bubble-up; a press or click first moves the focus.</summary>
         public override void SendEvent(EventBase e)
         {
             if (e.target == null)
@@ -634,7 +509,7 @@ namespace UnityEngine.UIElements
             }
             var target = e.target as VisualElement ?? this;
 
-            if (e is ClickEvent or PointerDownEvent or MouseDownEvent && target.panel != null)
+            if (e is ClickEvent or MouseDownEvent && target.panel != null)
             {
                 target.panel.focusController.FocusOnPointer(target);
             }
@@ -648,29 +523,23 @@ namespace UnityEngine.UIElements
             if (e.tricklesDown)
             {
                 e.propagationPhase = PropagationPhase.TrickleDown;
-                for (var i = ancestors.Count - 1; i >= 0 && !e.isPropagationStopped; i--)
+                for (var i = ancestors.Count - 1; i >= 0; i--)
                 {
                     Deliver(ancestors[i], e);
                 }
             }
 
-            if (!e.isPropagationStopped)
-            {
-                e.propagationPhase = PropagationPhase.AtTarget;
-                Deliver(target, e);
-            }
+            e.propagationPhase = PropagationPhase.AtTarget;
+            Deliver(target, e);
 
             if (e.bubbles)
             {
                 e.propagationPhase = PropagationPhase.BubbleUp;
-                for (var i = 0; i < ancestors.Count && !e.isPropagationStopped; i++)
+                for (var i = 0; i < ancestors.Count; i++)
                 {
                     Deliver(ancestors[i], e);
                 }
             }
-
-            e.propagationPhase = PropagationPhase.None;
-            e.currentTarget = null;
         }
 
         private static void Deliver(VisualElement element, EventBase e)
@@ -679,7 +548,6 @@ namespace UnityEngine.UIElements
             {
                 return;
             }
-            e.currentTarget = element;
             element.HandleEvent(e);
         }
 
@@ -696,37 +564,17 @@ namespace UnityEngine.UIElements
                 _element = element;
             }
 
-            public IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent) => UIElementsLoop.Schedule(_element, timerUpdateEvent);
-
-            public IVisualElementScheduledItem Execute(Action updateEvent) => UIElementsLoop.Schedule(_element, _ => updateEvent());
+            public IVisualElementScheduledItem Execute(Action updateEvent) => UIElementsLoop.Schedule(_element, updateEvent);
         }
-
-        public override string ToString() => $"{GetType().Name} {name} ({string.Join(" ", _classes)})";
-    }
-
-    public struct TimerState
-    {
-        public long start { get; set; }
-        public long now { get; set; }
-        public long deltaTime => now - start;
     }
 
     public interface IVisualElementScheduler
     {
-        IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent);
         IVisualElementScheduledItem Execute(Action updateEvent);
     }
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
-        void Resume();
-        void Pause();
         void ExecuteLater(long delayMs);
-        IVisualElementScheduledItem StartingIn(long delayMs);
-        IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 }

@@ -1,6 +1,5 @@
-// Stands for Unity's data services: Resources.Load (files under Resources/ beside the
-// assemblies), PlayerPrefs (a JSON file in Application.persistentDataPath) and JsonUtility
-// (Unity's serializer: public and [SerializeField] fields, enums as numbers).
+// Stands for Unity's data services: Resources.Load (files under Resources/ beside the assemblies),
+// PlayerPrefs (a JSON file in persistentDataPath) and JsonUtility (Unity's field serializer).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,12 +24,7 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
-        public static Object Load(string path) => Load(path, typeof(Object));
-
-        /// <summary>
-        /// The file Resources/&lt;path&gt;.&lt;any extension&gt; beside the stand-in assembly or the
-        /// application; null when there is none or it is not of the asked type.
-        /// </summary>
+        /// <summary>The file Resources/&lt;path&gt;.&lt;any extension&gt;; null when there is none or not of the type.</summary>
         public static Object Load(string path, Type systemTypeInstance)
         {
             lock (Loaded)
@@ -68,38 +62,14 @@ namespace UnityEngine
             var extension = Path.GetExtension(file).ToLowerInvariant();
             var isImage = extension is ".png" or ".jpg" or ".jpeg";
             var isAudio = extension is ".wav" or ".ogg" or ".mp3";
-            if (type == typeof(Sprite) && isImage) return new Sprite(LoadTexture(file));
-            if (type == typeof(Texture2D) && isImage) return LoadTexture(file);
+            if (type == typeof(Sprite) && isImage) return new Sprite();
             if (type == typeof(AudioClip) && isAudio) return new AudioClip();
-            if (type == typeof(TextAsset) && !isImage && !isAudio)
-                return new TextAsset(File.ReadAllText(file)) { bytes = File.ReadAllBytes(file) };
-            if (type == typeof(Object))
-            {
-                if (isImage) return LoadTexture(file);
-                if (isAudio) return new AudioClip();
-                return new TextAsset(File.ReadAllText(file)) { bytes = File.ReadAllBytes(file) };
-            }
+            if (type == typeof(TextAsset) && !isImage && !isAudio) return new TextAsset(File.ReadAllText(file));
             return null;
-        }
-
-        private static Texture2D LoadTexture(string file)
-        {
-            // A PNG's size is in its IHDR chunk: width and height big-endian at bytes 16 and 20.
-            var bytes = File.ReadAllBytes(file);
-            int width = 0, height = 0;
-            if (bytes.Length >= 24 && bytes[1] == 'P' && bytes[2] == 'N' && bytes[3] == 'G')
-            {
-                width = (bytes[16] << 24) | (bytes[17] << 16) | (bytes[18] << 8) | bytes[19];
-                height = (bytes[20] << 24) | (bytes[21] << 16) | (bytes[22] << 8) | bytes[23];
-            }
-            return new Texture2D(width, height) { name = Path.GetFileNameWithoutExtension(file) };
         }
     }
 
-    /// <summary>
-    /// Unity's PlayerPrefs: typed values by key, loaded at Boot and written to
-    /// persistentDataPath/PlayerPrefs.json on Save and at Shutdown.
-    /// </summary>
+    /// <summary>Loaded at Boot, written on Save and at Shutdown.</summary>
     public static class PlayerPrefs
     {
         private const string FileName = "PlayerPrefs.json";
@@ -115,7 +85,6 @@ namespace UnityEngine
                 if (!File.Exists(FilePath)) return;
                 var root = JsonNode.Parse(File.ReadAllText(FilePath));
                 foreach (var kv in root?["ints"]?.AsObject() ?? new JsonObject()) Values[kv.Key] = kv.Value.GetValue<int>();
-                foreach (var kv in root?["floats"]?.AsObject() ?? new JsonObject()) Values[kv.Key] = kv.Value.GetValue<float>();
                 foreach (var kv in root?["strings"]?.AsObject() ?? new JsonObject()) Values[kv.Key] = kv.Value.GetValue<string>();
             }
         }
@@ -127,7 +96,6 @@ namespace UnityEngine
                 var root = new JsonObject
                 {
                     ["ints"] = new JsonObject(Values.Where(kv => kv.Value is int).Select(kv => KeyValuePair.Create(kv.Key, (JsonNode)(int)kv.Value))),
-                    ["floats"] = new JsonObject(Values.Where(kv => kv.Value is float).Select(kv => KeyValuePair.Create(kv.Key, (JsonNode)(float)kv.Value))),
                     ["strings"] = new JsonObject(Values.Where(kv => kv.Value is string).Select(kv => KeyValuePair.Create(kv.Key, (JsonNode)(string)kv.Value))),
                 };
                 Directory.CreateDirectory(Application.persistentDataPath);
@@ -146,33 +114,17 @@ namespace UnityEngine
         }
 
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
-        public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
         public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value);
 
         public static bool HasKey(string key)
         {
             lock (Values) return Values.ContainsKey(key);
         }
-
-        public static void DeleteKey(string key)
-        {
-            lock (Values) Values.Remove(key);
-        }
-
-        public static void DeleteAll()
-        {
-            lock (Values) Values.Clear();
-        }
     }
 
-    /// <summary>
-    /// Unity's JsonUtility: fields that are public or [SerializeField] (not static, readonly or
-    /// [NonSerialized]) of serializable types, base class first; enums as numbers; null strings,
-    /// arrays and [Serializable] objects written as empty values; unknown JSON fields ignored.
-    /// </summary>
+    /// <summary>Public and [SerializeField] fields of serializable types, base class first; enums as numbers.</summary>
     public static class JsonUtility
     {
         private const int MaxDepth = 10;

@@ -1,6 +1,5 @@
-// Stands for Unity's player: the player loop (EngineHost, driven by the host program), the
-// scene's objects (World), Time, Application, Debug and the main thread's
-// SynchronizationContext, plus R3's Unity frame and time providers ticked by the loop.
+// Stands for Unity's player: the player loop (EngineHost), the scene (World), Time, Application,
+// Debug, the main thread's SynchronizationContext and R3's frame and time providers.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -13,10 +12,7 @@ using R3;
 
 namespace UnityEngine
 {
-    /// <summary>
-    /// The host's handle on the engine: Boot a fresh world, Step frames, Run until
-    /// Application.Quit, Shutdown.
-    /// </summary>
+    /// <summary>The host's handle on the engine.</summary>
     public static class EngineHost
     {
         private static bool s_booted;
@@ -26,9 +22,7 @@ namespace UnityEngine
         private static FrameTimeProvider s_timeProvider;
         private static double s_lastStepRealTime;
 
-        /// <summary>
-        /// A fresh world on the calling thread, which becomes the main thread.
-        /// </summary>
+        /// <summary>A fresh world on the calling thread, which becomes the main thread.</summary>
         public static void Boot(string productName, string persistentDataPath)
         {
             if (s_booted) World.DestroyAll();
@@ -56,11 +50,7 @@ namespace UnityEngine
             s_booted = true;
         }
 
-        /// <summary>
-        /// One frame: posted callbacks, frame and time providers, Start of new components, Update,
-        /// coroutines, LateUpdate, UI scheduled items, then the frame's destroys. A negative
-        /// deltaTime means the real time since the previous frame.
-        /// </summary>
+        /// <summary>One frame; a negative deltaTime means the real time since the previous frame.</summary>
         public static void Step(float deltaTime = -1)
         {
             var now = Time.RealSeconds;
@@ -76,12 +66,9 @@ namespace UnityEngine
             World.RunCoroutines();
             World.Send("LateUpdate");
             UnityEngine.UIElements.UIElementsLoop.Tick();
-            World.RunDestroys();
         }
 
-        /// <summary>
-        /// Frames until Application.Quit(), paced by Application.targetFrameRate.
-        /// </summary>
+        /// <summary>Frames until Application.Quit(), paced by Application.targetFrameRate.</summary>
         public static void Run()
         {
             while (!Application.QuitRequested)
@@ -96,10 +83,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>
-        /// OnApplicationQuit to all, then every object destroyed (OnDisable, OnDestroy), then
-        /// PlayerPrefs saved.
-        /// </summary>
+        /// <summary>OnApplicationQuit to all, every object destroyed, PlayerPrefs saved.</summary>
         public static void Shutdown()
         {
             if (!s_booted) return;
@@ -112,12 +96,11 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The scene: every live object, the frame's pending destroys and running coroutines.</summary>
+    /// <summary>The scene: every live object and running coroutine.</summary>
     internal static class World
     {
         private static readonly List<GameObject> GameObjects = new();
         private static readonly List<Component> Components = new();
-        private static readonly List<(Object target, double when)> PendingDestroys = new();
         internal static readonly List<Coroutine> Coroutines = new();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
 
@@ -127,7 +110,6 @@ namespace UnityEngine
         {
             GameObjects.Clear();
             Components.Clear();
-            PendingDestroys.Clear();
             Coroutines.Clear();
         }
 
@@ -163,7 +145,7 @@ namespace UnityEngine
                 c.Awoken = true;
                 Send(c, "Awake");
             }
-            var wanted = !c.Destroyed && go.activeInHierarchy && c.WantsEnabled;
+            var wanted = !c.Destroyed && go.activeInHierarchy;
             if (wanted && !c.EnableDelivered)
             {
                 c.EnableDelivered = true;
@@ -245,18 +227,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void ScheduleDestroy(Object target, float delay) => PendingDestroys.Add((target, TimeSeconds + delay));
-
-        internal static void RunDestroys()
-        {
-            foreach (var pending in PendingDestroys.ToList())
-            {
-                if (pending.when > TimeSeconds) continue;
-                PendingDestroys.Remove(pending);
-                DestroyNow(pending.target);
-            }
-        }
-
         internal static void DestroyAll()
         {
             foreach (var go in GameObjects.Where(g => g.transform.parent == null).ToList()) DestroyNow(go);
@@ -265,37 +235,24 @@ namespace UnityEngine
         }
 
         /// <summary>OnDisable then OnDestroy (for components that woke), then gone.</summary>
-        internal static void DestroyNow(Object target)
+        private static void DestroyNow(GameObject root)
         {
-            if (target.Destroyed) return;
-            switch (target)
+            if (root.Destroyed) return;
+            var all = new List<GameObject>();
+            void Collect(GameObject g)
             {
-                case GameObject root:
-                    var all = new List<GameObject>();
-                    void Collect(GameObject g)
-                    {
-                        all.Add(g);
-                        foreach (Transform child in g.transform) Collect(child.gameObject);
-                    }
-                    Collect(root);
-                    foreach (var c in all.SelectMany(g => g.Components).ToList()) Disable(c);
-                    foreach (var g in all)
-                    {
-                        foreach (var c in g.Components.ToList()) Finish(c);
-                        g.Destroyed = true;
-                        GameObjects.Remove(g);
-                    }
-                    root.transform.Detach();
-                    break;
-                case Component component:
-                    Disable(component);
-                    Finish(component);
-                    component.gameObject.Components.Remove(component);
-                    break;
-                default:
-                    target.Destroyed = true;
-                    break;
+                all.Add(g);
+                foreach (Transform child in g.transform) Collect(child.gameObject);
             }
+            Collect(root);
+            foreach (var c in all.SelectMany(g => g.Components).ToList()) Disable(c);
+            foreach (var g in all)
+            {
+                foreach (var c in g.Components.ToList()) Finish(c);
+                g.Destroyed = true;
+                GameObjects.Remove(g);
+            }
+            root.transform.Detach();
         }
 
         private static void Disable(Component c)
@@ -315,10 +272,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// The main thread's context: Post queues the callback for the next frame; Send from another
-    /// thread waits for it.
-    /// </summary>
+    /// <summary>The main thread's context: Post queues the callback for the next frame.</summary>
     internal sealed class MainThreadContext : SynchronizationContext
     {
         private readonly ConcurrentQueue<(SendOrPostCallback callback, object state)> _queue = new();
@@ -365,10 +319,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// R3's time provider as the Unity player loop gives it: timers run on the main thread during
-    /// the frame, against game time.
-    /// </summary>
+    /// <summary>R3's time provider as Unity's player loop gives it: timers run in the frame, on game time.</summary>
     internal sealed class FrameTimeProvider : TimeProvider
     {
         private readonly List<FrameTimer> _timers = new();
@@ -455,7 +406,6 @@ namespace UnityEngine
         internal static double TimeSeconds;
 
         public static float deltaTime { get; private set; }
-        public static float time => (float)TimeSeconds;
         public static int frameCount { get; private set; }
         public static float maximumDeltaTime => 0.3333333f;
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
@@ -499,12 +449,8 @@ namespace UnityEngine
         private static string Text(object message) => message?.ToString() ?? "Null";
 
         public static void Log(object message) => Console.Out.WriteLine(Text(message));
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + Text(message));
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + Text(message));
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 }

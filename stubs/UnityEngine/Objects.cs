@@ -1,7 +1,5 @@
-// Stands for Unity's object model: UnityEngine.Object (with its destroyed-is-null equality),
-// GameObject, Component, Behaviour, MonoBehaviour (messages sent by name as Unity does: Awake,
-// OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit), Transform
-// (parent and children), coroutines, and the attributes and exception the scripts use.
+// Stands for Unity's object model: Object (destroyed equals null), GameObject, components
+// (MonoBehaviour messages sent by name), Transform, coroutines, and the attributes the scripts use.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,8 +24,6 @@ namespace UnityEngine
         internal virtual string GetName() => _name;
         internal virtual void SetName(string value) => _name = value;
 
-        public int GetInstanceID() => _instanceId;
-
         private static bool IsAlive(Object o) => !ReferenceEquals(o, null) && !o.Destroyed;
 
         private static bool CompareBaseObjects(Object lhs, Object rhs)
@@ -42,7 +38,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object x, Object y) => CompareBaseObjects(x, y);
         public static bool operator !=(Object x, Object y) => !CompareBaseObjects(x, y);
-        public static implicit operator bool(Object exists) => IsAlive(exists);
 
         public override bool Equals(object other)
         {
@@ -51,22 +46,6 @@ namespace UnityEngine
         }
 
         public override int GetHashCode() => _instanceId;
-
-        public override string ToString() => $"{name} ({GetType().FullName})";
-
-        /// <summary>Destroys at the end of the frame (after t seconds of game time).</summary>
-        public static void Destroy(Object obj, float t = 0f)
-        {
-            if (ReferenceEquals(obj, null)) return;
-            if (obj is Transform)
-            {
-                Debug.LogError("Destroying the transform component is not allowed.");
-                return;
-            }
-            World.ScheduleDestroy(obj, t);
-        }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
 
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object =>
             World.FindObjects<T>(includeInactive).FirstOrDefault();
@@ -78,8 +57,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -90,7 +67,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy =>
@@ -109,10 +85,7 @@ namespace UnityEngine
         {
             foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (var required in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                {
-                    if (required != null && !required.IsAbstract && GetComponent(required) == null) AddComponent(required);
-                }
+                if (!require.m_Type0.IsAbstract && GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
             }
 
             var component = (Component)Activator.CreateInstance(componentType, true);
@@ -181,34 +154,14 @@ namespace UnityEngine
             else base.SetName(value);
         }
 
-        internal virtual bool WantsEnabled => true;
-
-        public Component GetComponent(Type type) => Owner.GetComponent(type);
         public T GetComponent<T>() => Owner.GetComponent<T>();
         public bool TryGetComponent<T>(out T component) => Owner.TryGetComponent(out component);
-        public T[] GetComponents<T>() => Owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => Owner.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => Owner.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
     {
-        private bool _enabled = true;
-
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                if (Owner != null) World.RefreshComponent(this);
-            }
-        }
-
-        internal override bool WantsEnabled => _enabled;
-
         /// <summary>True once OnEnable has run and until OnDisable runs, as in Unity.</summary>
         public bool isActiveAndEnabled => EnableDelivered;
     }
@@ -243,7 +196,7 @@ namespace UnityEngine
         internal Transform() { }
 
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 localScale { get; set; }
 
         public Quaternion rotation
         {
@@ -251,25 +204,17 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value);
-        }
+        public Transform parent => _parent;
 
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
-        public void SetParent(Transform parent, bool worldPositionStays)
+        /// <summary>Keeps the world rotation, as in Unity.</summary>
+        public void SetParent(Transform parent)
         {
             if (ReferenceEquals(parent, _parent)) return;
             var worldRotation = rotation;
             _parent?._children.Remove(this);
             _parent = parent;
             parent?._children.Add(this);
-            if (worldPositionStays) rotation = worldRotation;
+            rotation = worldRotation;
             World.Refresh(gameObject);
         }
 
@@ -290,27 +235,22 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => Seconds = seconds;
     }
 
-    /// <summary>
-    /// A running coroutine: resumed after each frame's Update, as Unity does. It yields null (next
-    /// frame), WaitForSeconds, a nested IEnumerator or another Coroutine (run until done).
-    /// </summary>
+    /// <summary>A running coroutine, resumed after each frame's Update; it yields null or WaitForSeconds.</summary>
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
-        private readonly Stack<IEnumerator> _stack = new();
+        private readonly IEnumerator _routine;
         private int _wakeFrame;
         private double _wakeTime;
-        private Coroutine _waitingFor;
         internal bool Done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Owner = owner;
-            _stack.Push(routine);
+            _routine = routine;
         }
 
-        internal bool Ready => !Done && Time.frameCount >= _wakeFrame && World.TimeSeconds >= _wakeTime &&
-                               (_waitingFor == null || _waitingFor.Done);
+        internal bool Ready => !Done && Time.frameCount >= _wakeFrame && World.TimeSeconds >= _wakeTime;
 
         internal void Stop()
         {
@@ -320,45 +260,24 @@ namespace UnityEngine
 
         internal void Resume()
         {
-            _waitingFor = null;
-            while (!Done)
+            bool moved;
+            try
             {
-                var top = _stack.Peek();
-                bool moved;
-                try
-                {
-                    moved = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                    Stop();
-                    return;
-                }
-                if (!moved)
-                {
-                    _stack.Pop();
-                    if (_stack.Count == 0) Stop();
-                    continue;
-                }
-                _wakeFrame = Time.frameCount + 1;
-                _wakeTime = 0;
-                switch (top.Current)
-                {
-                    case WaitForSeconds wait:
-                        _wakeTime = World.TimeSeconds + wait.Seconds;
-                        return;
-                    case IEnumerator nested:
-                        _stack.Push(nested);
-                        continue;
-                    case Coroutine other:
-                        _waitingFor = other;
-                        return;
-                    default:
-                        // null or anything else: the next frame.
-                        return;
-                }
+                moved = _routine.MoveNext();
             }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                Stop();
+                return;
+            }
+            if (!moved)
+            {
+                Stop();
+                return;
+            }
+            _wakeFrame = Time.frameCount + 1;
+            _wakeTime = _routine.Current is WaitForSeconds wait ? World.TimeSeconds + wait.Seconds : 0;
         }
     }
 
@@ -368,37 +287,25 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
     public class HeaderAttribute : Attribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) => this.header = header;
+        public HeaderAttribute(string header) { }
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class ContextMenu : Attribute
     {
-        public readonly string menuItem;
-        public ContextMenu(string itemName) => menuItem = itemName;
+        public ContextMenu(string itemName) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
 
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) =>
-            m_Type1 = requiredComponent2;
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-            : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
     }
 
     public class MissingComponentException : SystemException
     {
-        public MissingComponentException() { }
         public MissingComponentException(string message) : base(message) { }
-        public MissingComponentException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

@@ -26,6 +26,22 @@ namespace CytaZo.Tests
             Glove = glove;
         }
 
+        /// <summary>
+        /// A start past the first-run windows with a left glove connected and calibrated; captures
+        /// and calibration take fewer frames than in a run.
+        /// </summary>
+        public static App StartCalibrated(string data, out FakeGlove glove, string productName = null)
+        {
+            CalibrationManager.CountFramesRequiredForNormalisation = 60;
+            MLModelManager.PoseCaptureFrames = 30;
+            MLModelManager.AnimationCaptureFrames = 30;
+            var app = App.Start(data, productName);
+            Screens.AcceptFirstRun(app);
+            glove = Connect(app);
+            glove.Calibrate();
+            return app;
+        }
+
         private static string Name(Handedness hand) => hand == Handedness.LEFT ? "Reality Glove (L)" : "Reality Glove (R)";
 
         /// <summary>
