@@ -230,7 +230,7 @@ public static class BleApi
     public static class Simulator
     {
         /// <summary>A glove advertises on a scan's first poll, then every this many empty polls.</summary>
-        public static int AdvertisingIntervalPolls = 30;
+        public const int AdvertisingIntervalPolls = 30;
 
         private static readonly List<SimulatedGlove> Gloves = new();
 

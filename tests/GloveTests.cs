@@ -36,9 +36,6 @@ namespace CytaZo.Tests
             return glove.Notify(RealityDevice.CYTAZO_SERVICE_UUID, RealityDevice.ANIMATION_CHARACTERISTIC_UUID, packet.ToByteArray());
         }
 
-        private static DropdownField Dropdown(Handedness hand) =>
-            App.One<DropdownField>(App.All<BluetoothDeviceDropdown>(where: d => App.All<Label>(d).Any(l => l.text == $"{hand} BLE Glove")).Single());
-
         /// <summary>
         /// Past the first-run windows, with the left glove paired in its dropdown and streaming.
         /// </summary>
@@ -59,13 +56,13 @@ namespace CytaZo.Tests
             BleApi.Simulator.AddGlove("Reality Glove", -70, 27);
             BleApi.Simulator.AddGlove("Headphones", -40, 28);
 
-            app.Until(() => Gloves.Count == 2 && Dropdown(Handedness.LEFT).choices.Count == 2, what: "gloves listed");
+            app.Until(() => Gloves.Count == 2 && FakeGlove.Dropdown(Handedness.LEFT).choices.Count == 2, what: "gloves listed");
             var left = Gloves[LeftId];
             Assert.Equal((Handedness.LEFT, "0x1A", -60, false), (left.Handedness, left.Id, left.Rssi, left.IsPaired));
             Assert.Equal(Handedness.UNKNOWN, Gloves[27].Handedness);
             Assert.False(Gloves.ContainsKey(28));
-            Assert.Equal(new[] { "Reality Glove (L)-0x1A", "Reality Glove-0x1B" }, Dropdown(Handedness.LEFT).choices.OrderBy(x => x));
-            Assert.Equal(new[] { "Reality Glove-0x1B" }, Dropdown(Handedness.RIGHT).choices);
+            Assert.Equal(new[] { "Reality Glove (L)-0x1A", "Reality Glove-0x1B" }, FakeGlove.Dropdown(Handedness.LEFT).choices.OrderBy(x => x));
+            Assert.Equal(new[] { "Reality Glove-0x1B" }, FakeGlove.Dropdown(Handedness.RIGHT).choices);
         }
 
         [Fact]
@@ -152,24 +149,18 @@ namespace CytaZo.Tests
             Assert.Equal(new Vector3(0, -9.8f, 0), last.GloveOrientation.Accelerometer);
             Assert.Equal(new Vector3(0, 0, 1), last.GloveOrientation.Gyroscope);
 
-            app.Until(() => glove.Notify(RealityDevice.BATTERY_SERVICE_UUID, RealityDevice.BATTERY_LEVEL_CHARACTERISTIC_UUID, new byte[] { 57 }), what: "battery subscribed");
-            app.Until(() => Gloves[LeftId].BatteryPercent == 57, what: "battery shown");
-        }
-
-        [Fact] public void PacketWithWrongSensorCountIsDropped() => Isolated.Run(typeof(GloveTests), nameof(WrongSensorCountBody), App.NewDataFolder());
-        public static void WrongSensorCountBody(string data)
-        {
-            using var app = StartWithLeftGlove(data, out var glove);
+            // A packet with the wrong sensor count is dropped: nothing is emitted until a whole one.
             Send(glove, Caps(0, 19));
             app.Frames(2);
-            var received = 0;
-            using var subscription = GloveManager.SensorDataByGlove.GetGloveStream(LeftGlove).Subscribe(_ => received++);
+            var count = received.Count;
             app.Frames(30);
-            Assert.Equal(0, received);
-
+            Assert.Equal(count, received.Count);
             Send(glove, Caps(0));
             app.Frames(2);
-            Assert.True(received > 0);
+            Assert.True(received.Count > count);
+
+            app.Until(() => glove.Notify(RealityDevice.BATTERY_SERVICE_UUID, RealityDevice.BATTERY_LEVEL_CHARACTERISTIC_UUID, new byte[] { 57 }), what: "battery subscribed");
+            app.Until(() => Gloves[LeftId].BatteryPercent == 57, what: "battery shown");
         }
 
         [Fact]
@@ -184,7 +175,7 @@ namespace CytaZo.Tests
         {
             CalibrationManager.CountFramesRequiredForNormalisation = 60;
             var app = StartWithLeftGlove(data, out var glove);
-            SettingsPanel.ShouldSaveTrainingData.OnNext(true);
+            Screens.Toggle("Save Training Data").value = true;
             var frame = 0;
             void Stream() => Send(glove, Caps(frame++ % 10 * 5));
             app.Until(() => { Stream(); return App.All<CalibrationContent>(where: c => c.Glove == LeftGlove).Count == 1; }, what: "glove in the panel");
@@ -194,7 +185,10 @@ namespace CytaZo.Tests
 
             App.Click(App.One<Button>(content));
             app.Until(() => { Stream(); return App.One<ProgressBar>(content).value > 0; }, what: "progress shown");
-            Assert.Equal(CalibrationStatus.Calibrating, calibration().Status);
+            // Starting again while calibrating is refused and keeps the progress.
+            var progress = calibration().Progress;
+            Assert.ThrowsAny<Exception>(() => CalibrationContent.StartCalibration(LeftGlove));
+            Assert.Equal((CalibrationStatus.Calibrating, progress), (calibration().Status, calibration().Progress));
             app.Until(() => { Stream(); return calibration().Status == CalibrationStatus.Calibrated; }, what: "calibrated");
             Assert.All(calibration().SensorRanges.Select((r, i) => (r, i)), x => Assert.Equal(new Range(x.i, x.i + 45), x.r));
 
@@ -216,20 +210,6 @@ namespace CytaZo.Tests
             var calibration = App.Find<CalibrationManager>().CalibrateState.GetCalibrationState(LeftGlove);
             Assert.Equal(CalibrationStatus.Calibrated, calibration.Status);
             Assert.Equal(new Range(3, 48), calibration.SensorRanges[3]);
-        }
-
-        [Fact] public void CalibrationIsRefusedWhileCalibrating() => Isolated.Run(typeof(GloveTests), nameof(RefusedWhileCalibratingBody), App.NewDataFolder());
-        public static void RefusedWhileCalibratingBody(string data)
-        {
-            using var app = StartWithLeftGlove(data, out _);
-            CalibrationContent.StartCalibration(LeftGlove);
-            app.Frames(10);
-            var calibration = App.Find<CalibrationManager>().CalibrateState.GetCalibrationState(LeftGlove);
-            var progress = calibration.Progress;
-            Assert.True(progress > 0);
-
-            Assert.ThrowsAny<Exception>(() => CalibrationContent.StartCalibration(LeftGlove));
-            Assert.Equal((CalibrationStatus.Calibrating, progress), (calibration.Status, calibration.Progress));
         }
 
         [Fact]

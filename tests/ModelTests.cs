@@ -84,7 +84,7 @@ namespace CytaZo.Tests
         [Fact] public void BindPosePressesItsButtonAndItsSingles() => Isolated.Run(typeof(ModelTests), nameof(BindPoseBody), App.NewDataFolder());
         public static void BindPoseBody(string data)
         {
-            using var app = FakeGlove.StartCalibrated(data, out var glove);
+            using var app = FakeGlove.StartCalibrated(data, out var glove, ProductNames.STEAM_VR + " Internal");
             Bind(app, glove, IDLE, Idle);
 
             // Selecting GRIP on the controller shows its panel.
@@ -107,8 +107,10 @@ namespace CytaZo.Tests
             var gripState = Frame(glove, Grip, 60).Controller.GetButtonState(GRIP);
             Assert.Equal(1f, gripState.Scalar, 3);
             Assert.Equal(100f, gripState.HeldProgress);
-            var half = Frame(glove, FakeGlove.Caps(100, 500, 0, 1, 2, 3, 4)).Controller.GetButtonState(GRIP);
-            Assert.Equal(0.5f, half.Scalar, 3);
+            var half = FakeGlove.Caps(100, 500, 0, 1, 2, 3, 4);
+            Assert.Equal(0.5f, Frame(glove, half).Controller.GetButtonState(GRIP).Scalar, 3);
+            App.One<Slider>(App.One<ScalarSensitivitySlider>(pose)).value = 1.6f;
+            Assert.Equal(0.8f, Frame(glove, half).Controller.GetButtonState(GRIP).Scalar, 3);
             Assert.Equal(new[] { IDLE }, Pressed(glove, Idle));
 
             // A combination presses its singles too.
@@ -116,6 +118,13 @@ namespace CytaZo.Tests
             Bind(app, glove, GRIP_AND_TRIGGER, gripAndTrigger);
             Assert.Equal(new[] { GRIP, TRIGGER, GRIP_AND_TRIGGER }, Pressed(glove, gripAndTrigger));
             Assert.Equal(new[] { GRIP }, Pressed(glove, Grip));
+
+            // Pinch is predicted only while its flag is on.
+            var pinch = FakeGlove.Caps(100, 900, 15, 16);
+            Bind(app, glove, PINCH, pinch);
+            Assert.Equal(new[] { PINCH }, Pressed(glove, pinch));
+            Screens.Toggle("Pinch").value = false;
+            Assert.Equal(new[] { IDLE }, Pressed(glove, pinch));
         }
 
         [Fact] public void JoystickFollowsItsPathWithDeadzoneAndDpad() => Isolated.Run(typeof(ModelTests), nameof(JoystickBody), App.NewDataFolder());

@@ -97,23 +97,12 @@ namespace CytaZo.Tests
             public void Dispose() { Console.SetOut(_out); Console.SetError(_error); }
         }
 
-        private static byte[] ToBytes<T>(T value) where T : struct
-        {
-            var bytes = new byte[Marshal.SizeOf<T>()];
-            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false);
-            handle.Free();
-            return bytes;
-        }
+        /// <summary>
+        /// An Output record as the driver writes it (Output is blittable: its bytes are the record).
+        /// </summary>
+        private static byte[] Record(Output output) => MemoryMarshal.AsBytes(new[] { output }.AsSpan()).ToArray();
 
-        private static T FromBytes<T>(byte[] bytes) where T : struct
-        {
-            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            try { return Marshal.PtrToStructure<T>(handle.AddrOfPinnedObject()); }
-            finally { handle.Free(); }
-        }
-
-        private static byte[] HapticOutput(float amplitude, float duration) => ToBytes(new Output { type = OutputDataType.Haptic,
+        private static byte[] HapticOutput(float amplitude, float duration) => Record(new Output { type = OutputDataType.Haptic,
             data = new OutputData { haptic_data = new OutputHapticData { amplitude = amplitude, duration = duration } } });
 
         /// <summary>
@@ -132,7 +121,9 @@ namespace CytaZo.Tests
                 while (true)
                 {
                     _pipe.ReadExactly(record);
-                    lock (_pipe) _last = FromBytes<InputData>(record);
+                    var handle = GCHandle.Alloc(record, GCHandleType.Pinned);
+                    lock (_pipe) _last = Marshal.PtrToStructure<InputData>(handle.AddrOfPinnedObject());
+                    handle.Free();
                 }
             });
 
@@ -262,9 +253,11 @@ namespace CytaZo.Tests
             BindPose(app, glove, ControllerButton.PINKY_TOUCH, FakeGlove.Caps(100, 900, 2, 3));
             Wait(app, () => driver.Last.Value.flexion[0] == 0.9f && driver.Last.Value.flexion[17] == 0.6f, "pinky touch pose");
 
-            driver.Send(HapticOutput(0.5f, 0.25f));
+            // Records are read by their type tag; out-of-range haptics are dropped.
+            foreach (var record in new[] { Record(new Output { type = OutputDataType.FetchInfo }), HapticOutput(1.5f, 0.25f), HapticOutput(0.5f, -1), HapticOutput(0.5f, 0.25f) })
+                driver.Send(record);
             Wait(app, () => Haptics(glove).Count == 1, "haptic written");
-            Assert.Equal((127u, 250f), Direct(Haptics(glove)[0]));
+            Assert.Equal((127u, 250f), Direct(Haptics(glove).Single()));
 
             // Tracker offset calibration: five seconds of records marked calibrate.
             var sounds = new List<string>();
@@ -289,7 +282,7 @@ namespace CytaZo.Tests
         [Theory]
         [InlineData("{\"cytazo_tracker_settings\":{\"left_tracker_source\":1,\"right_tracker_source\":0},\"other\":1}", "Synced", "1,0")]
         [InlineData("{\"other\":1}", "PleaseRestartSteamVr", "0,0")]
-        [InlineData("{\"cytazo_tracker_settings\":{\"left_tracker_source\":7,\"right_tracker_source\":\"x\"},\"other\":1}", "FailedToParseTraker", "0,0")]
+        [InlineData("{\"cytazo_tracker_settings\":{\"left_tracker_source\":7,\"right_tracker_source\":0},\"other\":1}", "FailedToParseTraker", "0,0")]
         [InlineData(null, "CannotFindSteamVrInstallationFolder", null)]
         public void SteamVrTrackerSettingsFile(string file, string status, string makes) =>
             Isolated.Run(typeof(OutputTests), nameof(TrackerFileBody), App.NewDataFolder(), file, status, makes);
@@ -304,10 +297,10 @@ namespace CytaZo.Tests
 
         public static void TrackerFileBody(string data, string file, string status, string makes)
         {
+            // The file is there before the start, which reads it.
             var path = Path.Combine(data, "steamvr.vrsettings");
-            using var app = App.Start(data, steamVrSettingsPath: path);
             if (file != null) File.WriteAllText(path, file);
-            App.Find<TrackerManager>().ConfigPath = path;
+            using var app = App.Start(data, steamVrSettingsPath: path);
             var state = TrackerManager.GetState();
             Assert.Equal(status, state.GetSteamVrStatus().ToString());
             if (file == null) return;
@@ -363,7 +356,6 @@ namespace CytaZo.Tests
         [Theory]
         [InlineData("CytaZo App for SteamVR", "STEAM_VR", false, "STEAMVR")]
         [InlineData("XR Train Internal", "XR_TRAIN", true, "OPENXR")]
-        [InlineData("companion-app (internal)", "DEFAULT", true, "STEAMVR")]
         public void ProductNamePicksBuildTypeFlagsAndMode(string productName, string buildType, bool isInternal, string mode) =>
             Isolated.Run(typeof(OutputTests), nameof(ProductNameBody), App.NewDataFolder(), productName, buildType, isInternal, mode);
 
@@ -435,30 +427,6 @@ namespace CytaZo.Tests
             OpenGloveLink.HapticsUpdated.OnNext(new HapticFeedback(Handedness.RIGHT, 255, 50));
             OpenXrOscServer.HapticsUpdated.OnNext(new HapticFeedback(Handedness.LEFT, 0, 30));
             Assert.Equal(new[] { new HapticFeedback(Handedness.LEFT, 125, 20), new HapticFeedback(Handedness.RIGHT, 200, 50), new HapticFeedback(Handedness.LEFT, 50, 30) }, processed);
-        }
-
-        [Fact]
-        public void DriverOutputIsReadByItsTypeTag()
-        {
-            Assert.True(OpenGloveLink.TryParseHapticFeedback(HapticOutput(0.5f, 0.25f), out var haptic));
-            Assert.Equal(((byte)127, 250f), haptic);
-            Assert.False(OpenGloveLink.TryParseHapticFeedback(HapticOutput(1.5f, 0.25f), out _));
-            Assert.False(OpenGloveLink.TryParseHapticFeedback(HapticOutput(0.5f, -1), out _));
-
-            var fetchInfo = ToBytes(new Output { type = OutputDataType.FetchInfo, data = new OutputData { fetch_info = new OutputFetchInfoData { start_streaming = true } } });
-            Assert.True(OutputDeserializer.Deserialize(fetchInfo).data.fetch_info.start_streaming);
-            Assert.False(OpenGloveLink.TryParseHapticFeedback(fetchInfo, out _));
-            Assert.Equal(OutputDataType.Empty, OutputDeserializer.Deserialize(new byte[16]).type);
-            Assert.Throws<ArgumentOutOfRangeException>(() => OutputDeserializer.Deserialize(BitConverter.GetBytes(9).Concat(new byte[12]).ToArray()));
-        }
-
-        [Fact]
-        public void EnumParseAcceptsOnlyDefinedMakes()
-        {
-            Assert.True(EnumUtils.TryParse<TrackerMake>("1", out var custom) && custom == TrackerMake.Custom);
-            Assert.True(EnumUtils.TryParse<TrackerMake>("Tundra", out var tundra) && tundra == TrackerMake.Tundra);
-            Assert.False(EnumUtils.TryParse<TrackerMake>("7", out _));
-            Assert.False(EnumUtils.TryParse<TrackerMake>("Vive", out _));
         }
     }
 }

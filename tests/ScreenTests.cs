@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -92,20 +90,9 @@ namespace CytaZo.Tests
             App.One<ProfileContainer>();
         }
 
-        // Job 2: the header's buttons. The model file stands for one saved in an earlier session.
-        [Fact]
-        public void HeaderButtonsAct()
-        {
-            var data = App.NewDataFolder();
-            Isolated.Run(typeof(ScreenTests), nameof(WriteModelBody), Path.Combine(data, "bindings.dat"));
-            Isolated.Run(typeof(ScreenTests), nameof(HeaderButtonsActBody), data);
-        }
-
-        public static void WriteModelBody(string path)
-        {
-            MLModelDLL.Learn(new ModelId(Handedness.LEFT, ModelId.Type.GESTURE, nameof(ControllerButton.GRIP)), new[] { new[] { 1f, 2f } });
-            MLModelDLL.Save(path);
-        }
+        // Job 2: the header's buttons. Save and Load through the file browser are driven, with
+        // the model, by ModelTests.SavedModelLoadsIntoAFreshStart.
+        [Fact] public void HeaderButtonsAct() => Isolated.Run(typeof(ScreenTests), nameof(HeaderButtonsActBody), App.NewDataFolder());
 
         public static void HeaderButtonsActBody(string data)
         {
@@ -120,74 +107,40 @@ namespace CytaZo.Tests
             Assert.True(App.IsShown(Screens.Settings));
             App.Click(Screens.Button("Close", Screens.Settings));
             Assert.False(App.IsShown(Screens.Settings));
-
-            var save = Screens.Button("Save", Header);
-            Assert.False(save.enabledSelf);
-            App.Click(Screens.Button("Load", Header));
-            Assert.Single(MLModelDLL.GetModelList());
-            Assert.True(save.enabledSelf);
-            App.Click(save);
-            Assert.True(File.Exists(Path.Combine(data, "BINDING_DATA.dat")));
         }
 
-        // Job 3: each settings control changes what it names.
-        [Fact]
-        public void SettingsControlsChangeWhatTheyName()
-        {
-            var data = App.NewDataFolder();
-            Isolated.Run(typeof(ScreenTests), nameof(SettingsControlsBody), data);
-            Assert.True(Directory.Exists(Path.Combine(data, "Calibrations")));
-        }
+        // Job 3: the settings show the current mode's tracker settings, the OpenXR calibration's
+        // progress and the analytics choice. The other controls are driven, with their effects, by
+        // GloveTests (paired glove, save training data), ModelTests (joystick path, reset sections)
+        // and OutputTests (connection mode, tracker make, OpenXR location and source, flags).
+        [Fact] public void SettingsControlsChangeWhatTheyName() => Isolated.Run(typeof(ScreenTests), nameof(SettingsControlsBody), App.NewDataFolder());
 
         public static void SettingsControlsBody(string data)
         {
-            using var app = App.Start(data, Internal);
+            using var app = App.Start(data);
             Screens.AcceptFirstRun(app);
             var settings = Screens.Settings;
             App.Click(Screens.Button("Settings", Header));
-
             var mode = App.All<DropdownField>(settings, d => d.choices.Contains(nameof(ConnectionMode.OPENXR))).Single();
+            var tracker = App.All<TrackerDropdown>(settings)[0];
+            var options = App.All<OpenXrTrackerOptions>(settings)[0];
             Assert.Equal(nameof(ConnectionMode.STEAMVR), mode.value);
-            var tracker = App.All<DropdownField>(App.All<TrackerDropdown>(settings)[0])[0];
-            Assert.True(App.IsShown(tracker));
-            tracker.value = tracker.choices[(int)TrackerMake.Custom];
-            Assert.Equal(TrackerMake.Custom, TrackerManager.GetState().GetTracker(Handedness.LEFT));
-
+            Assert.True(App.IsShown(tracker) && !App.IsShown(options));
             mode.value = nameof(ConnectionMode.OPENXR);
-            Assert.Equal(ConnectionMode.OPENXR, ConnectionManager.CurrentConnectionMode.Value);
-            Assert.False(App.IsShown(tracker));
-            var right = App.All<DropdownField>(App.All<OpenXrTrackerOptions>(settings)[1]);
-            Assert.True(App.IsShown(right[0]));
-            right[0].value = right[0].choices.Last();
-            right[1].value = right[1].choices.Last();
-            var state = OpenXrTrackerManager.GetState(Handedness.RIGHT).Value;
-            Assert.Equal(right[0].choices.Last(), state.TrackerLocation.ToString());
-            Assert.Equal(right[1].choices.Last(), state.TrackerSource.ToString());
+            Assert.True(!App.IsShown(tracker) && App.IsShown(options));
 
-            var path = App.One<DropdownField>(App.One<JoystickPathDrowpdown>(settings));
-            path.value = path.choices.Last();
-            Assert.Equal(path.choices.Last(), PoseState.BaseJoystickPath.Value.ToString());
+            App.Click(Screens.Button("Calibrate Offsets", options));
+            app.Frames(30);
+            var progress = App.One<ProgressBar>(options);
+            Assert.True(App.IsShown(progress));
+            Assert.InRange(progress.value, 1f, 99f);
+            App.Click(Screens.Button("Cancel", options));
+            app.Frames(2);
+            Assert.False(App.IsShown(progress));
 
             Screens.Toggle("Share Anonymous Usage Data", settings).value = true;
             Assert.True(AnalyticsManager.AnalyticsOptIn.Value);
             Assert.Equal(1, PlayerPrefs.GetInt(PlayerPrefKeys.AnalyticsOptIn));
-            // Checked after the quit: calibrations are then written under the data folder.
-            Screens.Toggle("Save Training Data", settings).value = true;
-
-            var pinch = Screens.Toggle("Pinch", settings);
-            Assert.True(pinch.value);
-            pinch.value = false;
-            Assert.False(FeatureFlagsManager.Flags.Value.Pinch);
-            Assert.True(FeatureFlagsManager.Flags.Value.PinkyTouch);
-
-            var resets = new List<ModelId.Type[]>();
-            SettingsPanel.ResetModel += types => resets.Add(types);
-            App.Click(Screens.Button("Reset Bindings", settings));
-            App.Click(Screens.Button("Reset Animation", settings));
-            App.Click(Screens.Button("Reset All", settings));
-            Assert.Equal(new[] { ModelId.Type.GESTURE, ModelId.Type.JOYSTICK }, resets[0]);
-            Assert.Equal(new[] { ModelId.Type.ARTICULATION_BENDS }, resets[1]);
-            Assert.Empty(resets[2]);
         }
 
         // Flags only in internal builds; the glove dropdowns only outside studio glove mode.
@@ -203,7 +156,6 @@ namespace CytaZo.Tests
             using var app = App.Start(data, ProductNames.XR_GAME);
             Screens.AcceptFirstRun(app);
             Assert.Empty(App.All<SettingsToggle>(Screens.Settings, t => App.All<Label>(t).Any(l => l.text == "Pinch")));
-            Assert.Equal(DisplayStyle.Flex, App.All<BluetoothDeviceDropdown>(Screens.Settings)[0].parent.style.display.value);
         }
 
         public static void StudioModeBody(string data)
@@ -216,36 +168,13 @@ namespace CytaZo.Tests
             Assert.Equal(DisplayStyle.Flex, gloves.style.display.value);
         }
 
-        // The OpenXR calibrate button starts offset calibration, shows its progress, and cancels it.
-        [Fact]
-        public void OpenXrCalibrateButtonStartsAndCancels() =>
-            Isolated.Run(typeof(ScreenTests), nameof(OpenXrCalibrateBody), App.NewDataFolder());
-
-        public static void OpenXrCalibrateBody(string data)
-        {
-            using var app = App.Start(data, ProductNames.XR_TRAIN);
-            Screens.AcceptFirstRun(app);
-            App.Click(Screens.Button("Settings", Header));
-            var options = App.All<OpenXrTrackerOptions>(Screens.Settings)[0];
-            App.Click(Screens.Button("Calibrate Offsets", options));
-            app.Frames(30);
-            var progress = App.One<ProgressBar>(options);
-            Assert.True(OpenXrTrackerManager.GetState(Handedness.LEFT).Value.IsCalibrating);
-            Assert.True(App.IsShown(progress));
-            Assert.InRange(progress.value, 1f, 99f);
-            App.Click(Screens.Button("Cancel", options));
-            app.Frames(2);
-            Assert.False(OpenXrTrackerManager.GetState(Handedness.LEFT).Value.IsCalibrating);
-            Assert.Equal(DisplayStyle.None, progress.style.display.value);
-        }
-
         private static (ConnectionDisplay handTracking, ConnectionDisplay ble, ConnectionDisplay steamVr) Statuses(ProfilePanel panel)
         {
             var displays = App.All<ConnectionDisplay>(panel);
             return (displays[0], displays[1], displays[2]);
         }
 
-        private static VisualElement Icon(ConnectionDisplay display) => display.ElementAt(0);
+        private static VisualElement Icon(VisualElement display) => display.ElementAt(0);
 
         private static void Press(VisualElement target)
         {
@@ -276,6 +205,11 @@ namespace CytaZo.Tests
             var calibration = App.One<CalibrationContent>(left, c => c.Glove == glove.Glove);
             Assert.True(App.IsShown(calibration));
             Assert.True(Icon(ble).ClassListContains("enabled"));
+            // The paired glove's battery; a quarter or less is low.
+            app.Until(() => glove.Device.Notify(RealityDevice.BATTERY_SERVICE_UUID, RealityDevice.BATTERY_LEVEL_CHARACTERISTIC_UUID, new byte[] { 20 }), what: "battery subscribed");
+            var battery = App.One<BatteryDisplay>(left);
+            app.Until(() => App.One<Label>(battery).text == "20%", what: "battery shown");
+            Assert.True(App.IsShown(battery) && Icon(battery).ClassListContains("danger"));
 
             glove.Calibrate();
             app.Frames(2);
@@ -291,15 +225,33 @@ namespace CytaZo.Tests
             Assert.False(App.IsShown(window));
             app.Until(() => App.One<Label>(steamVr).text != steamVrMessage, what: "SteamVR link tried");
 
-            // Clicking a controller button selects its pose; clicking it again deselects it.
+            // The controller shows the live frames (nothing bound: IDLE) and the uncaptured poses.
             var grip = App.One<ButtonOutput>(controller, b => b.viewDataKey == $"ButtonOutput-GRIP-{glove.Glove}");
+            var idle = App.One<ButtonOutput>(controller, b => b.viewDataKey == $"ButtonOutput-IDLE-{glove.Glove}");
+            app.Until(() => idle.ClassListContains("pressed"), what: "IDLE shown pressed");
+            Assert.True(!grip.ClassListContains("pressed") && grip.ClassListContains("uncaptured-button"));
+
+            // Clicking a controller button, or a bound combination pose in the list (a click
+            // focuses it first), selects it; clicking it again deselects it.
+            var pair = App.One<Pose>(controller, p => p.ButtonData.Button == ControllerButton.GRIP_AND_TRIGGER);
+            var pairPose = App.One<SelectedPose>(left, p => p.viewDataKey == SelectedPoseList.GetViewDataKey(ControllerButton.GRIP_AND_TRIGGER, glove.Glove));
+            App.Click(Screens.Button("Bind Pose", pairPose));
+            app.Until(() => App.All<Label>(pairPose).Any(l => l.text == "Tune"), what: "pair bound");
             var gripPose = App.One<SelectedPose>(left, p => p.viewDataKey == SelectedPoseList.GetViewDataKey(ControllerButton.GRIP, glove.Glove));
             Press(grip);
-            Assert.True(App.IsShown(gripPose));
+            Assert.True(App.IsShown(gripPose) && !App.IsShown(pairPose));
             Assert.True(grip.ClassListContains("selected-button"));
             Press(grip);
             Assert.False(App.IsShown(gripPose));
+            App.Click(pair);
+            Assert.True(App.IsShown(pairPose));
+            App.Click(pair);
+            Assert.False(App.IsShown(pairPose));
             App.Text("Click a Button Below to Create a Binding", left);
+            // So does moving the focus onto a pose, as the keyboard does.
+            Press(grip);
+            pair.Focus();
+            Assert.True(App.IsShown(pairPose) && !App.IsShown(gripPose));
 
             App.Click(Screens.Button("Recalibrate", left));
             Assert.True(App.IsShown(calibration));

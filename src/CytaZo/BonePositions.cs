@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 namespace CytaZo
@@ -19,9 +16,6 @@ namespace CytaZo
     /// </summary>
     public class BonePositions : IBonePositions
     {
-        private static readonly IReadOnlyDictionary<Bone, Vector3> Placeholders =
-            Enum.GetValues(typeof(Bone)).Cast<Bone>().ToDictionary(bone => bone, _ => Vector3.zero);
-
-        public Vector3 GetLocalPosition(Handedness handedness, Bone bone) => Placeholders[bone];
+        public Vector3 GetLocalPosition(Handedness handedness, Bone bone) => Vector3.zero;
     }
 }

@@ -15,8 +15,6 @@ namespace CytaZo
             _states = states;
         }
 
-        public IEnumerable<ProfileGlove> Gloves => _states.Keys;
-
         public bool HasPoseState(ProfileGlove glove) => glove != null && _states.ContainsKey(glove);
 
         public IEnumerable<T> GetPoseState(ProfileGlove glove) => _states[glove];
@@ -59,8 +57,6 @@ namespace CytaZo
         public bool IsPoseStartCapturingEvent() => Type == CaptureEventType.START_CAPTURING;
 
         public bool IsPoseCapturedEvent() => Type == CaptureEventType.CAPTURED;
-
-        public override string ToString() => _isForEveryGlove ? $"{Type}" : $"{Type} {_glove}";
     }
 
     /// <summary>

@@ -45,7 +45,8 @@ namespace CytaZo
         private readonly IReadOnlyDictionary<ControllerButton, ButtonState> _buttonStates;
 
         /// <summary>
-        /// True while the hand is being trained, so its poses are not sent as controller input.
+        /// True while the hand's articulation window is open, so its poses are not sent as controller
+        /// input.
         /// </summary>
         public bool IsControllerOutputDisabled { get; }
 

@@ -176,13 +176,8 @@ namespace CytaZo
 
         private void StartPoseCapture(ProfileGloveButton button)
         {
-            if (!_gloves.TryGetValue(button.Glove, out var state))
-            {
-                Debug.LogWarning($"Cannot capture {button}: no frames from that glove yet");
-                return;
-            }
             Debug.Log($"Capturing pose {button}");
-            state.PoseCapture = new Capture
+            _gloves[button.Glove].PoseCapture = new Capture
             {
                 Model = PoseModel(button.Glove.Handedness, button.Button),
                 FrameCount = PoseCaptureFrames,
@@ -219,10 +214,6 @@ namespace CytaZo
         private void UnbindPose(ProfileGloveButton button)
         {
             Debug.Log($"Unbinding pose {button}");
-            if (_gloves.TryGetValue(button.Glove, out var state) && state.PoseCapture?.Button == button)
-            {
-                state.PoseCapture = null;
-            }
             MLModelDLL.Forget(PoseModel(button.Glove.Handedness, button.Button));
             UpdateSelectedFeatures(button.Glove.Handedness);
             PublishPoseStates(new PoseEvent(CaptureEventType.REMOVED, button));
@@ -256,9 +247,9 @@ namespace CytaZo
                     Mathf.Min(100f, heldFrames * 100f / HeldFramesForFullProgress));
             }
 
-            // Output is held back while the hand is being trained.
-            var isTraining = _isWindowOpen.GetValueOrDefault(handedness) || state.PoseCapture != null || state.AnimationCapture != null;
-            return new ControllerInputState(buttonStates, isTraining);
+            // Output is held back while the hand's articulation window is open (it opens itself for
+            // an animation capture): the fingers go through the animations there, not the poses.
+            return new ControllerInputState(buttonStates, _isWindowOpen.GetValueOrDefault(handedness));
         }
 
         /// <summary>
@@ -284,11 +275,7 @@ namespace CytaZo
 
         private void StartAnimationCapture(ProfileGloveCapturable<AnimationKey> capturable)
         {
-            if (!_gloves.TryGetValue(capturable.Glove, out var state) || !ReferenceAnimations.Has(capturable.Id.Label))
-            {
-                Debug.LogWarning($"Cannot capture animation {capturable}");
-                return;
-            }
+            var state = _gloves[capturable.Glove];
             var handedness = capturable.Glove.Handedness;
             if (_flags.ResetArticulationsOnCapture)
             {
@@ -364,7 +351,7 @@ namespace CytaZo
                 for (var i = 0; i < Bones.Length; i++)
                 {
                     var rotation = Normalized(predicted[i * 4], predicted[i * 4 + 1], predicted[i * 4 + 2], predicted[i * 4 + 3]);
-                    rotations[Bones[i]] = ReferenceAnimations.Multiply(rotation, rotations[Bones[i]]);
+                    rotations[Bones[i]] = rotation * rotations[Bones[i]];
                 }
             }
             return rotations == null ? BoneTransforms.Undefined : ToBoneTransforms(rotations);

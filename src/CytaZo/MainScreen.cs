@@ -7,8 +7,8 @@ namespace CytaZo
     /// <summary>
     /// Runs the menu flow on the document's root: the EULA until it is acknowledged, the early
     /// access notice right after it in builds that flag it, the analytics consent until it is
-    /// answered, then the main screen. The header stays on top throughout, with its buttons hidden
-    /// while a first-run window is up.
+    /// answered, then the main screen. The header stays at the top throughout, with its buttons
+    /// hidden while a first-run window is up.
     /// </summary>
     [RequireComponent(typeof(UIDocument))]
     public class MainScreen : MonoBehaviour
@@ -20,7 +20,6 @@ namespace CytaZo
 
         private VisualElement _root;
         private ScreenHeader _header;
-        private ProfileContainer _profileContainer;
         private SettingsPanel _settingsPanel;
         private Action _disposeWindow;
 
@@ -128,8 +127,7 @@ namespace CytaZo
         private void ShowMainScreen()
         {
             Debug.Log("Showing main screen");
-            _profileContainer = new ProfileContainer(CalibrationState);
-            _root.Add(_profileContainer);
+            _root.Add(new ProfileContainer(CalibrationState));
             _settingsPanel = new SettingsPanel();
             _root.Add(_settingsPanel);
             _header.SetButtonsVisiblity(true);

@@ -27,8 +27,6 @@ namespace CytaZo
 
         public string AdvertisingName;
 
-        [SerializeField] private BleManager _bleManager;
-
         /// <summary>
         /// Example: address 26 gives "0x1A", as in RealityGloveState.
         /// </summary>
@@ -50,17 +48,7 @@ namespace CytaZo
 
         public Vector3 GyroscopeReport { get; private set; }
 
-        private BleManager Manager
-        {
-            get
-            {
-                if (_bleManager == null)
-                {
-                    _bleManager = GetComponentInParent<BleManager>();
-                }
-                return _bleManager;
-            }
-        }
+        private BleManager Manager => GetComponentInParent<BleManager>();
 
         public void OnConnect(ulong deviceId)
         {

@@ -40,24 +40,24 @@ namespace CytaZo
             switch (label)
             {
                 case BASIC:
-                    rotations[Bone.ThumbMetacarpal] = AngleAxis(side * Mathf.Lerp(THUMB_OPEN_DEGREES, THUMB_CLOSED_DEGREES, progress), Vector3.up);
-                    rotations[Bone.ThumbProximal] = AngleAxis(THUMB_PROXIMAL_BEND_DEGREES * progress, SliderCalculator.BEND_AXIS);
-                    rotations[Bone.ThumbDistal] = AngleAxis(FINGER_BEND_DEGREES * progress, SliderCalculator.BEND_AXIS);
+                    rotations[Bone.ThumbMetacarpal] = Quaternion.AngleAxis(side * Mathf.Lerp(THUMB_OPEN_DEGREES, THUMB_CLOSED_DEGREES, progress), Vector3.up);
+                    rotations[Bone.ThumbProximal] = Quaternion.AngleAxis(THUMB_PROXIMAL_BEND_DEGREES * progress, SliderCalculator.BEND_AXIS);
+                    rotations[Bone.ThumbDistal] = Quaternion.AngleAxis(FINGER_BEND_DEGREES * progress, SliderCalculator.BEND_AXIS);
                     rotations[Bone.ThumbTip] = rotations[Bone.ThumbDistal];
                     foreach (var finger in Fingers)
                     {
                         // Every bone past the metacarpal bends, so each bend slider follows progress.
                         foreach (var bone in Digits.Bones[finger].Skip(1))
                         {
-                            rotations[bone] = AngleAxis(FINGER_BEND_DEGREES * progress, SliderCalculator.BEND_AXIS);
+                            rotations[bone] = Quaternion.AngleAxis(FINGER_BEND_DEGREES * progress, SliderCalculator.BEND_AXIS);
                         }
                     }
                     break;
                 case SPLAY:
-                    rotations[Bone.ThumbMetacarpal] = AngleAxis(THUMB_SPLAY_DEGREES * progress, SliderCalculator.THUMB_SPLAY_AXIS);
+                    rotations[Bone.ThumbMetacarpal] = Quaternion.AngleAxis(THUMB_SPLAY_DEGREES * progress, SliderCalculator.THUMB_SPLAY_AXIS);
                     foreach (var finger in Fingers)
                     {
-                        var splay = AngleAxis(SliderCalculator.InverseFingerSplay(finger, handedness, progress), SliderCalculator.FINGER_SPLAY_AXIS);
+                        var splay = Quaternion.AngleAxis(SliderCalculator.InverseFingerSplay(finger, handedness, progress), SliderCalculator.FINGER_SPLAY_AXIS);
                         foreach (var bone in Digits.Bones[finger].Skip(1))
                         {
                             rotations[bone] = splay;
@@ -68,28 +68,6 @@ namespace CytaZo
                     throw new ArgumentException($"No reference animation for {label}");
             }
             return rotations;
-        }
-
-        /// <summary>
-        /// A rotation of degrees around a unit axis.
-        /// </summary>
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
-        {
-            var half = degrees * Mathf.PI / 360f;
-            var sin = MathF.Sin(half);
-            return new Quaternion(axis.x * sin, axis.y * sin, axis.z * sin, MathF.Cos(half));
-        }
-
-        /// <summary>
-        /// The rotation b followed by a.
-        /// </summary>
-        public static Quaternion Multiply(Quaternion a, Quaternion b)
-        {
-            return new Quaternion(
-                a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-                a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
-                a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
-                a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace CytaZo
 {
     public static class MLModelDLL
     {
-        public const string IDLE_LABEL = "IDLE";
+        private const string IDLE_LABEL = "IDLE";
 
         /// <summary>The nearest captured frames a regression averages.</summary>
         private const int NEIGHBOURS = 3;
@@ -91,8 +91,7 @@ namespace CytaZo
         /// <summary>Replaces every model with those of the file.</summary>
         public static void Load(string path)
         {
-            // An empty file holds no models.
-            var models = JsonConvert.DeserializeObject<List<Model>>(File.ReadAllText(path)) ?? new List<Model>();
+            var models = JsonConvert.DeserializeObject<List<Model>>(File.ReadAllText(path));
             Models.Clear();
             Models.AddRange(models);
             RaiseModelsChanged();

@@ -155,6 +155,13 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            var length = MathF.Sqrt(axis.x * axis.x + axis.y * axis.y + axis.z * axis.z);
+            var sin = MathF.Sin(angle * Mathf.Deg2Rad * 0.5f) / length;
+            return new Quaternion(axis.x * sin, axis.y * sin, axis.z * sin, MathF.Cos(angle * Mathf.Deg2Rad * 0.5f));
+        }
+
         public static Quaternion operator *(Quaternion lhs, Quaternion rhs) => new Quaternion(
             lhs.w * rhs.x + lhs.x * rhs.w + lhs.y * rhs.z - lhs.z * rhs.y,
             lhs.w * rhs.y + lhs.y * rhs.w + lhs.z * rhs.x - lhs.x * rhs.z,

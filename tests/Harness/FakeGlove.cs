@@ -51,11 +51,16 @@ namespace CytaZo.Tests
         {
             var device = BleApi.Simulator.AddGlove(Name(hand), -60, id);
             var choice = $"{Name(hand)}-0x{id:X}";
-            DropdownField Dropdown() => App.One<DropdownField>(App.All<BluetoothDeviceDropdown>(where: d => App.All<Label>(d).Any(l => l.text == $"{hand} BLE Glove")).Single());
-            app.Until(() => Dropdown().choices.Contains(choice), what: "glove listed");
-            Dropdown().value = choice;
+            app.Until(() => Dropdown(hand).choices.Contains(choice), what: "glove listed");
+            Dropdown(hand).value = choice;
             return Reconnect(app, hand, id, device);
         }
+
+        /// <summary>
+        /// The settings' Bluetooth glove dropdown of the hand.
+        /// </summary>
+        public static DropdownField Dropdown(Handedness hand) =>
+            App.One<DropdownField>(App.All<BluetoothDeviceDropdown>(where: d => App.All<Label>(d).Any(l => l.text == $"{hand} BLE Glove")).Single());
 
         /// <summary>
         /// After a restart a paired glove reconnects once it advertises.

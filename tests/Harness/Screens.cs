@@ -11,9 +11,9 @@ namespace CytaZo.Tests
     {
         /// <summary>
         /// Clicks through the first-run windows (EULA Accept, Early Access Accept where the build
-        /// shows it, an analytics answer and Continue) and waits for the main screen.
+        /// shows it, No to analytics and Continue) and waits for the main screen.
         /// </summary>
-        public static void AcceptFirstRun(App app, bool optIn = false)
+        public static void AcceptFirstRun(App app)
         {
             app.Until(() => App.All<EulaWindow>().Count == 1, what: "EULA window");
             App.Click(Button("Accept", App.One<EulaWindow>()));
@@ -24,7 +24,7 @@ namespace CytaZo.Tests
                 app.Frames(1);
             }
             var consent = App.One<AnalyticsConsent>();
-            App.Click(Button(optIn ? "Yes, I agree" : "No, thanks", consent));
+            App.Click(Button("No, thanks", consent));
             App.Click(Button("Continue", consent));
             app.Until(() => App.All<ProfileContainer>().Count == 1, what: "main screen");
         }
