@@ -286,6 +286,8 @@ namespace CytaZo.Tests
             }, what: "studio glove calibrating");
             OpenSDKReceiver.Publish(new GloveSensorData(glove, 1, 0, caps, orientation));
             Assert.True(Icon(handTracking).ClassListContains("enabled"));
+            // Once the server's data stops, the glove counts as gone again.
+            app.Until(() => !Icon(handTracking).ClassListContains("enabled"), HandEngineConnectionState.DataTimeoutFrames + 5, "hand tracking lost");
         }
     }
 }
