@@ -71,7 +71,7 @@ public static class BleApi
             var glove = Simulator.Find(deviceId);
             if (glove == null || !glove.IsOn)
             {
-                SetError($"Could not connect to device 0x{deviceId:X}: not found");
+                s_lastError = $"Could not connect to device 0x{deviceId:X}: not found";
                 result = ConnectionState.DISCONNECTED;
             }
             else
@@ -215,15 +215,10 @@ public static class BleApi
         var glove = Simulator.Find(deviceId);
         if (glove == null || !glove.IsConnected)
         {
-            SetError($"Cannot {action} device 0x{deviceId:X}: not connected");
+            s_lastError = $"Cannot {action} device 0x{deviceId:X}: not connected";
             return null;
         }
         return glove;
-    }
-
-    private static void SetError(string message)
-    {
-        s_lastError = message;
     }
 
     /// <summary>The simulated Bluetooth surroundings: the gloves in range.</summary>

@@ -18,25 +18,11 @@ namespace CytaZo.Tests
         private static readonly float[] Idle = FakeGlove.Caps(100);
         private static readonly float[] Grip = FakeGlove.Caps(100, 900, 0, 1, 2, 3, 4);
 
-        /// <summary>
-        /// The glove's last frame after holding the capacitances.
-        /// </summary>
-        private static DataFrame Frame(FakeGlove glove, float[] caps, int frames = 3)
-        {
-            DataFrame last = null;
-            using var subscription = MLModelManager.GloveDataFrames.GetGloveStream(glove.Glove).Subscribe(df => last = df);
-            glove.Hold(caps, frames);
-            return last;
-        }
-
         private static ControllerButton[] Pressed(FakeGlove glove, float[] caps)
         {
-            var controller = Frame(glove, caps).Controller;
+            var controller = glove.Frame(caps).Controller;
             return Enum.GetValues<ControllerButton>().Where(controller.IsPressed).ToArray();
         }
-
-        private static SelectedPose Pose(FakeGlove glove, ControllerButton button) =>
-            App.One<SelectedPose>(where: p => p.viewDataKey == SelectedPoseList.GetViewDataKey(button, glove.Glove));
 
         private static PoseControllerButton State(FakeGlove glove, ControllerButton button)
         {
@@ -59,7 +45,7 @@ namespace CytaZo.Tests
         private static void Bind(App app, FakeGlove glove, ControllerButton button, Func<float, float[]> caps)
         {
             glove.Hold(caps(0));
-            App.Click(Screens.Button("Bind Pose", Pose(glove, button)));
+            App.Click(Screens.Button("Bind Pose", glove.Pose(button)));
             app.Until(() => glove.Send(caps(State(glove, button).CaptureProgress / 100)) && State(glove, button).State == PoseCaptureStatus.CAPTURED, what: $"{button} captured");
         }
 
@@ -90,12 +76,8 @@ namespace CytaZo.Tests
             // Selecting GRIP on the controller shows its panel.
             glove.Hold(Grip);
             var output = App.One<ButtonOutput>(where: b => b.viewDataKey == $"ButtonOutput-GRIP-{glove.Glove}");
-            using (var press = MouseDownEvent.GetPooled())
-            {
-                press.target = output;
-                output.SendEvent(press);
-            }
-            var pose = Pose(glove, GRIP);
+            App.Press(output);
+            var pose = glove.Pose(GRIP);
             Assert.True(App.IsShown(pose));
             App.Click(Screens.Button("Bind Pose", pose));
             glove.Hold(Grip, 10);
@@ -104,13 +86,13 @@ namespace CytaZo.Tests
             app.Until(() => State(glove, GRIP).State == PoseCaptureStatus.CAPTURED, what: "GRIP captured");
 
             Assert.Equal(new[] { GRIP }, Pressed(glove, Grip));
-            var gripState = Frame(glove, Grip, 60).Controller.GetButtonState(GRIP);
+            var gripState = glove.Frame(Grip, 60).Controller.GetButtonState(GRIP);
             Assert.Equal(1f, gripState.Scalar, 3);
             Assert.Equal(100f, gripState.HeldProgress);
             var half = FakeGlove.Caps(100, 500, 0, 1, 2, 3, 4);
-            Assert.Equal(0.5f, Frame(glove, half).Controller.GetButtonState(GRIP).Scalar, 3);
+            Assert.Equal(0.5f, glove.Frame(half).Controller.GetButtonState(GRIP).Scalar, 3);
             App.One<Slider>(App.One<ScalarSensitivitySlider>(pose)).value = 1.6f;
-            Assert.Equal(0.8f, Frame(glove, half).Controller.GetButtonState(GRIP).Scalar, 3);
+            Assert.Equal(0.8f, glove.Frame(half).Controller.GetButtonState(GRIP).Scalar, 3);
             Assert.Equal(new[] { IDLE }, Pressed(glove, Idle));
 
             // A combination presses its singles too.
@@ -135,7 +117,7 @@ namespace CytaZo.Tests
             // The thumb on the stick, two sensors following the stick.
             static float[] Stick(Vector2 axes) =>
                 Enumerable.Range(0, FakeGlove.SensorCount).Select(i => i == 0 ? 500 + 400 * axes.x : i == 1 ? 500 + 400 * axes.y : i == 10 ? 900f : 100f).ToArray();
-            Vector2 Axes(float x, float y) => Frame(glove, Stick(new Vector2(x, y))).Controller.GetButtonState(JOYSTICK_AXES).Axes;
+            Vector2 Axes(float x, float y) => glove.Frame(Stick(new Vector2(x, y))).Controller.GetButtonState(JOYSTICK_AXES).Axes;
 
             Bind(app, glove, IDLE, Idle);
             MLModelManager.PoseCaptureFrames = 120;
@@ -147,9 +129,9 @@ namespace CytaZo.Tests
             var down = Axes(0, -0.6f);
             Assert.InRange(down.y, -0.8f, -0.4f);
             Assert.Equal(Vector2.zero, Axes(0.02f, 0));
-            Assert.Equal(Vector2.zero, Frame(glove, Idle).Controller.GetButtonState(JOYSTICK_AXES).Axes);
+            Assert.Equal(Vector2.zero, glove.Frame(Idle).Controller.GetButtonState(JOYSTICK_AXES).Axes);
 
-            var config = Pose(glove, JOYSTICK_AXES);
+            var config = glove.Pose(JOYSTICK_AXES);
             App.One<Toggle>(App.One<JoystickDpadToggle>(config)).value = true;
             Assert.Equal(new Vector2(1, 0), Axes(0.7f, 0.2f));
             App.One<Slider>(App.One<DeadzoneSlider>(config)).value = 0.8f;
@@ -163,7 +145,7 @@ namespace CytaZo.Tests
             using var app = FakeGlove.StartCalibrated(data, out var glove);
             Bind(app, glove, IDLE, Idle);
             Bind(app, glove, GRIP, Grip);
-            App.Click(App.All<UiButton>(Pose(glove, GRIP), b => b.ClassListContains("danger")).Single());
+            App.Click(App.All<UiButton>(glove.Pose(GRIP), b => b.ClassListContains("danger")).Single());
             Assert.Equal(PoseCaptureStatus.UNCAPTURED, State(glove, GRIP).State);
             Assert.Equal(new[] { IDLE }, Pressed(glove, Grip));
 
@@ -172,12 +154,12 @@ namespace CytaZo.Tests
             App.Click(Screens.Button("Reset Bindings", Screens.Settings));
             Assert.Equal((PoseCaptureStatus.UNCAPTURED, PoseCaptureStatus.UNCAPTURED), (State(glove, GRIP).State, State(glove, IDLE).State));
             Assert.Equal(PoseCaptureStatus.CAPTURED, Animation(glove).State);
-            Assert.True(Frame(glove, Idle).BoneTransforms.IsDefined);
+            Assert.True(glove.Frame(Idle).BoneTransforms.IsDefined);
 
             Bind(app, glove, GRIP, Grip);
             App.Click(Screens.Button("Reset Animation", Screens.Settings));
             Assert.Equal(PoseCaptureStatus.UNCAPTURED, Animation(glove).State);
-            Assert.False(Frame(glove, Idle).BoneTransforms.IsDefined);
+            Assert.False(glove.Frame(Idle).BoneTransforms.IsDefined);
             Assert.Equal(PoseCaptureStatus.CAPTURED, State(glove, GRIP).State);
 
             App.Click(Screens.Button("Reset All", Screens.Settings));
@@ -224,25 +206,25 @@ namespace CytaZo.Tests
             using var app = FakeGlove.StartCalibrated(data, out var glove);
             // Opened once calibrated, as no animation is captured yet.
             app.Until(() => ArticulationProfileWindow.WindowOpenStatus[Handedness.LEFT].Value, what: "window open");
-            Assert.False(Frame(glove, Idle).BoneTransforms.IsDefined);
+            Assert.False(glove.Frame(Idle).BoneTransforms.IsDefined);
 
             App.Click(Screens.Button("Start Capture", Window));
-            var capturing = Frame(glove, FakeGlove.Caps(0), 10);
+            var capturing = glove.Frame(FakeGlove.Caps(0), 10);
             Assert.Equal(PoseCaptureStatus.CAPTURING, Animation(glove).State);
             Assert.True(capturing.BoneTransforms.IsDefined && capturing.Controller.IsControllerOutputDisabled);
             App.Click(Screens.Button("Capturing", Window));
             Assert.Equal(PoseCaptureStatus.UNCAPTURED, Animation(glove).State);
-            Assert.False(Frame(glove, Idle).BoneTransforms.IsDefined);
+            Assert.False(glove.Frame(Idle).BoneTransforms.IsDefined);
 
             CaptureBasic(app, glove);
             app.Frames(1);
             Assert.False(ArticulationProfileWindow.WindowOpenStatus[Handedness.LEFT].Value);
             Assert.False(App.IsShown(Window));
-            var quarter = Frame(glove, FakeGlove.Caps(250));
+            var quarter = glove.Frame(FakeGlove.Caps(250));
             Assert.True(quarter.BoneTransforms.IsDefined);
             Assert.InRange(quarter.Sliders.IndexBend1, 0.15f, 0.35f);
-            Assert.InRange(Frame(glove, FakeGlove.Caps(750)).Sliders.PinkyBend2, 0.65f, 0.85f);
-            Assert.False(Frame(glove, Idle).Controller.IsControllerOutputDisabled);
+            Assert.InRange(glove.Frame(FakeGlove.Caps(750)).Sliders.PinkyBend2, 0.65f, 0.85f);
+            Assert.False(glove.Frame(Idle).Controller.IsControllerOutputDisabled);
         }
 
         [Fact] public void BarChartMarksTheSelectedSensorsOfAPressedScalarButton() => Isolated.Run(typeof(ModelTests), nameof(BarChartBody), App.NewDataFolder());

@@ -51,13 +51,6 @@ namespace CytaZo.Tests
 
         private static (uint, float) Direct(HapticPacket packet) => (packet.Direct.WaveformAmplitude, packet.Direct.WaveformDuration);
 
-        private static DataFrame Frame(FakeGlove glove, float[] caps)
-        {
-            DataFrame last = null;
-            using (MLModelManager.GloveDataFrames.GetGloveStream(glove.Glove).Subscribe(df => last = df)) glove.Hold(caps);
-            return last;
-        }
-
         /// <summary>
         /// Start Capture in the articulation window, which opens once the glove is calibrated.
         /// </summary>
@@ -66,14 +59,13 @@ namespace CytaZo.Tests
             glove.Hold(FakeGlove.Caps(0));
             app.Until(() => ArticulationProfileWindow.WindowOpenStatus[Handedness.LEFT].Value, what: "animation window");
             App.Click(Screens.Button("Start Capture", App.All<ArticulationProfileWindow>(where: w => App.IsShown(w)).Single()));
-            app.Until(() => Frame(glove, FakeGlove.Caps(500)) is { BoneTransforms.IsDefined: true, Controller.IsControllerOutputDisabled: false }, what: "animation captured");
+            app.Until(() => glove.Frame(FakeGlove.Caps(500)) is { BoneTransforms.IsDefined: true, Controller.IsControllerOutputDisabled: false }, what: "animation captured");
         }
 
         private static void BindPose(App app, FakeGlove glove, ControllerButton button, float[] caps)
         {
             glove.Hold(caps);
-            var pose = App.One<SelectedPose>(where: p => p.viewDataKey == SelectedPoseList.GetViewDataKey(button, glove.Glove));
-            App.Click(Screens.Button("Bind Pose", pose));
+            App.Click(Screens.Button("Bind Pose", glove.Pose(button)));
             app.Frames(MLModelManager.PoseCaptureFrames + 2);
         }
 
@@ -240,7 +232,7 @@ namespace CytaZo.Tests
 
             // REALITY scaling of the sliders with the settings file's plain values (scalings 1).
             CaptureAnimation(app, glove);
-            var s = Frame(glove, FakeGlove.Caps(250)).Sliders;
+            var s = glove.Frame(FakeGlove.Caps(250)).Sliders;
             Assert.True(s.IndexBend1 > 0);
             var expected = new[] { s.ThumbBend1, s.ThumbBend2, s.ThumbBend3, 0, 0, s.IndexBend1, s.IndexBend2, s.IndexBend3, 0,
                 s.MiddleBend1, s.MiddleBend2, s.MiddleBend3, 0, s.RingBend1, s.RingBend2, s.RingBend3, 0, s.PinkyBend1, s.PinkyBend2, s.PinkyBend3 };

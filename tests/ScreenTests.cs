@@ -176,13 +176,6 @@ namespace CytaZo.Tests
 
         private static VisualElement Icon(VisualElement display) => display.ElementAt(0);
 
-        private static void Press(VisualElement target)
-        {
-            using var press = MouseDownEvent.GetPooled();
-            press.target = target;
-            target.SendEvent(press);
-        }
-
         // Job 4: a panel goes from the connect prompt to calibrate to bind with its glove; the
         // controller selects poses; Swap Hand shows the other panel; the icons follow the links.
         [Fact]
@@ -234,14 +227,14 @@ namespace CytaZo.Tests
             // Clicking a controller button, or a bound combination pose in the list (a click
             // focuses it first), selects it; clicking it again deselects it.
             var pair = App.One<Pose>(controller, p => p.ButtonData.Button == ControllerButton.GRIP_AND_TRIGGER);
-            var pairPose = App.One<SelectedPose>(left, p => p.viewDataKey == SelectedPoseList.GetViewDataKey(ControllerButton.GRIP_AND_TRIGGER, glove.Glove));
+            var pairPose = glove.Pose(ControllerButton.GRIP_AND_TRIGGER);
             App.Click(Screens.Button("Bind Pose", pairPose));
             app.Until(() => App.All<Label>(pairPose).Any(l => l.text == "Tune"), what: "pair bound");
-            var gripPose = App.One<SelectedPose>(left, p => p.viewDataKey == SelectedPoseList.GetViewDataKey(ControllerButton.GRIP, glove.Glove));
-            Press(grip);
+            var gripPose = glove.Pose(ControllerButton.GRIP);
+            App.Press(grip);
             Assert.True(App.IsShown(gripPose) && !App.IsShown(pairPose));
             Assert.True(grip.ClassListContains("selected-button"));
-            Press(grip);
+            App.Press(grip);
             Assert.False(App.IsShown(gripPose));
             App.Click(pair);
             Assert.True(App.IsShown(pairPose));
@@ -249,7 +242,7 @@ namespace CytaZo.Tests
             Assert.False(App.IsShown(pairPose));
             App.Text("Click a Button Below to Create a Binding", left);
             // So does moving the focus onto a pose, as the keyboard does.
-            Press(grip);
+            App.Press(grip);
             pair.Focus();
             Assert.True(App.IsShown(pairPose) && !App.IsShown(gripPose));
 

@@ -32,7 +32,7 @@ namespace CytaZo
         public ControllerButtonDisplayData(ControllerButton button)
         {
             Button = button;
-            Label = string.Join(" + ", Singles(button).Select(x => SingleLabels[x]));
+            Label = string.Join(" + ", ControllerButtonUtils.Singles(button).Select(x => SingleLabels[x]));
         }
 
         public string IconClassName(ControllerButton button, Handedness handedness) => IconClass(button, handedness);
@@ -43,7 +43,7 @@ namespace CytaZo
         public static VisualElement GetMultiButtonLabel(ControllerButton button, Handedness handedness)
         {
             var row = ElementFactory.Create("direction-row", "multi-button-label");
-            var singles = Singles(button);
+            var singles = ControllerButtonUtils.Singles(button);
             for (var i = 0; i < singles.Length; i++)
             {
                 if (i > 0)
@@ -65,9 +65,6 @@ namespace CytaZo
         /// </summary>
         private static string IconClass(ControllerButton button, Handedness handedness) =>
             $"icon-{button.ToString().ToLowerInvariant().Replace('_', '-')}-{handedness.ToString().ToLowerInvariant()}";
-
-        private static ControllerButton[] Singles(ControllerButton button) =>
-            ControllerButtonUtils.MultiButtonInputs.TryGetValue(button, out var singles) ? singles : new[] { button };
     }
 
     /// <summary>

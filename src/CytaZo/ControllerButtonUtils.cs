@@ -55,6 +55,12 @@ namespace CytaZo
                 }
             });
 
+        /// <summary>
+        /// The single buttons a button stands for: a combination's singles, or the button itself.
+        /// </summary>
+        public static ControllerButton[] Singles(ControllerButton button) =>
+            MultiButtonInputs.TryGetValue(button, out var singles) ? singles : new[] { button };
+
         public static ControllerButton[] CompatibleButtonsForMultiInputs(ControllerButton[] buttons)
         {
             // With no buttons chosen, every single button is offered. Otherwise the result is

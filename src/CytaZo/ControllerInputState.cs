@@ -69,9 +69,7 @@ namespace CytaZo
         /// </summary>
         public static IReadOnlyCollection<ControllerButton> PressedButtons(ControllerButton pose)
         {
-            return ControllerButtonUtils.MultiButtonInputs.TryGetValue(pose, out var singles)
-                ? singles.Append(pose).ToHashSet()
-                : new HashSet<ControllerButton> { pose };
+            return ControllerButtonUtils.Singles(pose).Append(pose).ToHashSet();
         }
     }
 }

@@ -62,8 +62,13 @@ namespace CytaZo
             /// <summary>
             /// Where the frame being added stands in the capture, 0..1.
             /// </summary>
-            public float NextPoint => FrameCount > 1 ? (float)Frames.Count / (FrameCount - 1) : 1;
+            public float NextPoint => PointOf(Frames.Count, FrameCount);
         }
+
+        /// <summary>
+        /// Where a frame stands in a run of frameCount frames, 0..1.
+        /// </summary>
+        private static float PointOf(int frame, int frameCount) => frameCount > 1 ? (float)frame / (frameCount - 1) : 1;
 
         private class GloveModelState
         {
@@ -75,8 +80,6 @@ namespace CytaZo
         }
 
         private readonly Dictionary<ProfileGlove, GloveModelState> _gloves = new();
-        private readonly Dictionary<Handedness, bool> _isWindowOpen = new();
-        private FeatureFlags _flags;
         private CompositeDisposable _subscriptions = new();
 
         private void OnEnable()
@@ -85,12 +88,11 @@ namespace CytaZo
             {
                 CalibrationManager.GloveSensorDataProcessed.Subscribe(OnGloves),
                 // Frames are made (and captures advance) even while nothing else listens.
-                GloveDataFrames.MergeGloveEmissions().Subscribe(),
-                FeatureFlagsManager.Flags.Subscribe(flags => _flags = flags)
+                GloveDataFrames.MergeGloveEmissions().Subscribe()
             };
             foreach (var (handedness, isOpen) in ArticulationProfileWindow.WindowOpenStatus)
             {
-                _subscriptions.Add(isOpen.Subscribe(open => SetWindowOpen(handedness, open)));
+                _subscriptions.Add(isOpen.Where(open => !open).Subscribe(_ => StopPreviews(handedness)));
             }
 
             SelectedPose.CapturePose += StartPoseCapture;
@@ -222,13 +224,15 @@ namespace CytaZo
         private ControllerInputState PredictController(ProfileGlove glove, GloveModelState state, float[] frame)
         {
             var handedness = glove.Handedness;
+            var flags = FeatureFlagsManager.Flags.Value;
             var excluded = new List<string>();
-            if (!_flags.Pinch) excluded.Add(ControllerButton.PINCH.ToString());
-            if (!_flags.PinkyTouch) excluded.Add(ControllerButton.PINKY_TOUCH.ToString());
+            if (!flags.Pinch) excluded.Add(ControllerButton.PINCH.ToString());
+            if (!flags.PinkyTouch) excluded.Add(ControllerButton.PINKY_TOUCH.ToString());
 
             var prediction = MLModelDLL.PredictPose(handedness, frame, excluded);
             var pose = Enum.TryParse(prediction.Label, out ControllerButton predicted) ? predicted : ControllerButton.IDLE;
             var pressed = ControllerInputState.PressedButtons(pose);
+            var scalars = ScalarsOf(prediction);
 
             var buttonStates = new Dictionary<ControllerButton, ControllerInputState.ButtonState>();
             foreach (var button in Buttons)
@@ -238,7 +242,7 @@ namespace CytaZo
                 state.HeldFrames[button] = heldFrames;
 
                 var scalar = ControllerInputState.ScalarButtons.Contains(button)
-                    ? ModelPostProcessing.ApplyScalarSensitivity(button, handedness, ScalarOf(button, prediction))
+                    ? ModelPostProcessing.ApplyScalarSensitivity(button, handedness, scalars.GetValueOrDefault(button))
                     : isPressed ? 1 : 0;
                 var axes = button == ControllerButton.JOYSTICK_AXES && isPressed
                     ? ModelPostProcessing.ApplyJoystick(handedness, prediction.Axes)
@@ -249,23 +253,29 @@ namespace CytaZo
 
             // Output is held back while the hand's articulation window is open (it opens itself for
             // an animation capture): the fingers go through the animations there, not the poses.
-            return new ControllerInputState(buttonStates, _isWindowOpen.GetValueOrDefault(handedness));
+            return new ControllerInputState(buttonStates,
+                ArticulationProfileWindow.WindowOpenStatus.TryGetValue(handedness, out var isWindowOpen) && isWindowOpen.Value);
         }
 
         /// <summary>
-        /// How far the hand has gone towards the furthest reached pose that presses the button.
+        /// For each button, how far the hand has gone towards the furthest reached pose that
+        /// presses it; a button that no pose presses is left out.
         /// </summary>
-        private static float ScalarOf(ControllerButton button, MLModelDLL.Prediction prediction)
+        private static Dictionary<ControllerButton, float> ScalarsOf(MLModelDLL.Prediction prediction)
         {
-            var scalar = 0f;
+            var scalars = new Dictionary<ControllerButton, float>();
             foreach (var (label, value) in prediction.Scalars)
             {
-                if (Enum.TryParse(label, out ControllerButton pose) && ControllerInputState.PressedButtons(pose).Contains(button))
+                if (!Enum.TryParse(label, out ControllerButton pose))
                 {
-                    scalar = Mathf.Max(scalar, value);
+                    continue;
+                }
+                foreach (var button in ControllerInputState.PressedButtons(pose))
+                {
+                    scalars[button] = Mathf.Max(scalars.GetValueOrDefault(button), value);
                 }
             }
-            return scalar;
+            return scalars;
         }
 
         // -------- Finger animations --------
@@ -277,7 +287,7 @@ namespace CytaZo
         {
             var state = _gloves[capturable.Glove];
             var handedness = capturable.Glove.Handedness;
-            if (_flags.ResetArticulationsOnCapture)
+            if (FeatureFlagsManager.Flags.Value.ResetArticulationsOnCapture)
             {
                 foreach (var label in ReferenceAnimations.Labels)
                 {
@@ -324,8 +334,7 @@ namespace CytaZo
 
         private BoneTransforms AdvancePreview(ProfileGlove glove, GloveModelState state)
         {
-            var point = AnimationCaptureFrames > 1 ? (float)state.PreviewFrame / (AnimationCaptureFrames - 1) : 1;
-            var reference = ReferenceAnimations.Sample(state.PreviewLabel, glove.Handedness, point);
+            var reference = ReferenceAnimations.Sample(state.PreviewLabel, glove.Handedness, PointOf(state.PreviewFrame, AnimationCaptureFrames));
             if (++state.PreviewFrame >= AnimationCaptureFrames)
             {
                 state.PreviewLabel = null;
@@ -420,13 +429,11 @@ namespace CytaZo
             }
         }
 
-        private void SetWindowOpen(Handedness handedness, bool isOpen)
+        /// <summary>
+        /// Closing the hand's articulation window ends the previews of its gloves.
+        /// </summary>
+        private void StopPreviews(Handedness handedness)
         {
-            _isWindowOpen[handedness] = isOpen;
-            if (isOpen)
-            {
-                return;
-            }
             foreach (var (glove, state) in _gloves.Where(x => x.Key.Handedness == handedness))
             {
                 state.PreviewLabel = null;

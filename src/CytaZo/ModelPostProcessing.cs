@@ -33,8 +33,7 @@ namespace CytaZo
 
         public static float ApplyScalarSensitivity(ControllerButton button, Handedness handedness, float scalar)
         {
-            var sensitivity = ScalarSensitivity[button].TryGetValue(handedness, out var value) ? value : DEFAULT_SCALAR_SENSITIVITY;
-            return Mathf.Clamp(scalar * sensitivity, 0f, 1f);
+            return Mathf.Clamp(scalar * ScalarSensitivity[button].GetValueOrDefault(handedness, DEFAULT_SCALAR_SENSITIVITY), 0f, 1f);
         }
 
         public static Vector2 ApplyJoystick(Handedness handedness, Vector2 axes)

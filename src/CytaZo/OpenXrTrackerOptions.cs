@@ -26,7 +26,6 @@ namespace CytaZo
         private readonly string _calibrationButtonText = LocalizeText.Get("Calibrate Offsets");
         private readonly string _cancelText = LocalizeText.Get("Cancel");
         private readonly IDisposable _subscription;
-        private bool _isCalibrating;
 
         public OpenXrTrackerOptions(Handedness handedness)
         {
@@ -77,7 +76,6 @@ namespace CytaZo
             _locationSelection.SetValueWithoutNotify(state.TrackerLocation.ToString());
             _sourceSelection.SetValueWithoutNotify(state.TrackerSource.ToString());
 
-            _isCalibrating = state.IsCalibrating;
             _calibrateButton.UpdateLabel(state.IsCalibrating ? _cancelText : _calibrationButtonText);
             _calibrationProgressBar.value = state.CalibrationProgress;
             _calibrationProgressBar.SetDisplay(state.IsCalibrating);
@@ -85,7 +83,7 @@ namespace CytaZo
 
         private void OnCalibrateClicked()
         {
-            if (_isCalibrating)
+            if (OpenXrTrackerManager.GetState(_handedness).Value.IsCalibrating)
             {
                 CancelCalibration?.Invoke(_handedness);
             }

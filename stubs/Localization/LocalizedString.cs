@@ -1,8 +1,6 @@
 // Stands for Unity's Localization package: LocalizedString reads its entry from the table
-// Resources/Localization/<Table>.tsv beside the assemblies (`key<TAB>text` lines, \n a newline).
-using System;
+// Resources/Localization/<Table>.tsv, loaded through Resources (`key<TAB>text` lines, \n a newline).
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine.Localization.Tables;
 
 namespace UnityEngine.Localization
@@ -35,14 +33,14 @@ namespace UnityEngine.Localization
             }
 
             entries = new Dictionary<string, string>();
-            var path = FindTable(table);
-            if (path == null)
+            var asset = Resources.Load<TextAsset>("Localization/" + table);
+            if (asset == null)
             {
                 Debug.LogError($"String table '{table}' not found (Resources/Localization/{table}.tsv)");
             }
             else
             {
-                foreach (var line in File.ReadAllLines(path))
+                foreach (var line in asset.text.Split('\n'))
                 {
                     var tab = line.IndexOf('\t');
                     if (tab <= 0)
@@ -54,23 +52,6 @@ namespace UnityEngine.Localization
             }
             s_tables[table] = entries;
             return entries;
-        }
-
-        private static string FindTable(string table)
-        {
-            foreach (var folder in new[] { Path.GetDirectoryName(typeof(LocalizedString).Assembly.Location), AppContext.BaseDirectory })
-            {
-                if (string.IsNullOrEmpty(folder))
-                {
-                    continue;
-                }
-                var path = Path.Combine(folder, "Resources", "Localization", table + ".tsv");
-                if (File.Exists(path))
-                {
-                    return path;
-                }
-            }
-            return null;
         }
     }
 }

@@ -188,7 +188,7 @@ namespace UnityEngine.UIElements
 
     public class IntegerField : BaseField<int>
     {
-        /// <summary>When set, the value changes on submit or blur rather than on each keystroke.</summary>
+        /// <summary>In Unity, the value changes on submit or blur rather than on each keystroke; nothing types here.</summary>
         public bool isDelayed { get; set; }
         public int maxLength { get; set; }
     }
@@ -241,42 +241,12 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class ProgressBar : VisualElement, INotifyValueChanged<float>
+    /// <summary>Its value behaves as a field's (ChangeEvent on a panel); unlike a field it takes no focus.</summary>
+    public class ProgressBar : BaseField<float>
     {
-        private float _value;
-
         public ProgressBar()
         {
-            AddToClassList("unity-progress-bar");
-        }
-
-        public virtual float value
-        {
-            get => _value;
-            set
-            {
-                if (_value.Equals(value))
-                {
-                    return;
-                }
-
-                if (panel != null)
-                {
-                    using var evt = ChangeEvent<float>.GetPooled(value);
-                    evt.target = this;
-                    SetValueWithoutNotify(value);
-                    SendEvent(evt);
-                }
-                else
-                {
-                    SetValueWithoutNotify(value);
-                }
-            }
-        }
-
-        public void SetValueWithoutNotify(float newValue)
-        {
-            _value = newValue;
+            focusable = false;
         }
     }
 

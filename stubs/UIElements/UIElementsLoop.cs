@@ -1,5 +1,5 @@
 // Stands for the UI part of Unity's player loop: once a frame, the due scheduled items and the
-// repaints (generateVisualContent) of dirty elements; its clock sums Time.deltaTime.
+// repaints (generateVisualContent) of dirty elements; its clock is game time (Time).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,18 +10,15 @@ namespace UnityEngine.UIElements
     {
         private static readonly List<ScheduledItem> s_items = new();
         private static readonly List<VisualElement> s_dirty = new();
-        private static double s_nowMs;
 
-        internal static long Now => (long)s_nowMs;
+        internal static long Now => (long)(Time.TimeSeconds * 1000.0);
 
         /// <summary>Called by the engine once a frame.</summary>
         internal static void Tick()
         {
-            s_nowMs += Time.deltaTime * 1000.0;
-
             foreach (var item in s_items.ToList())
             {
-                item.Update(Now);
+                item.Update();
             }
 
             var dirty = s_dirty.ToList();
@@ -50,57 +47,41 @@ namespace UnityEngine.UIElements
         internal static IVisualElementScheduledItem Schedule(VisualElement element, Action action)
         {
             var item = new ScheduledItem(element, action);
-            item.Resume();
+            item.ExecuteLater(0);
             return item;
         }
 
-        /// <summary>One scheduled action: it runs once, while its element is on a panel.</summary>
+        /// <summary>One scheduled action: it runs once, when due and its element is on a panel.</summary>
         private sealed class ScheduledItem : IVisualElementScheduledItem
         {
+            private readonly VisualElement _element;
             private readonly Action _action;
-            private long _startMs;
-            private long _delayMs;
+            private long _dueMs;
 
             public ScheduledItem(VisualElement element, Action action)
             {
-                this.element = element;
+                _element = element;
                 _action = action;
-                _startMs = Now;
-            }
-
-            public VisualElement element { get; }
-
-            public bool isActive { get; private set; }
-
-            public void Resume()
-            {
-                if (!isActive)
-                {
-                    isActive = true;
-                    s_items.Add(this);
-                }
-            }
-
-            public void Pause()
-            {
-                isActive = false;
-                s_items.Remove(this);
             }
 
             public void ExecuteLater(long delayMs)
             {
-                Resume();
-                _startMs = Now;
-                _delayMs = delayMs;
+                _dueMs = Now + delayMs;
+                if (!s_items.Contains(this))
+                {
+                    s_items.Add(this);
+                }
             }
 
-            public void Update(long now)
+            public void Update()
             {
-                if (!isActive || element.panel == null || now - _delayMs < _startMs)
+                if (_element.panel == null || Now < _dueMs)
                 {
                     return;
                 }
 
+                // Off the list first, so the action may schedule it again.
+                s_items.Remove(this);
                 try
                 {
                     _action();
@@ -109,7 +90,6 @@ namespace UnityEngine.UIElements
                 {
                     Debug.LogException(e);
                 }
-                Pause();
             }
         }
     }

@@ -88,7 +88,7 @@ namespace UnityEngine
         {
             if (!s_booted) return;
             s_booted = false;
-            World.Send("OnApplicationQuit", includeUnstarted: true);
+            World.Send("OnApplicationQuit", allOnActiveObjects: true);
             World.DestroyAll();
             PlayerPrefs.Save();
             Application.isPlaying = false;
@@ -104,8 +104,6 @@ namespace UnityEngine
         internal static readonly List<Coroutine> Coroutines = new();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
 
-        internal static double TimeSeconds => Time.TimeSeconds;
-
         internal static void Reset()
         {
             GameObjects.Clear();
@@ -120,7 +118,7 @@ namespace UnityEngine
         {
             foreach (var go in GameObjects.ToList())
             {
-                if (go.Destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (!includeInactive && !go.activeInHierarchy) continue;
                 if (go is T t) yield return t;
                 foreach (var c in go.Components.ToList())
                     if (!c.Destroyed && c is T tc) yield return tc;
@@ -135,28 +133,25 @@ namespace UnityEngine
             foreach (Transform child in gameObject.transform) Refresh(child.gameObject);
         }
 
-        /// <summary>Awake once active; OnEnable / OnDisable when active-and-enabled changes.</summary>
+        /// <summary>Awake once active, then OnEnable; when inactive, coroutines stopped and OnDisable.</summary>
         internal static void RefreshComponent(Component c)
         {
             if (c.Destroyed) return;
-            var go = c.gameObject;
-            if (go.activeInHierarchy && !c.Awoken)
+            if (!c.gameObject.activeInHierarchy)
+            {
+                Disable(c);
+                return;
+            }
+            if (!c.Awoken)
             {
                 c.Awoken = true;
                 Send(c, "Awake");
             }
-            var wanted = !c.Destroyed && go.activeInHierarchy;
-            if (wanted && !c.EnableDelivered)
+            if (!c.EnableDelivered)
             {
                 c.EnableDelivered = true;
                 Send(c, "OnEnable");
             }
-            else if (!wanted && c.EnableDelivered)
-            {
-                c.EnableDelivered = false;
-                Send(c, "OnDisable");
-            }
-            if (!go.activeInHierarchy && c is MonoBehaviour mb) mb.StopAllCoroutines();
         }
 
         internal static void StartNew()
@@ -175,12 +170,13 @@ namespace UnityEngine
             } while (any);
         }
 
-        internal static void Send(string message, bool includeUnstarted = false)
+        /// <summary>To started, enabled scripts; or to every script on an active object (OnApplicationQuit, as in Unity).</summary>
+        internal static void Send(string message, bool allOnActiveObjects = false)
         {
             foreach (var c in Components.ToList())
             {
                 if (c.Destroyed || c is not MonoBehaviour) continue;
-                if (includeUnstarted ? !c.gameObject.activeInHierarchy : !(c.EnableDelivered && c.Started)) continue;
+                if (allOnActiveObjects ? !c.gameObject.activeInHierarchy : !(c.EnableDelivered && c.Started)) continue;
                 Send(c, message);
             }
         }

@@ -158,6 +158,7 @@ namespace UnityEngine
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             var length = MathF.Sqrt(axis.x * axis.x + axis.y * axis.y + axis.z * axis.z);
+            if (length <= 0.000001f) return identity;
             var sin = MathF.Sin(angle * Mathf.Deg2Rad * 0.5f) / length;
             return new Quaternion(axis.x * sin, axis.y * sin, axis.z * sin, MathF.Cos(angle * Mathf.Deg2Rad * 0.5f));
         }
@@ -190,14 +191,8 @@ namespace UnityEngine
             return res;
         }
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-
-        public static Quaternion Inverse(Quaternion rotation)
-        {
-            var sqr = Dot(rotation, rotation);
-            if (sqr < Mathf.Epsilon) return identity;
-            return new Quaternion(-rotation.x / sqr, -rotation.y / sqr, -rotation.z / sqr, rotation.w / sqr);
-        }
+        /// <summary>The conjugate, as Unity's: rotations are unit quaternions.</summary>
+        public static Quaternion Inverse(Quaternion rotation) => new Quaternion(-rotation.x, -rotation.y, -rotation.z, rotation.w);
 
         public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object other) => other is Quaternion q && Equals(q);

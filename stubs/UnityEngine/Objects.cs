@@ -196,7 +196,7 @@ namespace UnityEngine
         internal Transform() { }
 
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; }
+        public Vector3 localScale { get; set; } = Vector3.one;
 
         public Quaternion rotation
         {
@@ -242,7 +242,7 @@ namespace UnityEngine
         private readonly IEnumerator _routine;
         private int _wakeFrame;
         private double _wakeTime;
-        internal bool Done;
+        private bool _done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -250,11 +250,11 @@ namespace UnityEngine
             _routine = routine;
         }
 
-        internal bool Ready => !Done && Time.frameCount >= _wakeFrame && World.TimeSeconds >= _wakeTime;
+        internal bool Ready => !_done && Time.frameCount >= _wakeFrame && Time.TimeSeconds >= _wakeTime;
 
         internal void Stop()
         {
-            Done = true;
+            _done = true;
             World.Coroutines.Remove(this);
         }
 
@@ -277,7 +277,7 @@ namespace UnityEngine
                 return;
             }
             _wakeFrame = Time.frameCount + 1;
-            _wakeTime = _routine.Current is WaitForSeconds wait ? World.TimeSeconds + wait.Seconds : 0;
+            _wakeTime = _routine.Current is WaitForSeconds wait ? Time.TimeSeconds + wait.Seconds : 0;
         }
     }
 

@@ -39,12 +39,10 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private Material[] _materials = new Material[0];
-
         public bool enabled { get; } = true;
 
-        /// <summary>This renderer's own materials (a copy of the array, as in Unity).</summary>
-        public Material[] materials => (Material[])_materials.Clone();
+        /// <summary>A new array each call, as in Unity; nothing gives a renderer materials here, so it is empty.</summary>
+        public Material[] materials => new Material[0];
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) { }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { }

@@ -82,6 +82,14 @@ namespace CytaZo.Tests
             target.SendEvent(click);
         }
 
+        /// <summary>A user's mouse press on the element.</summary>
+        public static void Press(VisualElement target)
+        {
+            using var press = MouseDownEvent.GetPooled();
+            press.target = target;
+            target.SendEvent(press);
+        }
+
         public void Dispose() => EngineHost.Shutdown();
     }
 }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Google.Protobuf;
+using R3;
 using UnityEngine.UIElements;
 
 namespace CytaZo.Tests
@@ -100,6 +101,23 @@ namespace CytaZo.Tests
         {
             Send(caps);
             _app.Frames(frames);
+        }
+
+        /// <summary>
+        /// The panel of the glove's binding of this button in its pose list.
+        /// </summary>
+        public SelectedPose Pose(ControllerButton button) =>
+            App.One<SelectedPose>(where: p => p.viewDataKey == SelectedPoseList.GetViewDataKey(button, Glove));
+
+        /// <summary>
+        /// The glove's last DataFrame after holding the capacitances.
+        /// </summary>
+        public DataFrame Frame(float[] caps, int frames = 3)
+        {
+            DataFrame last = null;
+            using var subscription = MLModelManager.GloveDataFrames.GetGloveStream(Glove).Subscribe(df => last = df);
+            Hold(caps, frames);
+            return last;
         }
 
         /// <summary>
