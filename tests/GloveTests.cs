@@ -41,7 +41,7 @@ namespace CytaZo.Tests
         /// </summary>
         private static App StartWithLeftGlove(string data, out BleApi.SimulatedGlove glove)
         {
-            var app = App.Start(data);
+            var app = App.Start(data, ProductNames.XR_GAME);
             Screens.AcceptFirstRun(app);
             glove = FakeGlove.Connect(app).Device;
             return app;
@@ -50,7 +50,7 @@ namespace CytaZo.Tests
         [Fact] public void ScanListsRealityGlovesByHand() => Isolated.Run(typeof(GloveTests), nameof(ScanListsRealityGlovesByHandBody), App.NewDataFolder());
         public static void ScanListsRealityGlovesByHandBody(string data)
         {
-            using var app = App.Start(data);
+            using var app = App.Start(data, ProductNames.XR_GAME);
             Screens.AcceptFirstRun(app);
             BleApi.Simulator.AddGlove(LeftName, -60, LeftId);
             BleApi.Simulator.AddGlove("Reality Glove", -70, 27);
@@ -83,7 +83,7 @@ namespace CytaZo.Tests
 
         public static void ReconnectAfterRestartBody(string data)
         {
-            using var app = App.Start(data);
+            using var app = App.Start(data, ProductNames.XR_GAME);
             Assert.True(Gloves[LeftId].IsPaired);
             FakeGlove.Reconnect(app);
             Assert.True(Gloves[LeftId].IsConnected);

@@ -39,13 +39,13 @@ namespace CytaZo.Tests
         }
 
         /// <summary>
-        /// Bind Pose on the button's panel, then the pose held until captured; the capacitances may
-        /// follow the capture's progress (0..1).
+        /// The button chosen on the controller and Bind Pose clicked on its panel, then the pose held
+        /// until captured; the capacitances may follow the capture's progress (0..1).
         /// </summary>
         private static void Bind(App app, FakeGlove glove, ControllerButton button, Func<float, float[]> caps)
         {
             glove.Hold(caps(0));
-            App.Click(Screens.Button("Bind Pose", glove.Pose(button)));
+            glove.BindPose(button);
             app.Until(() => glove.Send(caps(State(glove, button).CaptureProgress / 100)) && State(glove, button).State == PoseCaptureStatus.CAPTURED, what: $"{button} captured");
         }
 
@@ -70,16 +70,12 @@ namespace CytaZo.Tests
         [Fact] public void BindPosePressesItsButtonAndItsSingles() => Isolated.Run(typeof(ModelTests), nameof(BindPoseBody), App.NewDataFolder());
         public static void BindPoseBody(string data)
         {
-            using var app = FakeGlove.StartCalibrated(data, out var glove, ProductNames.STEAM_VR + " Internal");
+            using var app = FakeGlove.StartCalibrated(data, out var glove, ProductNames.XR_GAME + " Internal");
             Bind(app, glove, IDLE, Idle);
 
-            // Selecting GRIP on the controller shows its panel.
             glove.Hold(Grip);
-            var output = App.One<ButtonOutput>(where: b => b.viewDataKey == $"ButtonOutput-GRIP-{glove.Glove}");
-            App.Press(output);
+            glove.BindPose(GRIP);
             var pose = glove.Pose(GRIP);
-            Assert.True(App.IsShown(pose));
-            App.Click(Screens.Button("Bind Pose", pose));
             glove.Hold(Grip, 10);
             Assert.Equal(PoseCaptureStatus.CAPTURING, State(glove, GRIP).State);
             Assert.InRange(App.One<ProgressBar>(pose).value, 1, 99);
@@ -95,7 +91,7 @@ namespace CytaZo.Tests
             Assert.Equal(0.8f, glove.Frame(half).Controller.GetButtonState(GRIP).Scalar, 3);
             Assert.Equal(new[] { IDLE }, Pressed(glove, Idle));
 
-            // A combination presses its singles too.
+            // A combination, chosen as GRIP then TRIGGER on the controller, presses its singles too.
             var gripAndTrigger = FakeGlove.Caps(100, 900, 0, 1, 2, 3, 4, 10, 11, 12);
             Bind(app, glove, GRIP_AND_TRIGGER, gripAndTrigger);
             Assert.Equal(new[] { GRIP, TRIGGER, GRIP_AND_TRIGGER }, Pressed(glove, gripAndTrigger));
@@ -189,7 +185,7 @@ namespace CytaZo.Tests
 
         public static void LoadBody(string data)
         {
-            using var app = App.Start(data);
+            using var app = App.Start(data, ProductNames.XR_GAME);
             var glove = FakeGlove.Reconnect(app);
             app.Until(() => App.All<SelectedPose>().Count > 0, what: "bind mode");
             Assert.Equal(PoseCaptureStatus.UNCAPTURED, State(glove, GRIP).State);
@@ -230,7 +226,7 @@ namespace CytaZo.Tests
         [Fact] public void BarChartMarksTheSelectedSensorsOfAPressedScalarButton() => Isolated.Run(typeof(ModelTests), nameof(BarChartBody), App.NewDataFolder());
         public static void BarChartBody(string data)
         {
-            using var app = FakeGlove.StartCalibrated(data, out var glove, ProductNames.STEAM_VR + " Internal");
+            using var app = FakeGlove.StartCalibrated(data, out var glove, ProductNames.XR_GAME + " Internal");
             Bind(app, glove, IDLE, Idle);
             Bind(app, glove, GRIP, Grip);
             var chart = App.All<CapacitancesBarChart>().First();

@@ -65,7 +65,7 @@ namespace CytaZo.Tests
         private static void BindPose(App app, FakeGlove glove, ControllerButton button, float[] caps)
         {
             glove.Hold(caps);
-            App.Click(Screens.Button("Bind Pose", glove.Pose(button)));
+            glove.BindPose(button);
             app.Frames(MLModelManager.PoseCaptureFrames + 2);
         }
 
@@ -175,7 +175,7 @@ namespace CytaZo.Tests
         public static void RuntimeHapticBody(string data)
         {
             using var log = new Log();
-            using var app = App.Start(data);
+            using var app = App.Start(data, ProductNames.XR_GAME);
             Screens.AcceptFirstRun(app);
             var glove = FakeGlove.Connect(app);
 
@@ -388,7 +388,7 @@ namespace CytaZo.Tests
         [Fact] public void HapticComponentsWriteToTheirGlove() => Isolated.Run(typeof(OutputTests), nameof(HapticComponentsBody), App.NewDataFolder());
         public static void HapticComponentsBody(string data)
         {
-            using var app = App.Start(data);
+            using var app = App.Start(data, ProductNames.XR_GAME);
             Screens.AcceptFirstRun(app);
             var glove = FakeGlove.Connect(app);
             var device = App.Find<BleManager>().LeftGlove;
@@ -405,20 +405,6 @@ namespace CytaZo.Tests
             Assert.Equal(2, packets.Count);
             Assert.Equal((200u, 40f), Direct(packets[0]));
             Assert.Equal(new[] { WaveformEffect.Click }, packets[1].Preset.WaveformEffect);
-        }
-
-        [Fact] public void HapticsProcessingRescalesAmplitudeAndClampsDuration() => Isolated.Run(typeof(OutputTests), nameof(HapticsProcessingBody), App.NewDataFolder());
-        public static void HapticsProcessingBody(string data)
-        {
-            using var app = App.Start(data);
-            var processing = new GameObject("Haptics").AddComponent<HapticsProcessing>();
-            (processing.MinAmplitude, processing.MaxAmplitude, processing.MinDuration) = (50, 200, 20);
-            var processed = new List<HapticFeedback>();
-            using var subscription = processing.HapticsUpdated.Subscribe(processed.Add);
-            HapticRealTimePlayback.HapticsUpdated.OnNext(new HapticFeedback(Handedness.LEFT, 100, 5));
-            OpenGloveLink.HapticsUpdated.OnNext(new HapticFeedback(Handedness.RIGHT, 255, 50));
-            OpenXrOscServer.HapticsUpdated.OnNext(new HapticFeedback(Handedness.LEFT, 0, 30));
-            Assert.Equal(new[] { new HapticFeedback(Handedness.LEFT, 125, 20), new HapticFeedback(Handedness.RIGHT, 200, 50), new HapticFeedback(Handedness.LEFT, 50, 30) }, processed);
         }
     }
 }

@@ -219,28 +219,43 @@ namespace CytaZo.Tests
             app.Until(() => App.One<Label>(steamVr).text != steamVrMessage, what: "SteamVR link tried");
 
             // The controller shows the live frames (nothing bound: IDLE) and the uncaptured poses.
-            var grip = App.One<ButtonOutput>(controller, b => b.viewDataKey == $"ButtonOutput-GRIP-{glove.Glove}");
-            var idle = App.One<ButtonOutput>(controller, b => b.viewDataKey == $"ButtonOutput-IDLE-{glove.Glove}");
+            var grip = glove.Output(ControllerButton.GRIP);
+            var idle = glove.Output(ControllerButton.IDLE);
             app.Until(() => idle.ClassListContains("pressed"), what: "IDLE shown pressed");
             Assert.True(!grip.ClassListContains("pressed") && grip.ClassListContains("uncaptured-button"));
 
-            // Clicking a controller button, or a bound combination pose in the list (a click
-            // focuses it first), selects it; clicking it again deselects it.
-            var pair = App.One<Pose>(controller, p => p.ButtonData.Button == ControllerButton.GRIP_AND_TRIGGER);
+            // Clicking controller buttons chooses them: GRIP selects its pose and leaves the buttons
+            // that combine with it selectable; TRIGGER then selects their combination.
+            var trigger = glove.Output(ControllerButton.TRIGGER);
+            var gripPose = glove.Pose(ControllerButton.GRIP);
             var pairPose = glove.Pose(ControllerButton.GRIP_AND_TRIGGER);
+            App.Press(grip);
+            Assert.True(App.IsShown(gripPose) && grip.ClassListContains("selected-button"));
+            Assert.True(trigger.ClassListContains("selectable-button") && idle.ClassListContains("unselected-button"));
+            App.Press(trigger);
+            Assert.True(App.IsShown(pairPose) && !App.IsShown(gripPose) && trigger.ClassListContains("selected-button"));
             App.Click(Screens.Button("Bind Pose", pairPose));
             app.Until(() => App.All<Label>(pairPose).Any(l => l.text == "Tune"), what: "pair bound");
-            var gripPose = glove.Pose(ControllerButton.GRIP);
+            // A chosen button clicked again is taken out; one that no combination offers starts a
+            // new choice; a choice that no combination matches selects no pose.
+            App.Press(trigger);
+            Assert.True(App.IsShown(gripPose) && trigger.ClassListContains("selectable-button"));
+            App.Press(idle);
+            Assert.True(App.IsShown(glove.Pose(ControllerButton.IDLE)) && !grip.ClassListContains("selected-button"));
             App.Press(grip);
-            Assert.True(App.IsShown(gripPose) && !App.IsShown(pairPose));
-            Assert.True(grip.ClassListContains("selected-button"));
+            Assert.True(idle.ClassListContains("selected-button") && grip.ClassListContains("selected-button"));
+            App.Text("Click a Button Below to Create a Binding", left);
+            App.Press(idle);
             App.Press(grip);
-            Assert.False(App.IsShown(gripPose));
+            Assert.True(App.All<ButtonOutput>(controller).All(b => b.ClassListContains("selectable-button")));
+
+            // Clicking a bound combination pose in the list (a click focuses it first) selects it
+            // and chooses its buttons; clicking it again deselects it.
+            var pair = App.One<Pose>(controller, p => p.ButtonData.Button == ControllerButton.GRIP_AND_TRIGGER);
             App.Click(pair);
-            Assert.True(App.IsShown(pairPose));
+            Assert.True(App.IsShown(pairPose) && grip.ClassListContains("selected-button") && trigger.ClassListContains("selected-button"));
             App.Click(pair);
             Assert.False(App.IsShown(pairPose));
-            App.Text("Click a Button Below to Create a Binding", left);
             // So does moving the focus onto a pose, as the keyboard does.
             App.Press(grip);
             pair.Focus();

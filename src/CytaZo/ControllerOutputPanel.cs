@@ -9,8 +9,9 @@ namespace CytaZo
     /// <summary>
     /// The controller a glove drives: one ButtonOutput per single button, lit by the glove's live
     /// controller state and marked while its pose is uncaptured, and a list of the multi-button
-    /// poses. Clicking a button or pose selects it for binding; clicking the selected one again
-    /// deselects it.
+    /// poses. Clicking buttons chooses them, and the chosen buttons select their pose for binding:
+    /// one button its own pose, several the combination of them. Clicking a pose selects it;
+    /// clicking the selected one again deselects it.
     /// </summary>
     public class ControllerOutputPanel : VisualElement, IDisposable
     {
@@ -27,6 +28,7 @@ namespace CytaZo
         private readonly Dictionary<ControllerButton, ButtonOutput> _buttonOutputs = new();
         private readonly CompositeDisposable _subscriptions = new();
         private ControllerButton? _selectedButton;
+        private ControllerButton[] _chosen = Array.Empty<ControllerButton>();
         /// <summary>
         /// A click on a pose focuses it first, which selects it; the click that follows must then
         /// not deselect it again.
@@ -88,7 +90,41 @@ namespace CytaZo
             }
         }
 
+        /// <summary>
+        /// A click takes a chosen button out, adds one that the combinations offer with the chosen
+        /// ones, and otherwise starts a new choice with it alone.
+        /// </summary>
         private void OnButtonClicked(ControllerButton button)
+        {
+            var chosen = _chosen.Contains(button) ? _chosen.Where(x => x != button).ToArray()
+                : ControllerButtonUtils.CompatibleButtonsForMultiInputs(_chosen).Contains(button) ? _chosen.Append(button).ToArray()
+                : new[] { button };
+            var pose = chosen.Length == 1 ? chosen[0] : MultiInputButton(chosen);
+            if (pose.HasValue)
+            {
+                PoseSelected?.Invoke(ProfileGloveButton.FromButton(_glove, pose.Value));
+                return;
+            }
+
+            // None chosen, or no combination of them: no pose is selected, and the choice stays.
+            PosesDeselected?.Invoke(_glove);
+            _chosen = chosen;
+            UpdateSelectedStatus();
+        }
+
+        private static ControllerButton? MultiInputButton(ControllerButton[] chosen)
+        {
+            try
+            {
+                return ControllerButtonUtils.MultiInputButtonFromSingles(chosen);
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
+        }
+
+        private void TogglePose(ControllerButton button)
         {
             if (_selectedButton == button)
             {
@@ -133,7 +169,7 @@ namespace CytaZo
                 }
             }
 
-            OnButtonClicked(pose.ButtonData.Button);
+            TogglePose(pose.ButtonData.Button);
         }
 
         private void OnPoseSelected(ProfileGloveButton button)
@@ -144,6 +180,7 @@ namespace CytaZo
             }
 
             _selectedButton = button.Button;
+            _chosen = ControllerButtonUtils.Singles(button.Button);
             UpdateSelectedStatus();
         }
 
@@ -155,18 +192,19 @@ namespace CytaZo
             }
 
             _selectedButton = null;
+            _chosen = Array.Empty<ControllerButton>();
             _selectedByFocus = false;
             UpdateSelectedStatus();
         }
 
         private SelectedStatus GetSelectedStatus(ControllerButton button)
         {
-            if (_selectedButton == null)
+            if (_chosen.Contains(button))
             {
-                return SelectedStatus.SELECTABLE;
+                return SelectedStatus.SELECTED;
             }
 
-            return _selectedButton == button ? SelectedStatus.SELECTED : SelectedStatus.UNSELECTED;
+            return ControllerButtonUtils.CompatibleButtonsForMultiInputs(_chosen).Contains(button) ? SelectedStatus.SELECTABLE : SelectedStatus.UNSELECTED;
         }
 
         private void UpdateSelectedStatus()

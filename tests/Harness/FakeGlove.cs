@@ -2,13 +2,15 @@ using System.Linq;
 using Google.Protobuf;
 using R3;
 using UnityEngine.UIElements;
+using Xunit;
 
 namespace CytaZo.Tests
 {
     /// <summary>
     /// A Reality glove on the BleApi stand-in, driven as a user drives it: paired in its hand's
-    /// dropdown in the settings, calibrated with its panel's Calibrate button, then holding given
-    /// capacitances (the glove repeats its last report, GloveManager emits it at 60 Hz).
+    /// dropdown in the settings (shown outside studio glove mode, as in "XR Game"), calibrated with
+    /// its panel's Calibrate button, then holding given capacitances (the glove repeats its last
+    /// report, GloveManager emits it at 60 Hz).
     /// </summary>
     public sealed class FakeGlove
     {
@@ -29,14 +31,14 @@ namespace CytaZo.Tests
 
         /// <summary>
         /// A start past the first-run windows with a left glove connected and calibrated; captures
-        /// and calibration take fewer frames than in a run.
+        /// and calibration take fewer frames than in a run. The edition is "XR Game" unless given.
         /// </summary>
         public static App StartCalibrated(string data, out FakeGlove glove, string productName = null)
         {
             CalibrationManager.CountFramesRequiredForNormalisation = 60;
             MLModelManager.PoseCaptureFrames = 30;
             MLModelManager.AnimationCaptureFrames = 30;
-            var app = App.Start(data, productName);
+            var app = App.Start(data, productName ?? ProductNames.XR_GAME);
             Screens.AcceptFirstRun(app);
             glove = Connect(app);
             glove.Calibrate();
@@ -46,14 +48,18 @@ namespace CytaZo.Tests
         private static string Name(Handedness hand) => hand == Handedness.LEFT ? "Reality Glove (L)" : "Reality Glove (R)";
 
         /// <summary>
-        /// Adds the glove and picks it in its hand's dropdown; waits until it is connected.
+        /// Adds the glove and picks it in its hand's dropdown in the opened settings; waits until it
+        /// is connected.
         /// </summary>
         public static FakeGlove Connect(App app, Handedness hand = Handedness.LEFT, ulong id = 26)
         {
             var device = BleApi.Simulator.AddGlove(Name(hand), -60, id);
             var choice = $"{Name(hand)}-0x{id:X}";
             app.Until(() => Dropdown(hand).choices.Contains(choice), what: "glove listed");
+            App.Click(Screens.Button("Settings", App.One<ScreenHeader>()));
+            Assert.True(App.IsShown(Dropdown(hand)));
             Dropdown(hand).value = choice;
+            App.Click(Screens.Button("Close", Screens.Settings));
             return Reconnect(app, hand, id, device);
         }
 
@@ -101,6 +107,26 @@ namespace CytaZo.Tests
         {
             Send(caps);
             _app.Frames(frames);
+        }
+
+        /// <summary>
+        /// The glove's button on its controller panel.
+        /// </summary>
+        public ButtonOutput Output(ControllerButton button) =>
+            App.One<ButtonOutput>(where: b => b.viewDataKey == $"ButtonOutput-{button}-{Glove}");
+
+        /// <summary>
+        /// On the controller panel, takes out the chosen buttons and chooses the button's singles,
+        /// then clicks Bind Pose on the pose panel that shows.
+        /// </summary>
+        public void BindPose(ControllerButton button)
+        {
+            foreach (var chosen in App.All<ButtonOutput>(where: b => b.viewDataKey.EndsWith($"-{Glove}") && b.ClassListContains("selected-button")))
+                App.Press(chosen);
+            foreach (var single in ControllerButtonUtils.Singles(button))
+                App.Press(Output(single));
+            Assert.True(App.IsShown(Pose(button)));
+            App.Click(Screens.Button("Bind Pose", Pose(button)));
         }
 
         /// <summary>
