@@ -94,6 +94,10 @@ public class BleManager : MonoBehaviour
             );
     }
 
+    private void OnDestroy() {
+        BluetoothDeviceDropdown.OnUserSelectedDevice -= PairAndConnect;
+    }
+
     void OnDisable() {
         Debug.Log("Disabling BLE Manager");
         StopDeviceScan();
@@ -101,7 +105,10 @@ public class BleManager : MonoBehaviour
             Debug.Log("Disconnecting device " + bleDevice.name + "-" + bleDevice.Id);
             DisconnectDevice(bleDevice.Uuid);
         }
-        _subscriptions?.Dispose();
+        // Cleared, not disposed, so enabling again subscribes anew.
+        _subscriptions.Clear();
+        // Deactivating stops the queue's coroutine, so the next queued call starts it anew.
+        _isProcessing = false;
     }
 
     // Callback from BluetoothDeviceDropdown when a specific glove is selected to be paired and connected
@@ -114,10 +121,13 @@ public class BleManager : MonoBehaviour
         RealityGloves.OnNext(RealityGloves.Value);
 
         // Rebinds the slot for this hand to the new address before connecting, because
-        // ConnectToDevice only connects slots whose Uuid matches.
+        // ConnectToDevice only connects slots whose Uuid matches. A connected slot is freed at
+        // once: the native disconnect callback comes later and no longer matches the slot.
         s_bleDevices.Where(x => x.Handedness == realityGloveState.Handedness).ToList().ForEach(x => {
             if (x.IsConnected) {
                 DisconnectDevice(x.Uuid);
+                x.OnDisconnect();
+                RealityGloves.Value[x.Uuid].IsConnected = false;
             }
             x.AdvertisingName = realityGloveState.Name;
             x.Uuid = realityGloveState.Uuid;
@@ -266,39 +276,39 @@ public class BleManager : MonoBehaviour
         var deviceName = Marshal.PtrToStringUni(mDeviceName);
         // Only devices whose advertised name contains "Reality" are tracked.
         if (!deviceName.Contains("Reality")) return;
-        if (!RealityGloves.Value.ContainsKey(deviceId)) {
-            // Example: address 26 gives id "0x1A". Handedness comes from "(L)" or "(R)" in the
-            // name.
-            var state = new RealityGloveState(deviceName, deviceId, $"0x{deviceId:X}", rssi, GetHandednessFromName(deviceName));
-            RealityGloves.Value[deviceId] = state;
-            Main.MainContext.Post(_ => {
-                RealityGloves.OnNext(RealityGloves.Value);
-            }, null);
-        }
-        else {
-            var state = RealityGloves.Value[deviceId];
-            if (state.Rssi != rssi) {
-                state.Rssi = rssi;
+        // Called off the main thread: the glove dictionary is read and changed on the main thread
+        // only.
+        Main.MainContext.Post(_ => {
+            if (!RealityGloves.Value.ContainsKey(deviceId)) {
+                // Example: address 26 gives id "0x1A". Handedness comes from "(L)" or "(R)" in the
+                // name.
+                var state = new RealityGloveState(deviceName, deviceId, $"0x{deviceId:X}", rssi, GetHandednessFromName(deviceName));
                 RealityGloves.Value[deviceId] = state;
-                Main.MainContext.Post(_ => {
+                RealityGloves.OnNext(RealityGloves.Value);
+            }
+            else {
+                var state = RealityGloves.Value[deviceId];
+                if (state.Rssi != rssi) {
+                    state.Rssi = rssi;
+                    RealityGloves.Value[deviceId] = state;
                     RealityGloves.OnNext(RealityGloves.Value);
-                }, null);
+                }
             }
-        }
 
-        var gloveState = RealityGloves.Value[deviceId];
-        // A paired glove that is advertising reconnects automatically; if its slot is held by
-        // another address, that slot is disconnected first.
-        s_bleDevices.Where(device => device.Handedness == gloveState.Handedness && gloveState.IsPaired).ToList().ForEach(device => {
-            if (!device.IsConnected) {
-                device.AdvertisingName = gloveState.Name;
-                device.Uuid = gloveState.Uuid;
-                ConnectToDevice(gloveState);
-            }
-            else if (device.Uuid != gloveState.Uuid) {
-                device.Disconnect();
-            }
-        });
+            var gloveState = RealityGloves.Value[deviceId];
+            // A paired glove that is advertising reconnects automatically; if its slot is held by
+            // another address, that slot is disconnected first.
+            s_bleDevices.Where(device => device.Handedness == gloveState.Handedness && gloveState.IsPaired).ToList().ForEach(device => {
+                if (!device.IsConnected) {
+                    device.AdvertisingName = gloveState.Name;
+                    device.Uuid = gloveState.Uuid;
+                    ConnectToDevice(gloveState);
+                }
+                else if (device.Uuid != gloveState.Uuid) {
+                    device.Disconnect();
+                }
+            });
+        }, null);
     }
 
     private static void StartDeviceScan() {

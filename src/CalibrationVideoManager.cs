@@ -42,6 +42,7 @@ public class CalibrationVideoManager : MonoBehaviour
         if (_renderTexture != null)
         {
             _renderTexture.Release();
+            Destroy(_renderTexture);
             _renderTexture = null;
         }
 

@@ -47,16 +47,18 @@ public class OutputDeserializer
 
         // Allocate unmanaged memory.
         var structPtr = Marshal.AllocHGlobal(dataSize);
+        try
+        {
+            // Copy the byte array into the allocated memory.
+            Marshal.Copy(bytes, startIndex, structPtr, dataSize);
 
-        // Copy the byte array into the allocated memory.
-        Marshal.Copy(bytes, startIndex, structPtr, dataSize);
-
-        // Marshal the unmanaged memory into a struct.
-        var structure = (T)Marshal.PtrToStructure(structPtr, typeof(T));
-
-        // Free the unmanaged memory.
-        Marshal.FreeHGlobal(structPtr);
-
-        return structure;
+            // Marshal the unmanaged memory into a struct.
+            return (T)Marshal.PtrToStructure(structPtr, typeof(T));
+        }
+        finally
+        {
+            // Free the unmanaged memory, also when the copy throws.
+            Marshal.FreeHGlobal(structPtr);
+        }
     }
 }

@@ -19,6 +19,12 @@ public class ScrollingUVs : MonoBehaviour
         _uvOffset = _material.GetTextureOffset(_textureName);
     }
 
+    void OnDestroy()
+    {
+        // The per-renderer copy made in Awake is this component's own.
+        Destroy(_material);
+    }
+
     void LateUpdate()
     {
         // The offset advances even while the renderer is disabled, so the scroll resumes at its

@@ -1,6 +1,6 @@
 // Stands for BleApi, the native Bluetooth LE library (a Windows DLL) BleManager calls. The gloves
-// are simulated (added through BleApi.Simulator); advertisements arrive from PollData, on the
-// caller's thread.
+// are simulated (added through BleApi.Simulator); advertisements and connection changes arrive
+// from PollData, on the caller's thread, so a connection change is told after the call that made it.
 
 using System;
 using System.Collections.Generic;
@@ -40,6 +40,7 @@ public static class BleApi
     private static readonly object Gate = new();
     private static AdvertisementCallback s_advertisementCallback;
     private static readonly Queue<BLEData> Received = new();
+    private static readonly Queue<(ConnectionCallback callback, ulong id, ConnectionState state)> ConnectionChanges = new();
     private static string s_lastError = "";
 
     public static void StartDeviceScan(AdvertisementCallback callback)
@@ -80,8 +81,8 @@ public static class BleApi
                 glove.ConnectionCallback = callback;
                 result = ConnectionState.CONNECTED;
             }
+            ConnectionChanges.Enqueue((callback, deviceId, result));
         }
-        callback?.Invoke(deviceId, result);
     }
 
     public static void DisconnectDevice(ulong deviceId, bool block)
@@ -144,6 +145,17 @@ public static class BleApi
     /// <summary>The next notification; false when none, and then due gloves advertise if a scan runs.</summary>
     public static bool PollData(out BLEData data, bool block)
     {
+        List<(ConnectionCallback callback, ulong id, ConnectionState state)> changes;
+        lock (Gate)
+        {
+            changes = ConnectionChanges.ToList();
+            ConnectionChanges.Clear();
+        }
+        foreach (var (connectionCallback, id, state) in changes)
+        {
+            connectionCallback?.Invoke(id, state);
+        }
+
         List<(string name, short rssi, ulong id)> advertisements;
         AdvertisementCallback callback;
         lock (Gate)
@@ -201,6 +213,7 @@ public static class BleApi
         {
             s_advertisementCallback = null;
             Received.Clear();
+            ConnectionChanges.Clear();
             foreach (var glove in Simulator.GlovesUnlocked)
             {
                 glove.IsConnected = false;
@@ -351,10 +364,9 @@ public static class BleApi
             }
         }
 
-        /// <summary>Ends the connection, if any, and tells the connection callback.</summary>
+        /// <summary>Ends the connection, if any; the connection callback hears it on the next poll.</summary>
         internal void Drop()
         {
-            ConnectionCallback callback;
             lock (Gate)
             {
                 if (!IsConnected)
@@ -364,10 +376,9 @@ public static class BleApi
                 IsConnected = false;
                 Subscribed.Clear();
                 PollsUntilAdvertisement = 0;
-                callback = ConnectionCallback;
+                ConnectionChanges.Enqueue((ConnectionCallback, Id, ConnectionState.DISCONNECTED));
                 ConnectionCallback = null;
             }
-            callback?.Invoke(Id, ConnectionState.DISCONNECTED);
         }
     }
 }

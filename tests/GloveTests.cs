@@ -56,13 +56,13 @@ namespace CytaZo.Tests
             BleApi.Simulator.AddGlove("Reality Glove", -70, 27);
             BleApi.Simulator.AddGlove("Headphones", -40, 28);
 
-            app.Until(() => Gloves.Count == 2 && FakeGlove.Dropdown(Handedness.LEFT).choices.Count == 2, what: "gloves listed");
+            app.Until(() => Gloves.Count == 2 && FakeGlove.Dropdown(Handedness.LEFT).choices.Count == 3, what: "gloves listed");
             var left = Gloves[LeftId];
             Assert.Equal((Handedness.LEFT, "0x1A", -60, false), (left.Handedness, left.Id, left.Rssi, left.IsPaired));
             Assert.Equal(Handedness.UNKNOWN, Gloves[27].Handedness);
             Assert.False(Gloves.ContainsKey(28));
-            Assert.Equal(new[] { "Reality Glove (L)-0x1A", "Reality Glove-0x1B" }, FakeGlove.Dropdown(Handedness.LEFT).choices.OrderBy(x => x));
-            Assert.Equal(new[] { "Reality Glove-0x1B" }, FakeGlove.Dropdown(Handedness.RIGHT).choices);
+            Assert.Equal(new[] { "Reality Glove (L)-0x1A", "Reality Glove-0x1B", "Select a glove from the list" }, FakeGlove.Dropdown(Handedness.LEFT).choices.OrderBy(x => x));
+            Assert.Equal(new[] { "Select a glove from the list", "Reality Glove-0x1B" }, FakeGlove.Dropdown(Handedness.RIGHT).choices);
         }
 
         [Fact]
@@ -87,6 +87,15 @@ namespace CytaZo.Tests
             Assert.True(Gloves[LeftId].IsPaired);
             FakeGlove.Reconnect(app);
             Assert.True(Gloves[LeftId].IsConnected);
+        }
+
+        [Fact] public void AnotherGlovePickedForAConnectedHandTakesItsPlace() => Isolated.Run(typeof(GloveTests), nameof(AnotherGloveBody), App.NewDataFolder());
+        public static void AnotherGloveBody(string data)
+        {
+            using var app = StartWithLeftGlove(data, out var first);
+            var other = FakeGlove.Connect(app, Handedness.LEFT, 30).Device;
+            Assert.True(other.IsConnected && Gloves[30].IsConnected);
+            Assert.False(first.IsConnected || Gloves[LeftId].IsConnected || Gloves[LeftId].IsPaired);
         }
 
         [Fact]
@@ -192,13 +201,23 @@ namespace CytaZo.Tests
             app.Until(() => { Stream(); return calibration().Status == CalibrationStatus.Calibrated; }, what: "calibrated");
             Assert.All(calibration().SensorRanges.Select((r, i) => (r, i)), x => Assert.Equal(new Range(x.i, x.i + 45), x.r));
 
-            var normalised = new List<float[]>();
-            using (CalibrationManager.GloveSensorDataProcessed.GetGloveStream(LeftGlove).Subscribe(x => normalised.Add(x.GetProcess(CapacitancesProcess.NORMALIZED))))
+            float[] Normalised()
             {
-                Send(glove, Caps(9));
-                app.Frames(2);
+                var normalised = new List<float[]>();
+                using (CalibrationManager.GloveSensorDataProcessed.GetGloveStream(LeftGlove).Subscribe(x => normalised.Add(x.GetProcess(CapacitancesProcess.NORMALIZED))))
+                {
+                    Send(glove, Caps(9));
+                    app.Frames(2);
+                }
+                return normalised.Last();
             }
-            Assert.All(normalised.Last(), v => Assert.Equal(200f, v, 3));
+            Assert.All(Normalised(), v => Assert.Equal(200f, v, 3));
+
+            // Switched off and on again by the engine, the manager processes the frames again.
+            var manager = App.Find<CalibrationManager>().gameObject;
+            manager.SetActive(false);
+            manager.SetActive(true);
+            Assert.All(Normalised(), v => Assert.Equal(200f, v, 3));
 
             app.Dispose();
             Assert.Single(Directory.GetFiles(Path.Combine(data, "Calibrations")));

@@ -236,6 +236,7 @@ namespace CytaZo.Tests
 
             glove.Hold(Grip);
             Assert.Equal(FakeGlove.SensorCount, Bars("raw-bars").Length);
+            Assert.All(Bars("raw-bars"), bar => Assert.Equal(new Color(1, 1, 1), bar.style.backgroundColor.value));
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, Marked());
             glove.Hold(Idle);
             Assert.Empty(Marked());

@@ -94,6 +94,20 @@ namespace CytaZo.Tests
         /// </summary>
         private static byte[] Record(Output output) => MemoryMarshal.AsBytes(new[] { output }.AsSpan()).ToArray();
 
+        /// <summary>
+        /// Picks the other mode in the settings' connection mode dropdown and, once what was under
+        /// way has landed, this one again.
+        /// </summary>
+        private static void SwitchModeAndBack(App app, ConnectionMode mode, Action whileAway = null)
+        {
+            var dropdown = App.One<DropdownField>(where: d => d.choices.Contains(nameof(ConnectionMode.OPENXR)));
+            dropdown.value = (mode == ConnectionMode.OPENXR ? ConnectionMode.STEAMVR : ConnectionMode.OPENXR).ToString();
+            Thread.Sleep(200);
+            app.Frames(2);
+            whileAway?.Invoke();
+            dropdown.value = mode.ToString();
+        }
+
         private static byte[] HapticOutput(float amplitude, float duration) => Record(new Output { type = OutputDataType.Haptic,
             data = new OutputData { haptic_data = new OutputHapticData { amplitude = amplitude, duration = duration } } });
 
@@ -145,6 +159,10 @@ namespace CytaZo.Tests
             CaptureAnimation(app, glove);
             Wait(app, () => last.ContainsKey(Kinematic), "kinematic");
             Assert.Equal(5 + 7 * Enum.GetValues<Bone>().Length, last[Kinematic].ElementCount);
+
+            // Switched to SteamVR and back, the client sends again.
+            SwitchModeAndBack(app, ConnectionMode.OPENXR, last.Clear);
+            Wait(app, () => last.ContainsKey(Controller) && last.ContainsKey(Location), "frames after the mode switch");
         }
 
         [Fact]
@@ -191,6 +209,15 @@ namespace CytaZo.Tests
             Assert.Single(Haptics(glove));
             Assert.Contains("Could not parse message for /v1/output/haptic: Received unknown handedness", log.Text);
             Assert.Equal(2, log.Text.Split("Could not parse message for /v1/output/haptic").Length - 1);
+
+            // Switched off and on again by the engine, the Bluetooth manager reconnects the glove
+            // and sends haptics again.
+            var ble = App.Find<BleManager>().gameObject;
+            ble.SetActive(false);
+            ble.SetActive(true);
+            FakeGlove.Reconnect(app, device: glove.Device);
+            SendOsc(Haptic, 1, 100, 0, 0.5f);
+            Wait(app, () => Haptics(glove).Count == 2, "haptic written after the restart");
         }
 
         [Fact] public void OpenXrTrackerOptionsAreStoredAndCalibrationRuns() => Isolated.Run(typeof(OutputTests), nameof(TrackerOptionsBody), App.NewDataFolder());
@@ -250,6 +277,12 @@ namespace CytaZo.Tests
                 driver.Send(record);
             Wait(app, () => Haptics(glove).Count == 1, "haptic written");
             Assert.Equal((127u, 250f), Direct(Haptics(glove).Single()));
+            // A record that arrives in two pieces is read whole.
+            var pieces = HapticOutput(0.5f, 0.25f);
+            driver.Send(pieces[..10]);
+            Thread.Sleep(50);
+            driver.Send(pieces[10..]);
+            Wait(app, () => Haptics(glove).Count == 2, "haptic in pieces written");
 
             // Tracker offset calibration: five seconds of records marked calibrate.
             var sounds = new List<string>();
@@ -266,8 +299,14 @@ namespace CytaZo.Tests
             App.Click(Screens.Button("Reconnect"));
             Wait(app, () => restarted.Last != null, "link restarted");
 
-            restarted.Dispose();
+            // Switched to OpenXR and back, the links start again.
             driver.Dispose();
+            using var third = new Driver();
+            SwitchModeAndBack(app, ConnectionMode.STEAMVR);
+            Wait(app, () => third.Last != null, "link after the mode switch");
+
+            third.Dispose();
+            restarted.Dispose();
             Wait(app, () => App.All<ConnectionDisplay>(where: d => d.ConnectionState.Message == OpenGloveManager.DisconnectedFailedToConnect).Count == 1, "failure shown");
         }
 

@@ -191,13 +191,14 @@ namespace CytaZo.Tests
             App.Text("Please Connect a Left Glove", left);
             var (handTracking, ble, steamVr) = Statuses(left);
             Assert.False(App.IsShown(handTracking));
-            Assert.True(Icon(ble).ClassListContains("danger"));
+            // A link's status text shows while it is down.
+            Assert.True(Icon(ble).ClassListContains("danger") && App.IsShown(App.One<Label>(ble)));
             var steamVrMessage = App.One<Label>(steamVr).text;
 
             var glove = FakeGlove.Connect(app);
             var calibration = App.One<CalibrationContent>(left, c => c.Glove == glove.Glove);
             Assert.True(App.IsShown(calibration));
-            Assert.True(Icon(ble).ClassListContains("enabled"));
+            Assert.True(Icon(ble).ClassListContains("enabled") && !App.IsShown(App.One<Label>(ble)));
             // The paired glove's battery; a quarter or less is low.
             app.Until(() => glove.Device.Notify(RealityDevice.BATTERY_SERVICE_UUID, RealityDevice.BATTERY_LEVEL_CHARACTERISTIC_UUID, new byte[] { 20 }), what: "battery subscribed");
             var battery = App.One<BatteryDisplay>(left);
@@ -236,18 +237,31 @@ namespace CytaZo.Tests
             Assert.True(App.IsShown(pairPose) && !App.IsShown(gripPose) && trigger.ClassListContains("selected-button"));
             App.Click(Screens.Button("Bind Pose", pairPose));
             app.Until(() => App.All<Label>(pairPose).Any(l => l.text == "Tune"), what: "pair bound");
-            // A chosen button clicked again is taken out; one that no combination offers starts a
-            // new choice; a choice that no combination matches selects no pose.
+            // A chosen button clicked again is taken out; one that no combination with the chosen
+            // ones offers starts a new choice; taking out the last one selects no pose.
             App.Press(trigger);
             Assert.True(App.IsShown(gripPose) && trigger.ClassListContains("selectable-button"));
-            App.Press(idle);
-            Assert.True(App.IsShown(glove.Pose(ControllerButton.IDLE)) && !grip.ClassListContains("selected-button"));
             App.Press(grip);
-            Assert.True(idle.ClassListContains("selected-button") && grip.ClassListContains("selected-button"));
+            App.Press(glove.Output(ControllerButton.MENU));
+            Assert.True(grip.ClassListContains("selectable-button") && glove.Output(ControllerButton.BUTTON_1).ClassListContains("unselected-button"));
+            App.Press(glove.Output(ControllerButton.BUTTON_1));
+            Assert.True(App.IsShown(glove.Pose(ControllerButton.BUTTON_1)) && !glove.Output(ControllerButton.MENU).ClassListContains("selected-button"));
+            App.Press(idle);
+            Assert.True(App.IsShown(glove.Pose(ControllerButton.IDLE)) && grip.ClassListContains("unselected-button"));
+            App.Press(idle);
             App.Text("Click a Button Below to Create a Binding", left);
-            App.Press(idle);
-            App.Press(grip);
             Assert.True(App.All<ButtonOutput>(controller).All(b => b.ClassListContains("selectable-button")));
+
+            // The arrow keys move from a control inside a pose panel to the panel before it.
+            App.Press(grip);
+            var trash = App.All<UiButton>(gripPose).Last();
+            trash.Focus();
+            using (var up = NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Up))
+            {
+                up.target = trash;
+                trash.SendEvent(up);
+            }
+            Assert.NotEqual(trash, trash.focusController.focusedElement);
 
             // Clicking a bound combination pose in the list (a click focuses it first) selects it
             // and chooses its buttons; clicking it again deselects it.

@@ -79,9 +79,9 @@ namespace CytaZo
             // Capture
             var captureContainer = ElementFactory.Create();
 
-            _captureButton = new UiButton("icon-capture",
+            _captureButton = new UiButton("Capture",
                                          () => _onCaptureClicked?.Invoke(),
-                                         "Capture");
+                                         "icon-capture");
 
             _captureButton.focusable = false;
             _captureButton.SetDisplay(true);

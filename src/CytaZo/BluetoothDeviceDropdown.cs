@@ -64,9 +64,9 @@ namespace CytaZo
             _devices.Clear();
             devices.ForEach(x => _devices.Add(x.NameAndId(), x));
 
-            // Clearing the choices also drops the placeholder entry, so after the first update
-            // only the real gloves are listed.
+            // The placeholder is put back first, so it stays the first choice.
             _dropdown.choices.Clear();
+            _dropdown.choices.Add(PLEASE_SELECT_A_GLOVE);
             devices.ForEach(x =>
             {
                 Debug.Log($"Adding BLE device {x} to dropdown");

@@ -139,9 +139,8 @@ namespace CytaZo
         private void Cleanup()
         {
             CalibrationContent.StartCalibration -= StartCalibration;
-            // CompositeDisposable cannot be reused after Dispose, so enabling again after
-            // disabling adds subscriptions that are disposed at once.
-            _subscriptions.Dispose();
+            // Cleared, not disposed, so enabling again subscribes anew.
+            _subscriptions.Clear();
             // An empty map is pushed so consumers that replay the subject stop seeing streams that
             // are now disposed.
             GloveSensorDataProcessed.OnNext(new Dictionary<ProfileGlove, Observable<GloveSensorDataProcessed>>());

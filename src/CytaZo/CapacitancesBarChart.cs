@@ -152,7 +152,7 @@ namespace CytaZo
             var capacitanceDisplayData = rawCaps.Select((x, i) => new CapacitanceDisplayData
             {
                 Value = x,
-                Color = AlternatingColorByIndex(i)
+                Color = _rawColors[i % _rawColors.Length].value
             }).ToArray();
 
             if (_rawBars == null || _rawBars.Length != rawCaps.Length)

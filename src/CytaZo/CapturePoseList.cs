@@ -24,6 +24,7 @@ namespace CytaZo
 
             var root = ControllerButtonDisplayData.GetMultiButtonLabel(buttonData.Button, handedness);
             Add(root);
+            RegisterCallback<DetachFromPanelEvent>(OnDetachFromPanel);
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ namespace CytaZo
             _icon.EnableInClassList("danger", isDisconnected);
             _icon.EnableInClassList("enabled", !isDisconnected);
 
-            DisplayLabel(ConnectionState.CurrentState != ConnectionStatus.DISCONNECTED);
+            DisplayLabel(isDisconnected);
             _status.EnableInClassList("danger", isDisconnected);
             _status.EnableInClassList("enabled", !isDisconnected);
             // An empty or null message keeps the previous text.

@@ -31,11 +31,11 @@ namespace CytaZo
 
         public void Awake()
         {
-            _openXrManager = GetComponentInChildren<OpenXrOscClient>(true).gameObject;
+            _openXrManager = GetComponentInChildren<OpenXrOscClient>(true)?.gameObject;
             if (_openXrManager == null)
                 throw new MissingComponentException("OpenXrOscClient not found in children.");
 
-            _steamVrManager = GetComponentInChildren<OpenGloveManager>(true).gameObject;
+            _steamVrManager = GetComponentInChildren<OpenGloveManager>(true)?.gameObject;
             if (_steamVrManager == null)
                 throw new MissingComponentException("OpenGloveManager not found in children.");
         }

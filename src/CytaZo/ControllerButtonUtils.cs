@@ -64,12 +64,12 @@ namespace CytaZo
         public static ControllerButton[] CompatibleButtonsForMultiInputs(ControllerButton[] buttons)
         {
             // With no buttons chosen, every single button is offered. Otherwise the result is
-            // every button that appears in a combination but is not yet chosen.
+            // every button not yet chosen of a combination that holds all the chosen ones.
             return buttons.Length is 0
                 ? System.Enum.GetValues(typeof(ControllerButton)).Cast<ControllerButton>().Except(MultiButtonInputs.Keys)
                     .ToArray()
                 : MultiButtonInputs
-                    .Where(entry => entry.Value.Where(x => !buttons.Contains(x)).Any())
+                    .Where(entry => buttons.All(entry.Value.Contains) && entry.Value.Where(x => !buttons.Contains(x)).Any())
                     .SelectMany(entry => entry.Value.Where(x => !buttons.Contains(x))).ToHashSet()
                     .ToArray();
         }

@@ -99,29 +99,15 @@ namespace CytaZo
             var chosen = _chosen.Contains(button) ? _chosen.Where(x => x != button).ToArray()
                 : ControllerButtonUtils.CompatibleButtonsForMultiInputs(_chosen).Contains(button) ? _chosen.Append(button).ToArray()
                 : new[] { button };
-            var pose = chosen.Length == 1 ? chosen[0] : MultiInputButton(chosen);
-            if (pose.HasValue)
+            if (chosen.Length == 0)
             {
-                PoseSelected?.Invoke(ProfileGloveButton.FromButton(_glove, pose.Value));
+                PosesDeselected?.Invoke(_glove);
                 return;
             }
 
-            // None chosen, or no combination of them: no pose is selected, and the choice stays.
-            PosesDeselected?.Invoke(_glove);
-            _chosen = chosen;
-            UpdateSelectedStatus();
-        }
-
-        private static ControllerButton? MultiInputButton(ControllerButton[] chosen)
-        {
-            try
-            {
-                return ControllerButtonUtils.MultiInputButtonFromSingles(chosen);
-            }
-            catch (ArgumentException)
-            {
-                return null;
-            }
+            // The buttons offered with the chosen ones always make a combination.
+            var pose = chosen.Length == 1 ? chosen[0] : ControllerButtonUtils.MultiInputButtonFromSingles(chosen);
+            PoseSelected?.Invoke(ProfileGloveButton.FromButton(_glove, pose));
         }
 
         private void TogglePose(ControllerButton button)

@@ -129,8 +129,8 @@ namespace CytaZo
 
         public override string ToString()
         {
-            // Throws when SensorRanges is null, which it is for a new Calibration.
-            var ranges = SensorRanges.Select((range, index) => $"[{index}]: {range}").ToList();
+            // A new Calibration has no ranges yet and lists none.
+            var ranges = (SensorRanges ?? Array.Empty<Range>()).Select((range, index) => $"[{index}]: {range}").ToList();
             var rangesStr = $"Ranges[\n{string.Join(",\n", ranges)}\n]";
             return $"Calibration({ProfileGlove}-{Status}-{Progress}-{rangesStr})";
         }

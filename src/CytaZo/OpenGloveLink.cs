@@ -54,7 +54,9 @@ namespace CytaZo
         {
             if (!_pipe.IsConnected)
             {
-                _status.Value = DisconnectedFailedToConnect;
+                // While the connection is pending its outcome sets the status.
+                if (_status.Value.CurrentState != ConnectionStatus.CONNECTING)
+                    _status.Value = DisconnectedFailedToConnect;
                 return;
             }
             try
@@ -120,9 +122,12 @@ namespace CytaZo
             {
                 try
                 {
-                    var bytesRead = await _pipe.ReadAsync(buffer, 0, expectedSize, token);
-                    // Short reads are discarded, not joined into one packet, so a partial packet
-                    // is dropped.
+                    // A packet may arrive in pieces: reads go on until it is whole or the pipe
+                    // closes, and only a packet cut off by the close is dropped.
+                    var bytesRead = 0;
+                    int read;
+                    while (bytesRead < expectedSize && (read = await _pipe.ReadAsync(buffer, bytesRead, expectedSize - bytesRead, token)) > 0)
+                        bytesRead += read;
                     if (bytesRead != expectedSize) continue;
                     if (!TryParseHapticFeedback(buffer, out var haptic)) continue;
                     
@@ -167,6 +172,9 @@ namespace CytaZo
             // disposed.
             _cancellationTokenSource.Cancel();
             _pipe?.Dispose();
+            // Completed, so the status subscribers are released and a late status of this link
+            // reaches no one.
+            _status.OnCompleted();
         }
     }
 }

@@ -99,8 +99,7 @@ namespace CytaZo
 
         private void OnDisable()
         {
-            // Disposes a CompositeDisposable, which stays disposed, so later subscriptions added
-            // after re-enabling are disposed at once.
+            // The subscriptions are cleared, not disposed, so enabling again subscribes anew.
             Dispose();
         }
 
@@ -113,7 +112,7 @@ namespace CytaZo
         public void Dispose()
         {
             // subscriptions
-            _subscriptions.Dispose();
+            _subscriptions.Clear();
             ScreenHeader.ResetConnections -= RestartOpenGloveLinks;
             TrackerDropdown.CalibrateStart -= StartTrackerOffsetCalibration;
             TrackerDropdown.CalibrateEnd -= StopTrackerOffsetCalibration;
@@ -131,7 +130,7 @@ namespace CytaZo
         public void RestartOpenGloveLinks()
         {
             // Only restarts hands that already have links. Each old link's status subscription
-            // stays in _subscriptions.
+            // ends with that link.
             foreach (var handedness in new List<Handedness>(_gloveInputLinks.Keys))
             {
                 _gloveInputLinks[handedness].Dispose();

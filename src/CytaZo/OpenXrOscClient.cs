@@ -47,6 +47,11 @@ namespace CytaZo
             _udpClient?.Close();
         }
 
+        private void OnDestroy()
+        {
+            _udpClient?.Close();
+        }
+
         private void OnEnable()
         {
             var dataFrames = MLModelManager.GloveDataFrames.MergeGloveEmissions();
@@ -84,7 +89,8 @@ namespace CytaZo
 
         private void OnDisable()
         {
-            _subscriptions?.Dispose();
+            // Cleared, not disposed, so enabling again subscribes anew.
+            _subscriptions.Clear();
         }
 
         private void SetupCalibrateOffsetMessages(Handedness handedness)

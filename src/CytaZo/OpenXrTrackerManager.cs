@@ -183,6 +183,8 @@ namespace CytaZo
 
         private void OnDisable()
         {
+            // A running calibration is cancelled first, so it ends and clears its flag.
+            foreach (var handedness in Constants.BOTH_HANDS) CancelCalibration(handedness);
             _subscriptions?.Dispose();
 
             OpenXrTrackerOptions.StartCalibration -= StartCalibration;

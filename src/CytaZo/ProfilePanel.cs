@@ -130,17 +130,6 @@ namespace CytaZo
               _glove = glove;
               _calibrationContent.Glove = _glove;
 
-              // Default gloves stand for no real device, so the panel stays on the connect prompt
-              // instead of choosing calibrate or bind.
-              if (_glove == ProfileGlove.LeftDefault || _glove == ProfileGlove.RightDefault)
-              {
-                SetUiMode(ProfileMode.UNSET);
-              }
-              else
-              {
-                SetupUiMode();
-              }
-
               // The previous glove's views are dropped before new ones are built for the new
               // glove.
               _bindingAndOutput.Clear();
@@ -169,6 +158,8 @@ namespace CytaZo
               _recalibrateButton.AddToClassList("recalibrate-button");
               recalibrateContainer.Add(_recalibrateButton);
 
+              // The previous glove's window goes with its views.
+              _articulationProfileWindow?.RemoveFromHierarchy();
               _articulationProfileWindow = new ArticulationProfileWindow(_glove);
               _articulationProfileWindow.SetIsOpen(false);
               _bodyContent.Add(_articulationProfileWindow);
@@ -190,6 +181,17 @@ namespace CytaZo
                 capacitancesBarChart?.RemoveFromHierarchy();
                 capacitancesBarChart = new(glove);
                 Add(capacitancesBarChart);
+              }
+
+              // Default gloves stand for no real device, so the panel stays on the connect prompt
+              // instead of choosing calibrate or bind. The mode is set once the new views exist.
+              if (_glove == ProfileGlove.LeftDefault || _glove == ProfileGlove.RightDefault)
+              {
+                SetUiMode(ProfileMode.UNSET);
+              }
+              else
+              {
+                SetupUiMode();
               }
             }
           })

@@ -212,10 +212,9 @@ namespace CytaZo
         }
 
         /// <summary>
-        /// This hides the base Dispose rather than overriding it. A call made through a
-        /// ScreenWrapper reference, including the detach handler, runs only the base version.
+        /// Overrides the base Dispose, so the detach handler runs it too.
         /// </summary>
-        public new void Dispose()
+        public override void Dispose()
         {
             base.Dispose();
             MLModelDLL.ModelsChanged -= SetSaveEnabled;

@@ -27,7 +27,7 @@ namespace CytaZo
             Dispose();
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             UnregisterCallback<DetachFromPanelEvent>(OnDetachFromPanel);
             GC.SuppressFinalize(this);

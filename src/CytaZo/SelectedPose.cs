@@ -70,7 +70,7 @@ namespace CytaZo
 			{
 				var segment = ElementFactory.Create("middle");
 				middleSegment = segment;
-				_capturePoseButton = new UiButton("icon-capture", InvokeCapturePose, "Capture");
+				_capturePoseButton = new UiButton("Capture", InvokeCapturePose, "icon-capture");
 				_capturePoseButton.focusable = false;
 				_capturePoseButton.SetDisplay(true);
 				segment.Add(_capturePoseButton);

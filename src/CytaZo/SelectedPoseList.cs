@@ -121,7 +121,8 @@ namespace CytaZo
 				if (evt.direction == NavigationMoveEvent.Direction.Up || evt.direction == NavigationMoveEvent.Direction.Down)
 				{
 					evt.PreventDefault();
-					var currentIndex = this.IndexOf(target);
+					// The target may sit inside a pose panel: the index is that of the child holding it.
+					var currentIndex = this.IndexOf(Children().First(child => child == target || child.Contains(target)));
 					var lastIndex = childCount - 1;
 					if (evt.direction == NavigationMoveEvent.Direction.Up)
 					{

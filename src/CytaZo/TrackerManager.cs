@@ -100,10 +100,9 @@ namespace CytaZo
                     return;
                 }
                 
-                // Throws if either field is missing; HandleError then reports it as a missing
-                // installation.
-                var leftTrackerValid = EnumUtils.TryParse<TrackerMake>(configJson[TrackerSettingsField][LeftHandTrackerField].ToString(), out var leftTrackerJson);
-                var rightTrackerValid = EnumUtils.TryParse<TrackerMake>(configJson[TrackerSettingsField][RightHandTrackerField].ToString(), out var rightTrackerJson);
+                // A missing field fails to parse, like an invalid one.
+                var leftTrackerValid = EnumUtils.TryParse<TrackerMake>(configJson[TrackerSettingsField][LeftHandTrackerField]?.ToString(), out var leftTrackerJson);
+                var rightTrackerValid = EnumUtils.TryParse<TrackerMake>(configJson[TrackerSettingsField][RightHandTrackerField]?.ToString(), out var rightTrackerJson);
                 if (leftTrackerValid && rightTrackerValid)
                 {
                     if (s_state.LeftTracker == leftTrackerJson && s_state.RightTracker == rightTrackerJson)

@@ -120,11 +120,24 @@ namespace UnityEngine.UIElements
 
     // -------- Navigation --------
 
-    // Never sent: there is no keyboard or gamepad.
+    /// <summary>An arrow key's move, sent to the focused element; bubbles.</summary>
     public sealed class NavigationMoveEvent : EventBase<NavigationMoveEvent>
     {
         public enum Direction { None, Up, Down }
 
-        public Direction direction { get; }
+        public Direction direction { get; private set; }
+
+        public NavigationMoveEvent()
+        {
+            bubbles = true;
+            tricklesDown = true;
+        }
+
+        public static NavigationMoveEvent GetPooled(Direction direction)
+        {
+            var e = GetPooled();
+            e.direction = direction;
+            return e;
+        }
     }
 }

@@ -50,6 +50,12 @@ namespace UnityEngine
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object =>
             World.FindObjects<T>(includeInactive).FirstOrDefault();
 
+        /// <summary>Destroys an asset the scripts made (a material or texture): it then equals null.</summary>
+        public static void Destroy(Object obj)
+        {
+            if (!ReferenceEquals(obj, null)) obj.Destroyed = true;
+        }
+
     }
 
     public sealed class GameObject : Object
