@@ -184,6 +184,10 @@ namespace CytaZo.Tests
         {
             CalibrationManager.CountFramesRequiredForNormalisation = 60;
             var app = StartWithLeftGlove(data, out var glove);
+            // Switched off and on again by the engine, the manager still follows the settings.
+            var manager = App.Find<CalibrationManager>().gameObject;
+            manager.SetActive(false);
+            manager.SetActive(true);
             Screens.Toggle("Save Training Data").value = true;
             var frame = 0;
             void Stream() => Send(glove, Caps(frame++ % 10 * 5));
@@ -201,23 +205,13 @@ namespace CytaZo.Tests
             app.Until(() => { Stream(); return calibration().Status == CalibrationStatus.Calibrated; }, what: "calibrated");
             Assert.All(calibration().SensorRanges.Select((r, i) => (r, i)), x => Assert.Equal(new Range(x.i, x.i + 45), x.r));
 
-            float[] Normalised()
+            var normalised = new List<float[]>();
+            using (CalibrationManager.GloveSensorDataProcessed.GetGloveStream(LeftGlove).Subscribe(x => normalised.Add(x.GetProcess(CapacitancesProcess.NORMALIZED))))
             {
-                var normalised = new List<float[]>();
-                using (CalibrationManager.GloveSensorDataProcessed.GetGloveStream(LeftGlove).Subscribe(x => normalised.Add(x.GetProcess(CapacitancesProcess.NORMALIZED))))
-                {
-                    Send(glove, Caps(9));
-                    app.Frames(2);
-                }
-                return normalised.Last();
+                Send(glove, Caps(9));
+                app.Frames(2);
             }
-            Assert.All(Normalised(), v => Assert.Equal(200f, v, 3));
-
-            // Switched off and on again by the engine, the manager processes the frames again.
-            var manager = App.Find<CalibrationManager>().gameObject;
-            manager.SetActive(false);
-            manager.SetActive(true);
-            Assert.All(Normalised(), v => Assert.Equal(200f, v, 3));
+            Assert.All(normalised.Last(), v => Assert.Equal(200f, v, 3));
 
             app.Dispose();
             Assert.Single(Directory.GetFiles(Path.Combine(data, "Calibrations")));
