@@ -254,14 +254,17 @@ namespace CytaZo.Tests
 
             // The arrow keys move from a control inside a pose panel to the panel before it.
             App.Press(grip);
-            var trash = App.All<UiButton>(gripPose).Last();
+            App.Press(trigger);
+            var trash = App.All<UiButton>(pairPose).Last();
             trash.Focus();
+            Assert.Equal(trash, trash.focusController.focusedElement);
             using (var up = NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Up))
             {
                 up.target = trash;
                 trash.SendEvent(up);
             }
             Assert.NotEqual(trash, trash.focusController.focusedElement);
+            App.Press(trigger);
 
             // Clicking a bound combination pose in the list (a click focuses it first) selects it
             // and chooses its buttons; clicking it again deselects it.
