@@ -109,7 +109,7 @@ namespace CytaZo.Tests
         public static void JoystickBody(string data)
         {
             using var app = FakeGlove.StartCalibrated(data, out var glove);
-            App.One<DropdownField>(App.One<JoystickPathDrowpdown>()).value = "CROSS";
+            App.One<DropdownField>(App.One<JoystickPathDropdown>()).value = "CROSS";
             // The thumb on the stick, two sensors following the stick.
             static float[] Stick(Vector2 axes) =>
                 Enumerable.Range(0, FakeGlove.SensorCount).Select(i => i == 0 ? 500 + 400 * axes.x : i == 1 ? 500 + 400 * axes.y : i == 10 ? 900f : 100f).ToArray();

@@ -105,7 +105,7 @@ namespace CytaZo
             SettingsPanel.ResetModel += ResetModel;
             ScreenHeader.SaveModel += SaveModel;
             ScreenHeader.LoadModel += LoadModel;
-            JoystickPathDrowpdown.OnUserChangedJoystickPath += PoseState.BaseJoystickPath.OnNext;
+            JoystickPathDropdown.OnUserChangedJoystickPath += PoseState.BaseJoystickPath.OnNext;
         }
 
         private void OnDisable()
@@ -120,7 +120,7 @@ namespace CytaZo
             SettingsPanel.ResetModel -= ResetModel;
             ScreenHeader.SaveModel -= SaveModel;
             ScreenHeader.LoadModel -= LoadModel;
-            JoystickPathDrowpdown.OnUserChangedJoystickPath -= PoseState.BaseJoystickPath.OnNext;
+            JoystickPathDropdown.OnUserChangedJoystickPath -= PoseState.BaseJoystickPath.OnNext;
             _subscriptions.Dispose();
             GloveDataFrames.OnNext(new Dictionary<ProfileGlove, Observable<DataFrame>>());
         }

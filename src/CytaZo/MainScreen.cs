@@ -98,7 +98,7 @@ namespace CytaZo
         private void ShowWindow(MenuState state)
         {
             Debug.Log($"Showing menu step {state}");
-            _header.SetButtonsVisiblity(false);
+            _header.SetButtonsVisibility(false);
             WindowPanel window;
             switch (state)
             {
@@ -130,7 +130,7 @@ namespace CytaZo
             _root.Add(new ProfileContainer(CalibrationState));
             _settingsPanel = new SettingsPanel();
             _root.Add(_settingsPanel);
-            _header.SetButtonsVisiblity(true);
+            _header.SetButtonsVisibility(true);
         }
 
         private void OnDestroy()

@@ -85,7 +85,7 @@ namespace CytaZo
             HandleCollapsableElements();
         }
 
-        public void SetButtonsVisiblity(bool isVisible)
+        public void SetButtonsVisibility(bool isVisible)
         {
             _buttonContainer.SetDisplay(isVisible);
 

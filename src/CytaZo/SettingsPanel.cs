@@ -157,7 +157,7 @@ namespace CytaZo
             }).AddTo(_subscriptions);
             CreateDivider(ref fields);
 
-            fields.settingsContainer.Add(new JoystickPathDrowpdown());
+            fields.settingsContainer.Add(new JoystickPathDropdown());
             CreateDivider(ref fields);
 
             fields.settingsContainer.Add(new SettingsToggle("Share Anonymous Usage Data", AnalyticsManager.AnalyticsOptIn, OnAnalyticsToggleChanged.OnNext));

@@ -8,14 +8,14 @@ namespace CytaZo
     /// Dropdown over every JoystickTargetPath.Type value. It stays in step with
     /// PoseState.BaseJoystickPath.
     /// </summary>
-    public class JoystickPathDrowpdown : VisualElement, IDisposable
+    public class JoystickPathDropdown : VisualElement, IDisposable
     {
         public static event Action<JoystickTargetPath.Type> OnUserChangedJoystickPath;
 
         private readonly DropdownField _pathSelection;
         private readonly IDisposable _subscription;
 
-        public JoystickPathDrowpdown()
+        public JoystickPathDropdown()
         {
             AddToClassList("direction-row");
             AddToClassList("settings-option");
