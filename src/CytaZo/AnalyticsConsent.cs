@@ -35,15 +35,15 @@ namespace CytaZo
             _analyticsText.text = mainText + "\n\n" + optInText;
             _bodyContent.Add(_analyticsText);
 
-            var _optionsContainer = ElementFactory.Create("ui-body-items");
+            var optionsContainer = ElementFactory.Create("ui-body-items");
             // ONE_WAY toggles are cleared in code, so the pair works like a radio group.
             _optInButton = new UiButton(LocalizeText.Get("Yes, I agree"), () => OnOptionClicked(AcknowledgementState.OPT_IN), "icon-tick", UiButton.ToggleMode.ONE_WAY);
             _optInButton.AddToClassList("horizontal-spacing");
             _optOutButton = new UiButton(LocalizeText.Get("No, thanks"), () => OnOptionClicked(AcknowledgementState.OPT_OUT), "icon-cross", UiButton.ToggleMode.ONE_WAY);
             _optOutButton.AddToClassList("horizontal-spacing");
-            _optionsContainer.Add(_optInButton);
-            _optionsContainer.Add(_optOutButton);
-            _bodyContent.Add(_optionsContainer);
+            optionsContainer.Add(_optInButton);
+            optionsContainer.Add(_optOutButton);
+            _bodyContent.Add(optionsContainer);
 
             _acknowledgementButton = new UiButton(text: LocalizeText.Get("Continue"), onClick: OnAcknowledgeClicked, iconClass: "icon-tick");
             // Disabled until a choice is made, so _acknowledgementState is never NONE when

@@ -40,8 +40,8 @@ namespace CytaZo
 
         public void SetCalibrationState(ProfileGlove glove, Calibration state)
         {
-            var findGloveMatching = _calibrationStates.FindIndex(x => x.Glove == glove);
-            if (findGloveMatching == -1)
+            var index = _calibrationStates.FindIndex(x => x.Glove == glove);
+            if (index == -1)
             {
                 Debug.Log($"Adding calibration for glove: {glove}");
                 _calibrationStates.Add(new GloveCalibrationPair(glove, state));
@@ -49,7 +49,7 @@ namespace CytaZo
             else
             {
                 // The existing pair is updated in place, so each glove keeps a single entry.
-                _calibrationStates[findGloveMatching].Calibration = state;
+                _calibrationStates[index].Calibration = state;
             }
 
             OnStateChanged?.Invoke(state);

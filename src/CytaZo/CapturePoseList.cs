@@ -127,14 +127,14 @@ namespace CytaZo
         /// </summary>
         private void SelectButton(FocusInEvent evt)
         {
-            if (evt.target is not Pose ord)
+            if (evt.target is not Pose pose)
             {
                 return;
             }
 
-            var poseState = ord.ButtonData.Button;
-            Debug.Log($"Selected pose: {poseState}");
-            Selected?.Invoke(ProfileGloveButton.FromButton(_glove, poseState));
+            var button = pose.ButtonData.Button;
+            Debug.Log($"Selected pose: {button}");
+            Selected?.Invoke(ProfileGloveButton.FromButton(_glove, button));
         }
 
         public static string GetPoseViewDataKey(ControllerButton button, ProfileGlove glove) =>

@@ -46,11 +46,11 @@ namespace CytaZo
                     }
                 };
 
-                var b = oneShotDirect.ToByteArray();
+                var bytes = oneShotDirect.ToByteArray();
                 
                 // The serialised protobuf bytes go to the same characteristic that the preset demo
                 // writes to.
-                _device.Write(_device.CytaZoService, _device.HapticCharacteristic, b, false);
+                _device.Write(_device.CytaZoService, _device.HapticCharacteristic, bytes, false);
             }
         }
     }

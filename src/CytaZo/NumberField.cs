@@ -46,9 +46,9 @@ namespace CytaZo
 
             // On an error the field keeps the text the user typed and only shows the message. Only
             // a success writes the accepted number back.
-            _subscription = numberState.DistinctUntilChanged().Subscribe(portState =>
+            _subscription = numberState.DistinctUntilChanged().Subscribe(state =>
                                                                          {
-                                                                             switch (portState.Status)
+                                                                             switch (state.Status)
                                                                              {
                                                                                  case NumberStatusError errorMessage:
                                                                                      errorLabel.text = LocalizeText.Get(
@@ -58,11 +58,11 @@ namespace CytaZo
                                                                                  case NumberStatusSuccess:
                                                                                      // Without notify, so accepting a value does not
                                                                                      // invoke numberChanged again.
-                                                                                     _numberField.SetValueWithoutNotify(portState.Number);
+                                                                                     _numberField.SetValueWithoutNotify(state.Number);
                                                                                      errorLabel.visible = false;
                                                                                      break;
                                                                                  default:
-                                                                                     Debug.LogError($"Unhandled status {portState}");
+                                                                                     Debug.LogError($"Unhandled status {state}");
                                                                                      break;
                                                                              }
                                                                          });

@@ -90,10 +90,10 @@ namespace CytaZo
         private void HandleHaptic(OscMessageValues message)
         {
             var handedness = GetHandedness(message.ReadIntElement(0));
-            var inputDeviceIndex = (byte)message.ReadIntElement(1);
+            var amplitude = (byte)message.ReadIntElement(1);
             var hapticDurationS = message.ReadFloatElement(3);
 
-            HapticsUpdated.OnNext(new HapticFeedback(handedness, inputDeviceIndex, hapticDurationS));
+            HapticsUpdated.OnNext(new HapticFeedback(handedness, amplitude, hapticDurationS));
         }
 
         private Handedness GetHandedness(int value)

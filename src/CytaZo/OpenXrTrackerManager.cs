@@ -82,13 +82,13 @@ namespace CytaZo
         private const float CALIBRATION_TIME = 5000f; // 5 seconds in milliseconds
         private readonly Subject<Handedness> _cancelCalibration = new();
         private AudioClip _startCalibrationSound;
-        private AudioClip _cancelCalibrationSound;
+        private AudioClip _endCalibrationSound;
         public static BehaviorSubject<OpenXrTrackerState> GetState(Handedness h) => State[h];
 
         private void Awake()
         {
             _startCalibrationSound = AudioManager.GetOrLoadAudioClip("Sounds/CalibrationStart");
-            _cancelCalibrationSound = AudioManager.GetOrLoadAudioClip("Sounds/CalibrationEnd");
+            _endCalibrationSound = AudioManager.GetOrLoadAudioClip("Sounds/CalibrationEnd");
             LoadTrackerState(Handedness.LEFT);
             LoadTrackerState(Handedness.RIGHT);
         }
@@ -238,7 +238,7 @@ namespace CytaZo
                         onCompleted: _ =>
                         {
                             Debug.Log($"Ending XR tracker calibration for {handedness}");
-                            AudioManager.PlayAudio.OnNext(_cancelCalibrationSound);
+                            AudioManager.PlayAudio.OnNext(_endCalibrationSound);
                             SetTrackerState(handedness, isCalibrating: false, calibrationProgress: 0);
                         }));
         }

@@ -147,8 +147,8 @@ namespace CytaZo
               }
               _bindingAndOutput.Add(rightSideContainer);
 
-              var controllerHandPair = new ControllerOutputPanel(_glove);
-              rightSideContainer.Add(controllerHandPair);
+              var controllerOutputPanel = new ControllerOutputPanel(_glove);
+              rightSideContainer.Add(controllerOutputPanel);
 
               var handViewport = new HandViewport(glove.Handedness, ViewportType.USER);
               rightSideContainer.Add(handViewport);

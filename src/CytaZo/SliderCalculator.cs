@@ -92,7 +92,7 @@ namespace CytaZo
         private static float ThumbSplaySlider(Quaternion rotation, Quaternion palmRotation)
         {
             GetRotatedBasis(palmRotation, THUMB_SPLAY_ZERO, THUMB_SPLAY_AXIS, out var zero, out var axis);
-            var angle = GetAngle(rotation, zero, axis, out var __, out var ___);
+            var angle = GetAngle(rotation, zero, axis, out _, out _);
             // No handedness mirroring here, so both hands share the same 0..33 degree range.
             return Mathf.InverseLerp(0, 33, angle);
         }
@@ -111,7 +111,7 @@ namespace CytaZo
         private static float ThumbMetacarpalBendSlider(Handedness h, Quaternion rotation, Quaternion palmRotation)
         {
             GetRotatedBasis(palmRotation, THUMB_METACARPAL_BEND_ZERO, THUMB_METACARPAL_BEND_AXIS, out var zero, out var axis);
-            var angle = GetAngle(rotation, zero, axis, out var _, out var __);
+            var angle = GetAngle(rotation, zero, axis, out _, out _);
             return h == Handedness.LEFT ? Mathf.InverseLerp(THUMB_METACARPAL_BEND_MIN, THUMB_METACARPAL_BEND_MAX, angle) : Mathf.InverseLerp(-THUMB_METACARPAL_BEND_MIN, -THUMB_METACARPAL_BEND_MAX, angle);
         }
 

@@ -52,9 +52,9 @@ namespace CytaZo
         {
             _handedness = handedness;
 
-            var spacer = new VisualElement();
-            spacer.style.flexDirection = FlexDirection.Row;
-            spacer.style.alignItems = Align.Center;
+            var statusContainer = new VisualElement();
+            statusContainer.style.flexDirection = FlexDirection.Row;
+            statusContainer.style.alignItems = Align.Center;
 
             var connectionOption = ElementFactory.Create("settings-option");
             var label = ElementFactory.Create<Label>("ss-label", "settings-label");
@@ -71,7 +71,7 @@ namespace CytaZo
             _connectionIcon.style.minWidth = 16;
             _connectionIcon.style.minHeight = 16;
 
-            spacer.Add(_connectionIcon);
+            statusContainer.Add(_connectionIcon);
             
             _connectionStatus = ElementFactory.Create<Label>("ss-label");
             SetConnectionStatusLabel(TrackerManager.GetState().GetSteamVrStatus());
@@ -79,9 +79,9 @@ namespace CytaZo
             _connectionStatus.style.whiteSpace = WhiteSpace.Normal;
             _connectionStatus.style.overflow = Overflow.Visible;
             _connectionStatus.style.width = new StyleLength(Length.Percent(90));
-            spacer.Add(_connectionStatus);
+            statusContainer.Add(_connectionStatus);
             
-            connectionOption.Add(spacer);
+            connectionOption.Add(statusContainer);
             Add(connectionOption);
 
             var classOption = ElementFactory.Create("settings-option", "indented-setting");
@@ -166,12 +166,13 @@ namespace CytaZo
                     // subscribe to deltaTime
                     .EveryUpdate()
                     .Scan(
-                        new o<float>(0),
-                        (acc, _) => new o<float>(
-                            acc.elapsed + Time.deltaTime * 1000
-                        )
+                        new { elapsed = 0f },
+                        (acc, _) => new
+                        {
+                            elapsed = acc.elapsed + Time.deltaTime * 1000
+                        }
                     )
-                    .Select((x) => (float)x.elapsed)
+                    .Select((x) => x.elapsed)
                     .DistinctUntilChanged()
                     .TakeWhile((ms) => ms <= CALIBRATION_TIME_MILLISECONDS)
                     .Select((ms) => ms / CALIBRATION_TIME_MILLISECONDS * 100)

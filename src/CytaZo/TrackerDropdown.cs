@@ -204,12 +204,12 @@ namespace CytaZo
 
         private void OnDropdownValueChanged(ChangeEvent<string> evt)
         {
-            var index = (TrackerMake)_trackerSelection.choices.IndexOf(evt.newValue);
+            var make = (TrackerMake)_trackerSelection.choices.IndexOf(evt.newValue);
             // Setting the index from StateChanged also raises this callback. The comparison keeps
             // those updates from being reported as user changes.
-            if (TrackerManager.GetState().GetTracker(_handedness) != index)
+            if (TrackerManager.GetState().GetTracker(_handedness) != make)
             {
-                UserChangedTracker?.Invoke(_handedness, index);
+                UserChangedTracker?.Invoke(_handedness, make);
             }
         }
 

@@ -41,7 +41,7 @@ namespace CytaZo
 
                 // The bytes are built but never written here, and the BleManager and hand fields
                 // are not read.
-                var b = oneShotDirect.ToByteArray();
+                var bytes = oneShotDirect.ToByteArray();
             }
         }
     }
