@@ -199,8 +199,7 @@ public class BleManager : MonoBehaviour
     }
 
     void LogDllErrors() {
-        BleApi.ErrorMessage res = new BleApi.ErrorMessage();
-        BleApi.GetError(out res);
+        BleApi.GetError(out BleApi.ErrorMessage res);
         // GetError is polled each frame; an empty message means no error.
         if (res.msg.Length > 0)
         {

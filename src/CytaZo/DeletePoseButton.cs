@@ -51,7 +51,7 @@ namespace CytaZo
         {
             // Example: held 0.5 s gives 0.5 / 1 * 100 = 50. The clamp keeps a slow frame from
             // overshooting 100.
-            float holdProgress = Mathf.Clamp((Time.realtimeSinceStartup - _pressedTime) / HeldThresholdSeconds * MaxProgress, 0f, 100f);
+            float holdProgress = Mathf.Clamp((Time.realtimeSinceStartup - _pressedTime) / HeldThresholdSeconds * MaxProgress, 0f, MaxProgress);
             // Update visual progress
             _progress.Progress = holdProgress;
             if (holdProgress >= MaxProgress)

@@ -55,7 +55,7 @@ namespace CytaZo
                         Debug.Log($"New glove detected: {x.ProfileGlove}");
                         SensorDataByGlove.OnNext(
                             ProfileGloveSensorDataInternal.ToDictionary(kvp => kvp.Key,
-                                kvp => (Observable<GloveSensorData>)kvp.Value.AsObservable().Share()));
+                                kvp => kvp.Value.AsObservable().Share()));
                     }
 
                     ProfileGloveSensorDataInternal[x.ProfileGlove].OnNext(x);

@@ -69,7 +69,7 @@ namespace CytaZo
             stream.Write(messagePathBytes, 0, messagePathBytes.Length);
 
             // Denote the end of the OSC string with a null byte
-            stream.WriteByte((byte)0);
+            stream.WriteByte(0);
 
             // Padding counts the whole stream length, not the string length. This is only correct
             // because every earlier write already ended on a 4-byte boundary.
@@ -87,20 +87,18 @@ namespace CytaZo
             // If the length is already a multiple of 4, no bytes are added.
             for (var padding = 0; padding < increasePaddingPostNull; ++padding)
             {
-                stream.WriteByte((byte)0);
+                stream.WriteByte(0);
             }
         }
 
         static private void WriteOscValue(MemoryStream stream, object value)
         {
-            if (value is int)
+            if (value is int intValue)
             {
-                int intValue = (int)value;
                 WriteInt(stream, intValue);
             }
-            else if (value is float)
+            else if (value is float floatValue)
             {
-                float floatValue = (float)value;
                 WriteFloat(stream, floatValue);
             }
             else if (value is string stringValue)

@@ -94,7 +94,7 @@ namespace CytaZo
             {
                 // One frame's worth of milliseconds, so at 60 fps this is 1000 / 60 = 16 ms in
                 // integer division. A targetFrameRate of 0 would make this divide by zero.
-                schedule.Execute(() => HandleCollapsableElements()).ExecuteLater((long)(1000 / Application.targetFrameRate));
+                schedule.Execute(() => HandleCollapsableElements()).ExecuteLater(1000 / Application.targetFrameRate);
             }
         }
 

@@ -98,8 +98,7 @@ namespace CytaZo
 
             _connectionIcon = ElementFactory.Create("ss-icon");
             _connectionIcon.style.backgroundImage = new StyleBackground(connectionSprite);
-            StyleLength length = Length.Percent(10);
-            _connectionIcon.style.width = length;
+            _connectionIcon.style.width = Length.Percent(10);
             _connectionIcon.style.minWidth = 16;
             _connectionIcon.style.minHeight = 16;
             statusContainer.Add(_connectionIcon);
@@ -141,7 +140,7 @@ namespace CytaZo
                 // on the first total above 5000, and completion calls EndCalibration.
                 _subscription = Observable.EveryUpdate()
                     .Scan(new { elapsed = 0f }, (acc, _) => new { elapsed = acc.elapsed + Time.deltaTime * 1000 })
-                    .Select(x => (float)x.elapsed)
+                    .Select(x => x.elapsed)
                     .DistinctUntilChanged()
                     .TakeWhile(ms => ms <= CALIBRATION_TIME_MILLISECONDS)
                     .Select(ms => (ms / CALIBRATION_TIME_MILLISECONDS) * 100f)
