@@ -14,7 +14,7 @@ namespace CytaZo.Tests
         private static bool FirstRunWindowUp =>
             App.All<EulaWindow>().Count + App.All<EarlyAccess>().Count + App.All<AnalyticsConsent>().Count > 0;
 
-        // Job 1: first start runs EULA, Early Access, analytics consent, then the main screen;
+        // First start runs EULA, Early Access, analytics consent, then the main screen;
         // a restart goes straight to the main screen and keeps the choice.
         [Fact]
         public void FirstStartRunsTheFlowOnce()
@@ -90,7 +90,7 @@ namespace CytaZo.Tests
             App.One<ProfileContainer>();
         }
 
-        // Job 2: the header's buttons. Save and Load through the file browser are driven, with
+        // The header's buttons. Save and Load through the file browser are driven, with
         // the model, by ModelTests.SavedModelLoadsIntoAFreshStart.
         [Fact] public void HeaderButtonsAct() => Isolated.Run(typeof(ScreenTests), nameof(HeaderButtonsActBody), App.NewDataFolder());
 
@@ -109,7 +109,7 @@ namespace CytaZo.Tests
             Assert.False(App.IsShown(Screens.Settings));
         }
 
-        // Job 3: the settings show the current mode's tracker settings, the OpenXR calibration's
+        // The settings show the current mode's tracker settings, the OpenXR calibration's
         // progress and the analytics choice. The other controls are driven, with their effects, by
         // GloveTests (paired glove, save training data), ModelTests (joystick path, reset sections)
         // and OutputTests (connection mode, tracker make, OpenXR location and source, flags).
@@ -176,7 +176,7 @@ namespace CytaZo.Tests
 
         private static VisualElement Icon(VisualElement display) => display.ElementAt(0);
 
-        // Job 4: a panel goes from the connect prompt to calibrate to bind with its glove; the
+        // A panel goes from the connect prompt to calibrate to bind with its glove; the
         // controller selects poses; Swap Hand shows the other panel; the icons follow the links.
         [Fact]
         public void ProfilePanelFollowsItsGlove() => Isolated.Run(typeof(ScreenTests), nameof(ProfilePanelBody), App.NewDataFolder());
